@@ -1,0 +1,9 @@
+namespace ShockLinkApp.Helpers
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class ErrorAlert
+    {
+    }
+}
