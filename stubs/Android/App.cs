@@ -1,0 +1,455 @@
+// Stand-in for Mono.Android (Android.App, Android.Content, Android.Content.PM): context, activities, intents,
+// receivers and permissions, plus AndroidSystem, the stand-in-only handle on the system's side.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Android.App;
+using Android.Bluetooth;
+using Android.Content;
+using Android.Content.PM;
+using Android.Locations;
+using Android.OS;
+using Android.Runtime;
+
+namespace Android.Content
+{
+    public abstract class Context : Java.Lang.Object
+    {
+        public const string BluetoothService = "bluetooth";
+        public const string LocationService = "location";
+
+        public virtual Java.Lang.Object GetSystemService(string name) => AndroidSystem.GetSystemService(name);
+
+        public virtual void StartActivity(Intent intent) => AndroidSystem.StartActivity(intent);
+
+        public virtual Permission CheckSelfPermission(string permission) => AndroidSystem.CheckSelfPermission(permission);
+    }
+
+    public class ContextWrapper : Context
+    {
+    }
+
+    [Flags]
+    public enum ActivityFlags
+    {
+        ClearTop = 0x4000000,
+        NewTask = 0x10000000,
+        SingleTop = 0x20000000,
+        NoHistory = 0x40000000
+    }
+
+    public class Intent : Java.Lang.Object
+    {
+        public Intent(string action)
+        {
+            Action = action;
+        }
+
+        public Intent(Context packageContext, Type type)
+        {
+            ActivityType = type;
+        }
+
+        public string Action { get; set; }
+
+        public ActivityFlags Flags { get; set; }
+
+        internal Type ActivityType { get; }
+
+        public Intent SetFlags(ActivityFlags flags)
+        {
+            Flags = flags;
+            return this;
+        }
+    }
+
+    public abstract class BroadcastReceiver : Java.Lang.Object
+    {
+        public abstract void OnReceive(Context context, Intent intent);
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BroadcastReceiverAttribute : Attribute
+    {
+        public bool Enabled { get; set; }
+        public bool Exported { get; set; }
+        public string Label { get; set; }
+        public string Name { get; set; }
+    }
+}
+
+namespace Android.Content.PM
+{
+    public enum Permission
+    {
+        Denied = -1,
+        Granted = 0
+    }
+
+    public enum ScreenOrientation
+    {
+        Unspecified = -1,
+        Landscape = 0,
+        Portrait = 1
+    }
+
+    [Flags]
+    public enum ConfigChanges
+    {
+        Orientation = 0x80,
+        ScreenLayout = 0x100,
+        UiMode = 0x200,
+        ScreenSize = 0x400,
+        SmallestScreenSize = 0x800
+    }
+}
+
+namespace Android.App
+{
+    public class Application : ContextWrapper
+    {
+        private static readonly Application _context = new Application();
+
+        public static Context Context => _context;
+
+        public static SynchronizationContext SynchronizationContext => MainLoop.Instance;
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class ActivityAttribute : Attribute
+    {
+        public string Label { get; set; }
+        public string Theme { get; set; }
+        public string Icon { get; set; }
+        public bool MainLauncher { get; set; }
+        public bool NoHistory { get; set; }
+        public ScreenOrientation ScreenOrientation { get; set; }
+        public ConfigChanges ConfigurationChanges { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class IntentFilterAttribute : Attribute
+    {
+        public IntentFilterAttribute(string[] actions)
+        {
+            Actions = actions;
+        }
+
+        public string[] Actions { get; }
+        public string[] Categories { get; set; }
+    }
+
+    public class Activity : ContextWrapper
+    {
+        private bool _started;
+        private bool _resumed;
+
+        public bool IsFinishing { get; private set; }
+
+        protected virtual void OnCreate(Bundle savedInstanceState)
+        {
+        }
+
+        public virtual void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState) => OnCreate(savedInstanceState);
+
+        protected virtual void OnStart()
+        {
+        }
+
+        protected virtual void OnResume()
+        {
+        }
+
+        protected virtual void OnPause()
+        {
+        }
+
+        protected virtual void OnStop()
+        {
+        }
+
+        protected virtual void OnDestroy()
+        {
+        }
+
+        public virtual void OnBackPressed() => Finish();
+
+        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
+        {
+        }
+
+        public void RequestPermissions(string[] permissions, int requestCode) => AndroidSystem.RequestPermissions(this, permissions, requestCode);
+
+        public virtual void Finish() => AndroidSystem.Finish(this);
+
+        // Lifecycle steps the system runs on the main thread.
+        internal void Create() => OnCreate(null);
+
+        internal void Show()
+        {
+            if (!_started)
+            {
+                _started = true;
+                OnStart();
+            }
+
+            if (!_resumed)
+            {
+                _resumed = true;
+                OnResume();
+            }
+        }
+
+        internal void Pause()
+        {
+            if (_resumed)
+            {
+                _resumed = false;
+                OnPause();
+            }
+        }
+
+        internal void Hide()
+        {
+            Pause();
+            if (_started)
+            {
+                _started = false;
+                OnStop();
+            }
+        }
+
+        internal void Destroy()
+        {
+            IsFinishing = true;
+            Hide();
+            OnDestroy();
+        }
+    }
+
+    /// <summary>
+    /// Stand-in only: the system's side of the phone (activity stack, main thread, permissions the
+    /// user grants, the location setting, broadcasts, toasts and settings screens shown).
+    /// </summary>
+    public static class AndroidSystem
+    {
+        private static readonly object Sync = new object();
+        private static readonly List<Activity> _activities = new List<Activity>();
+        private static readonly HashSet<string> _granted = new HashSet<string>();
+        private static readonly Dictionary<Type, BroadcastReceiver> _receivers = new Dictionary<Type, BroadcastReceiver>();
+        private static readonly List<string> _toasts = new List<string>();
+        private static readonly List<string> _openedSettings = new List<string>();
+        private static readonly LocationManager _locationManager = new LocationManager();
+        private static bool _locationEnabled = true;
+
+        public static Activity CurrentActivity
+        {
+            get { lock (Sync) return _activities.LastOrDefault(); }
+        }
+
+        public static IReadOnlyList<Activity> Activities
+        {
+            get { lock (Sync) return _activities.ToArray(); }
+        }
+
+        public static IReadOnlyList<string> Toasts
+        {
+            get { lock (Sync) return _toasts.ToArray(); }
+        }
+
+        public static IReadOnlyList<string> OpenedSettings
+        {
+            get { lock (Sync) return _openedSettings.ToArray(); }
+        }
+
+        /// <summary>The answer the user gives to a runtime permission prompt.</summary>
+        public static Permission PermissionAnswer { get; set; } = Permission.Granted;
+
+        /// <summary>The package's versionName and versionCode, as in the manifest.</summary>
+        public static string VersionName { get; set; } = "1.0";
+        public static int VersionCode { get; set; } = 1;
+
+        /// <summary>The location setting; a change is broadcast as ProvidersChangedAction.</summary>
+        public static bool LocationEnabled
+        {
+            get => _locationEnabled;
+            set
+            {
+                if (_locationEnabled == value)
+                {
+                    return;
+                }
+
+                _locationEnabled = value;
+                Console.WriteLine($"Location: {(value ? "on" : "off")}");
+                Broadcast(new Intent(LocationManager.ProvidersChangedAction));
+            }
+        }
+
+        public static bool IsMainThread => MainLoop.Instance.IsCurrent;
+
+        /// <summary>Runs the action on the main thread and waits for it.</summary>
+        public static void RunOnMainThread(Action action) => MainLoop.Instance.Run(action);
+
+        /// <summary>Starts the MainLauncher activity found in the loaded assemblies.</summary>
+        public static void Launch()
+        {
+            var launcher = AppTypes().FirstOrDefault(type => typeof(Activity).IsAssignableFrom(type)
+                                                             && type.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+            if (launcher == null)
+            {
+                throw new InvalidOperationException("No MainLauncher activity in the loaded assemblies");
+            }
+
+            RunOnMainThread(() => Start(launcher));
+        }
+
+        /// <summary>Back to a fresh install: no activity, nothing granted, location on.</summary>
+        public static void Reset()
+        {
+            lock (Sync)
+            {
+                _activities.Clear();
+                _granted.Clear();
+                _receivers.Clear();
+                _toasts.Clear();
+                _openedSettings.Clear();
+                _locationEnabled = true;
+                PermissionAnswer = Permission.Granted;
+            }
+        }
+
+        internal static Java.Lang.Object GetSystemService(string name)
+        {
+            switch (name)
+            {
+                case Context.BluetoothService: return BluetoothManager.Instance;
+                case Context.LocationService: return _locationManager;
+                default: return null;
+            }
+        }
+
+        internal static void StartActivity(Intent intent)
+        {
+            if (intent.ActivityType != null)
+            {
+                MainLoop.Instance.Post(_ => Start(intent.ActivityType), null);
+                return;
+            }
+
+            Console.WriteLine($"Opened settings: {intent.Action}");
+            lock (Sync) _openedSettings.Add(intent.Action);
+        }
+
+        internal static void ShowToast(string text)
+        {
+            Console.WriteLine($"Toast: {text}");
+            lock (Sync) _toasts.Add(text);
+        }
+
+        private static void Start(Type type)
+        {
+            var previous = CurrentActivity;
+            previous?.Pause();
+            var activity = (Activity)Activator.CreateInstance(type);
+            lock (Sync) _activities.Add(activity);
+            Console.WriteLine($"Activity: {type.Name}");
+            activity.Create();
+            activity.Show();
+            if (previous == null)
+            {
+                return;
+            }
+
+            previous.Hide();
+            if (previous.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true)
+            {
+                lock (Sync) _activities.Remove(previous);
+                previous.Destroy();
+            }
+        }
+
+        internal static void Finish(Activity activity) => MainLoop.Instance.Post(_ =>
+        {
+            bool wasCurrent;
+            lock (Sync)
+            {
+                wasCurrent = activity == _activities.LastOrDefault();
+                if (!_activities.Remove(activity))
+                {
+                    return;
+                }
+            }
+
+            activity.Pause();
+            if (wasCurrent)
+            {
+                CurrentActivity?.Show();
+            }
+
+            activity.Destroy();
+        }, null);
+
+        internal static Permission CheckSelfPermission(string permission)
+        {
+            lock (Sync) return _granted.Contains(permission) ? Permission.Granted : Permission.Denied;
+        }
+
+        internal static void RequestPermissions(Activity activity, string[] permissions, int requestCode) => MainLoop.Instance.Post(_ =>
+        {
+            var results = permissions.Select(permission =>
+            {
+                lock (Sync)
+                {
+                    if (PermissionAnswer == Permission.Granted)
+                    {
+                        _granted.Add(permission);
+                    }
+
+                    return _granted.Contains(permission) ? Permission.Granted : Permission.Denied;
+                }
+            }).ToArray();
+            Console.WriteLine($"Permission request: {string.Join(", ", permissions)} -> {string.Join(", ", results)}");
+            activity.OnRequestPermissionsResult(requestCode, permissions, results);
+        }, null);
+
+        // Receivers declared with [BroadcastReceiver] and a matching [IntentFilter], as the manifest registers them.
+        private static void Broadcast(Intent intent)
+        {
+            var receiverTypes = AppTypes().Where(type => typeof(BroadcastReceiver).IsAssignableFrom(type)
+                                                        && !type.IsAbstract
+                                                        && type.GetCustomAttribute<BroadcastReceiverAttribute>() != null
+                                                        && type.GetCustomAttributes<IntentFilterAttribute>().Any(filter => filter.Actions.Contains(intent.Action)));
+            foreach (var type in receiverTypes)
+            {
+                BroadcastReceiver receiver;
+                lock (Sync)
+                {
+                    if (!_receivers.TryGetValue(type, out receiver))
+                    {
+                        _receivers[type] = receiver = (BroadcastReceiver)Activator.CreateInstance(type);
+                    }
+                }
+
+                MainLoop.Instance.Post(_ => receiver.OnReceive(Application.Context, intent), null);
+            }
+        }
+
+        // Types of the loaded assemblies built against this stand-in.
+        private static IEnumerable<Type> AppTypes() => AppDomain.CurrentDomain.GetAssemblies()
+            .Where(assembly => !assembly.IsDynamic && assembly.GetReferencedAssemblies().Any(name => name.Name == "Mono.Android"))
+            .SelectMany(assembly =>
+            {
+                try
+                {
+                    return assembly.GetTypes();
+                }
+                catch (ReflectionTypeLoadException exception)
+                {
+                    return exception.Types.Where(type => type != null);
+                }
+            });
+    }
+}
