@@ -6,6 +6,7 @@ using Android.OS;
 using Zalrevel.Ble.Abstraction;
 using Zalrevel.Ble.Constants;
 using Zalrevel.Ble.Constants.Enums;
+using Zalrevel.Ble.Models;
 using Zalrevel.Ble.Specific;
 using Zalrevel.Helpers;
 using Zalrevel.Helpers.Logging;

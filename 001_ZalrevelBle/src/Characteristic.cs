@@ -373,6 +373,7 @@ namespace Zalrevel.Ble
             BluetoothGattCharacteristic = bluetoothGattCharacteristic;
             WriteValueTcs?.TrySetCompleted();
         }
+        internal event EventHandler<byte[]> ValueNotified;
         internal void OnCharacteristicChanged(BluetoothGattCharacteristic bluetoothGattCharacteristic)
         {
             BluetoothGattCharacteristic = bluetoothGattCharacteristic;
@@ -381,6 +382,7 @@ namespace Zalrevel.Ble
             // returns the notified value.
             ReadValueTcs?.TrySetCompleted();
             UpdateIsListening();
+            ValueNotified?.Invoke(this, Value);
         }
         internal void OnDescriptorRead(BluetoothGattDescriptor descriptor)
         {

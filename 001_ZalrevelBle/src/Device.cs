@@ -22,6 +22,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Application = Android.App.Application;
+using DfuControl = Zalrevel.Ble.ServiceDefinitions.DfuControl;
+using Trace = Zalrevel.Ble.LoggingFlags;
 
 namespace Zalrevel.Ble
 {
@@ -611,7 +613,7 @@ namespace Zalrevel.Ble
                 if (characteristic == null) this.Warn($"{service} has been found but {ModuleInformationServiceDefinition.ModuleDescription} wasn't found", Trace.FirmwareInformationReading);
                 else
                 {
-                    var bytes = await characteristic.ReadValueAsync(forceRead: false);
+                    var bytes = await characteristic.ReadValueAsync(useLastValueIfPreviouslyRead: true);
                     if (CanModuleDefinition.TryParseFromBytes(bytes, out var definition))
                         output.Add(definition);
                 }
@@ -1117,7 +1119,7 @@ namespace Zalrevel.Ble
         /// </summary>
         public async Task<bool> EnterDfuModeAsync(CanModuleNodeId canModuleNodeId,
                                                   FirmwareLevel firmwareLevel,
-                                                  bool shouldExitDfuModeAfterUpdate)
+                                                  bool shouldExitDfuModeAfterUpdate = true)
         {
             this.Info($"Entering DFU mode for {canModuleNodeId} ({(byte)canModuleNodeId}), {firmwareLevel} ({(byte)firmwareLevel}), shouldExitDfuModeAfterUpdate={shouldExitDfuModeAfterUpdate} ", Trace.Maintenance);
             var response = await WriteDfuControlObjectWithResultAsync(new DfuControl.DfuControlObject(true, canModuleNodeId, firmwareLevel, shouldExitDfuModeAfterUpdate));

@@ -9,6 +9,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Application = Android.App.Application;
+using Trace = Zalrevel.Ble.LoggingFlags;
 
 namespace Zalrevel.Ble
 {

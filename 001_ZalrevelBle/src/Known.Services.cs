@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Zalrevel.Ble.Attributes;
 using Zalrevel.Ble.CharacteristicAccess;
+using Zalrevel.Ble.Helpers;
 using Zalrevel.Helpers;
 using Zalrevel.Helpers.Logging;
 

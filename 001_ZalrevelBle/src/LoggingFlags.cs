@@ -16,6 +16,7 @@ namespace Zalrevel.Ble
         public const string ServiceAndCharacteristicsExploration = "ServiceAndCharacteristicsExploration";
         public const string CharacteristicAccess = "CharacteristicAccess";
         public const string Connection = "Connection";
+        public const string Disconnection = "Disconnection";
         public const string Authentication = "Authentication";
         public const string Audio = "Audio";
         public const string BatteryLevel = "BatteryLevel";
@@ -43,6 +44,7 @@ namespace Zalrevel.Ble
             {ServiceAndCharacteristicsExploration, LogLevel.Info },
             {CharacteristicAccess, LogLevel.Info },
             {Connection, LogLevel.Info },
+            {Disconnection, LogLevel.Info },
             {Authentication, LogLevel.Info },
             {Audio, LogLevel.Info },
             {BatteryLevel, LogLevel.Info },

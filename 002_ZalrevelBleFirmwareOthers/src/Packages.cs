@@ -11,7 +11,7 @@ namespace Zalrevel.Ble.Firmware.Others
         /// <summary>
         /// Holds a single App package for Tama devices, read from this assembly.
         /// </summary>
-        public static List<ZalrevelFirmwarePackage> Latest { get; } = new List<ZalrevelFirmwarePackage>() { new ZalrevelFirmwarePackage(typeof(Packages).Assembly, "fw_shocklink_ble_1.10.0.25.zip", ZalrevelDeviceType.Tama, FirmwarePackageType.App, new Version(1, 10, 0, 25) ) };
+        public static List<ZalrevelFirmwarePackage> Latest { get; } = new List<ZalrevelFirmwarePackage>() { new ZalrevelFirmwarePackage(typeof(Packages).Assembly, "fw_shocklink_ble_1.10.0.25.zip", new HashSet<ZalrevelDeviceType> { ZalrevelDeviceType.ShockLink }, FirmwarePackageType.Main, new Version(1, 10, 0, 25) ) };
 
         /// <summary>
         /// Built once from Latest's contents at type initialization; adding to Latest afterwards

@@ -1,0 +1,10 @@
+namespace Zalrevel.Ble.Maintenance
+{
+    public enum MaintenanceOperationState
+    {
+        Unknown,
+        Running,
+        Succeeded,
+        Failed,
+    }
+}

@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ShockLink.Tests.Ble;
+using Xunit;
+using Zalrevel.Ble.Constants.Enums;
+using Zalrevel.Ble.ServiceDefinitions;
+using static ShockLink.Tests.Firmware.FirmwareDevices;
+
+namespace ShockLink.Tests.Firmware
+{
+    [Collection("Serial")]
+    public class GuidelineTests
+    {
+        public GuidelineTests() => Reset();
+
+        [Fact]
+        public async Task ActivateCustomGuidelineAddsAUserDefinedCopyAndActivatesIt()
+        {
+            var guidelines = new List<byte[]> { GuidelineBytes(1, GuidelinesOrganisation.Aha, 2020, false) };
+            var device = await NewGuidelineDevice("5A:4C:00:00:30:01", guidelines).ConnectAsync();
+
+            var custom = await device.ActivateCustomGuideline(GuidelinesOrganisation.Aha);
+
+            Assert.Equal(2, custom.Number);
+            Assert.True(custom.IsUserDefined);
+            Assert.Equal(GuidelinesOrganisation.Aha, custom.Organization);
+            Assert.Equal(2, guidelines.Count);
+        }
+
+        [Fact]
+        public async Task EnumerateAndActivateGuidelineActivatesTheOrganisationsGuideline()
+        {
+            var guidelines = new List<byte[]> { GuidelineBytes(1, GuidelinesOrganisation.Aha, 2015, false), GuidelineBytes(2, GuidelinesOrganisation.Aha, 2020, true) };
+            var peripheral = NewGuidelineDevice("5A:4C:00:00:31:01", guidelines);
+            var device = await peripheral.ConnectAsync();
+
+            var active = await device.EnumerateAndActivateGuideline(GuidelinesOrganisation.Aha);
+
+            Assert.Equal(1, active.Number);
+            Assert.Equal(2015, active.Year);
+            Assert.Equal(new byte[] { 1 }, peripheral.Characteristic(GuidelinesServiceDefinition.Activation.CharacteristicId).Value);
+        }
+
+        [Fact]
+        public async Task ChangeCompressionDepthWritesItToANewCustomGuidelineAndReactivatesIt()
+        {
+            var guidelines = new List<byte[]> { GuidelineBytes(1, GuidelinesOrganisation.Aha, 2020, false) };
+            var peripheral = NewGuidelineDevice("5A:4C:00:00:32:01", guidelines);
+            var device = await peripheral.ConnectAsync();
+
+            await device.ChangeCompressionDepthGuideline(GuidelinesOrganisation.Aha, new Guideline.CompressionDepthGuideline { Bytes = new byte[] { 50, 60 } });
+
+            Assert.Equal(new byte[] { 50, 60 }, peripheral.Characteristic(GuidelinesServiceDefinition.CompressionDepth.CharacteristicId).Value);
+            Assert.Equal(new byte[] { 2 }, peripheral.Characteristic(GuidelinesServiceDefinition.Activation.CharacteristicId).Value);
+            Assert.Equal(2, guidelines.Count);
+        }
+    }
+}
