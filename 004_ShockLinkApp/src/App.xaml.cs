@@ -16,7 +16,6 @@ using Microsoft.AppCenter.Crashes;
 using Prism;
 using Prism.Ioc;
 using Prism.Unity;
-using ShockLinkApp.ViewModels;
 using ShockLinkApp.Pages.HomePage;
 using ShockLinkApp.Pages.ConnectionPage;
 using Xamarin.Essentials;

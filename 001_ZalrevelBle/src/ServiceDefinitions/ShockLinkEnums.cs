@@ -4,7 +4,7 @@ namespace Zalrevel.Ble.ServiceDefinitions
     /// The rhythms the ShockLink plays, one byte on the EcgRhythm characteristic. The Rythm_*
     /// names are the firmware's; where they name a rhythm of the list above they are that rhythm.
     /// </summary>
-    public enum ShockLinkEcgRhythms : byte
+    public enum ShockLinkEcgRhythms
     {
         NormalSinus = 1,
         SinusTachycardia = 2,
@@ -32,7 +32,7 @@ namespace Zalrevel.Ble.ServiceDefinitions
         Rythm_Stop_Motion = 19,
     }
 
-    public enum ScenarioEnum : byte
+    public enum ScenarioEnum
     {
         None = 0,
         Scenario1 = 1,

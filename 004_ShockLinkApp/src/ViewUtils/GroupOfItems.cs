@@ -6,11 +6,6 @@ using System.Linq;
 
 namespace ShockLinkApp.ViewUtils
 {
-    public interface IKeyStringable
-    {
-        string KeyAsString { get; }
-    }
-    
     /// <summary>
     /// One group of the list; Key is fixed at creation and items are changed in place.
     /// </summary>

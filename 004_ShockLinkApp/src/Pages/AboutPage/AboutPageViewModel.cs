@@ -190,7 +190,7 @@ namespace ShockLinkApp.Pages.AboutPage
             }
             // A null device also counts as a mismatch here, so a missing device shows the alert as
             // well.
-            if (App.SelectedShockLinkDevice?.DeviceType != ZalrevelDeviceType.SHOCKLINK)
+            if (App.SelectedShockLinkDevice?.DeviceType != ZalrevelDeviceType.ShockLink)
             {
                 await OnErrorAlertUserGoBack("There was an error with the ShockLink Device, please reconnect", true);
             }

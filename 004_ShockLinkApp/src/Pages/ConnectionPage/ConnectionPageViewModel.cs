@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using ShockLinkApp.ViewUtils;
 using Zalrevel.Ble;
+using Device = Zalrevel.Ble.Device;
 using SystemTask = System.Threading.Tasks.Task;
 using Microsoft.AppCenter.Crashes;
 using Zalrevel.Ble.Constants.Enums;
@@ -172,7 +173,7 @@ namespace ShockLinkApp.Pages.ConnectionPage
         {                                                                            
             // matchAll false passes devices that advertise any of the listed types; only ShockLink
             // is listed.
-            Scanner.Instance.SetZalrevelAdvertisementFilter(new[] { ZalrevelDeviceType.ShockLink }, matchAll: false);
+            Scanner.Instance.SetZalrevelAdvertisementFilter(new[] { ZalrevelDeviceType.ShockLink }, showDfuTarg: false);
 
             Scanner.Instance.StartScanningForDevicesAsync();
             Scanner.Instance.DeviceAppeared += Instance_DeviceAppeared;

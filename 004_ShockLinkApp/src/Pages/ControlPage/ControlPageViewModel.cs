@@ -16,6 +16,7 @@ using ShockLinkApp.Pages.MenuPage;
 using ShockLinkApp.Views.CustomControls;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 
 namespace ShockLinkApp.Pages.ControlPage
 {
@@ -213,6 +214,33 @@ namespace ShockLinkApp.Pages.ControlPage
         {
             get => _onTimerClick;
             internal set => SetProperty(ref _onTimerClick, value);
+        }
+        private bool _finishedScenario;
+        private bool _recommendedSignalOfPAVT;
+        private string _formattedNonMonochromaticSignalDescription;
+        private string _formattedImportantRecommendation;
+        /// <summary>
+        /// The page shows its summary statistics while this is false.
+        /// </summary>
+        public bool FinishedScenario
+        {
+            get => _finishedScenario;
+            internal set => SetProperty(ref _finishedScenario, value);
+        }
+        public bool RecommendedSignalOfPAVT
+        {
+            get => _recommendedSignalOfPAVT;
+            internal set => SetProperty(ref _recommendedSignalOfPAVT, value);
+        }
+        public string FormattedNonMonochromaticSignalDescription
+        {
+            get => _formattedNonMonochromaticSignalDescription;
+            internal set => SetProperty(ref _formattedNonMonochromaticSignalDescription, value);
+        }
+        public string FormattedImportantRecommendation
+        {
+            get => _formattedImportantRecommendation;
+            internal set => SetProperty(ref _formattedImportantRecommendation, value);
         }
         private bool _isWritingDone = true;
         /// <summary>
@@ -823,7 +851,7 @@ namespace ShockLinkApp.Pages.ControlPage
             {
                 // With no device, or a device of another type, nothing is read or subscribed and
                 // the timer is not started.
-                if (App.SelectedShockLinkDevice == null || App.SelectedShockLinkDevice.DeviceType != ZalrevelDeviceType.ShockLinkDevice)
+                if (App.SelectedShockLinkDevice == null || App.SelectedShockLinkDevice.DeviceType != ZalrevelDeviceType.ShockLink)
                 {
                     base.OnNavigatedTo(parameters);
                     return;

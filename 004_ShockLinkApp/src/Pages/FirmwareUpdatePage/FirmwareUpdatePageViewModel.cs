@@ -311,7 +311,7 @@ namespace ShockLinkApp.Pages.FirmwareUpdatePage
                     FirmwareUpgradeFailed();
                     break;
                 case MaintenanceOperationState.Unknown:
-                case MaintenanceOperationState.Started:
+                case MaintenanceOperationState.Running:
                     break;
                 // Any state not listed here throws, so a new state value must be added to this
                 // switch.

@@ -1,5 +1,4 @@
 using ShockLinkApp.Pages.Base;
-using ShockLinkApp.Utils;
 using ShockLinkApp.Views.CustomControls;
 using Xamarin.Essentials;
 using Xamarin.Forms;

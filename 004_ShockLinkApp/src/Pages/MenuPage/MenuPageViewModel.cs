@@ -276,7 +276,7 @@ namespace ShockLinkApp.Pages.MenuPage
                 // The device-type test runs first and also catches a null device, since a
                 // null-conditional comparison with a non-null enum value is true; the later null
                 // branch is then never reached when the device is null.
-                if (App.SelectedShockLinkDevice?.DeviceType != Zalrevel.Ble.Constants.Enums.ZalrevelDeviceType.SHOCKLINK)
+                if (App.SelectedShockLinkDevice?.DeviceType != Zalrevel.Ble.Constants.Enums.ZalrevelDeviceType.ShockLink)
                 {
                     Console.WriteLine("SL is NULL (TYPE NOT SL)");
                     return;

@@ -211,7 +211,7 @@ namespace ShockLinkApp.Pages.SettingsPage
             base.OnNavigatedTo(parameters);
             // Whether or not the check fails, the code below still runs, and it uses the selected
             // device.
-            if (App.SelectedShockLinkDevice is null || App.SelectedShockLinkDevice.DeviceType != ZalrevelDeviceType.SHOCKLINK)
+            if (App.SelectedShockLinkDevice is null || App.SelectedShockLinkDevice.DeviceType != ZalrevelDeviceType.ShockLink)
             {
                 OnErrorAlertUserGoBack("There was an error with the ShockLink Device, please reconnect", true);
             }

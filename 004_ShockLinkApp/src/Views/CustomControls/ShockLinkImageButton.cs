@@ -22,7 +22,7 @@ namespace ShockLinkApp.Views.CustomControls
 				BindingMode.OneWay, null, null, null, null, null);
 
 		public static readonly BindableProperty CommandParameterProperty =
-			BindableProperty.Create("CommandParameter", typeof(object), typeof(ShockLinkImageButton), null, BindingMode.OneWay);
+			BindableProperty.Create("CommandParameter", typeof(object), typeof(ShockLinkImageButton), null, BindingMode.OneWay, propertyChanged: OnCommandParameterChanged);
 
 		public static readonly BindableProperty SelectedProperty = BindableProperty.Create("Selected", typeof(bool),
 			typeof(ShockLinkImageButton), null, BindingMode.OneWay, null, null, null, null, null);
@@ -77,6 +77,16 @@ namespace ShockLinkApp.Views.CustomControls
 			BindableProperty.Create("IsDefaultRhythm", typeof(bool), typeof(ShockLinkImageButton), false, BindingMode.OneWay);
 		public static readonly BindableProperty IsDefaultArtifactProperty =
 			BindableProperty.Create("IsDefaultArtifact", typeof(bool), typeof(ShockLinkImageButton), false, BindingMode.OneWay);
+		public static readonly BindableProperty TextProperty =
+			BindableProperty.Create("Text", typeof(object), typeof(ShockLinkImageButton), null, BindingMode.OneWay);
+		public static readonly BindableProperty TextColorProperty =
+			BindableProperty.Create("TextColor", typeof(Color), typeof(ShockLinkImageButton), Color.Default, BindingMode.OneWay);
+		public static readonly BindableProperty IconSourceTextProperty =
+			BindableProperty.Create("IconSourceText", typeof(string), typeof(ShockLinkImageButton), null, BindingMode.OneWay);
+		public static readonly BindableProperty IconSourceFontFamilyProperty =
+			BindableProperty.Create("IconSourceFontFamily", typeof(string), typeof(ShockLinkImageButton), null, BindingMode.OneWay);
+		public static readonly BindableProperty AnimationTagProperty =
+			BindableProperty.Create("AnimationTag", typeof(string), typeof(ShockLinkImageButton), null, BindingMode.OneWay);
 
 		#endregion
 
@@ -238,6 +248,36 @@ namespace ShockLinkApp.Views.CustomControls
 			get { return (ImageSource)GetValue(UnCheckedImageProperty); }
 			set { SetValue(UnCheckedImageProperty, value); }
 		}
+
+		public object Text
+		{
+			get { return GetValue(TextProperty); }
+			set { SetValue(TextProperty, value); }
+		}
+
+		public Color TextColor
+		{
+			get { return (Color)GetValue(TextColorProperty); }
+			set { SetValue(TextColorProperty, value); }
+		}
+
+		public string IconSourceText
+		{
+			get { return (string)GetValue(IconSourceTextProperty); }
+			set { SetValue(IconSourceTextProperty, value); }
+		}
+
+		public string IconSourceFontFamily
+		{
+			get { return (string)GetValue(IconSourceFontFamilyProperty); }
+			set { SetValue(IconSourceFontFamilyProperty, value); }
+		}
+
+		public string AnimationTag
+		{
+			get { return (string)GetValue(AnimationTagProperty); }
+			set { SetValue(AnimationTagProperty, value); }
+		}
 		#endregion
 
 		#region Constructors 
@@ -253,6 +293,8 @@ namespace ShockLinkApp.Views.CustomControls
 		void Initialize()
 		{
 			BackgroundColor = Color.Transparent;
+			// The button's commands get the button itself; its CommandParameter names what it stands for.
+			base.CommandParameter = this;
 			Clicked += OnClick;
 			// The effect needs a command at registration. RunOnLongPressAction builds a new
 			// Command on every read, so only the instance passed here receives long presses.
@@ -260,6 +302,17 @@ namespace ShockLinkApp.Views.CustomControls
 			LongPressEffect.SetCommand(this, RunOnLongPressAction);
 		}
 
+
+		/// <summary>
+		/// A rhythm or a scenario given as the CommandParameter becomes the button's Rhythm or ScenarioId.
+		/// </summary>
+		static void OnCommandParameterChanged(BindableObject bindable, object oldValue, object newValue)
+		{
+			if (newValue is ShockLinkEcgRhythms rhythm)
+				((ShockLinkImageButton)bindable).Rhythm = rhythm;
+			if (newValue is ScenarioEnum scenario)
+				((ShockLinkImageButton)bindable).ScenarioId = scenario;
+		}
 
 		void OnClick(object sender, EventArgs e)
 		{
@@ -314,7 +367,7 @@ namespace ShockLinkApp.Views.CustomControls
 					}
 					// The command runs before the animation, so a command that blocks delays the
 					// press feedback.
-					LongPressCommand?.Execute(CommandParameter);
+					LongPressCommand?.Execute(this);
 					// The press animation takes about 150 ms: 50 ms down to 80 %, a 50 ms hold,
 					// then 50 ms back to full size.
 					await this.ScaleTo(.8, 50, Easing.Linear);

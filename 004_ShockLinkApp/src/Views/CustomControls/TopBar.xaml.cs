@@ -1,4 +1,3 @@
-using MagicGradients.Xaml;
 using System.Windows.Input;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
