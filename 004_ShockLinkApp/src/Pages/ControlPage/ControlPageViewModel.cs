@@ -938,7 +938,7 @@ namespace ShockLinkApp.Pages.ControlPage
         public override async void OnNavigatedFrom(INavigationParameters parameters)
         {
 
-            App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
+            if (App.SelectedShockLinkDevice != null) App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
             base.OnNavigatedFrom(parameters);
             var navModes = parameters.GetNavigationMode();
             // Only a back navigation ends the BLE session. Forward navigation, such as to the

@@ -1,0 +1,221 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using Android.App;
+using Android.Views;
+using ShockLinkApp.Helpers;
+using ShockLinkApp.Pages.AboutPage;
+using ShockLinkApp.Pages.Base;
+using ShockLinkApp.Pages.ConnectionPage;
+using ShockLinkApp.Pages.ControlPage;
+using ShockLinkApp.Pages.FirmwareUpdatePage;
+using ShockLinkApp.Pages.MenuPage;
+using ShockLinkApp.Pages.SettingsPage;
+using ShockLinkApp.Views.CustomControls;
+using Xamarin.CommunityToolkit.UI.Views;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using Zalrevel.Ble.Constants.Enums;
+using Zalrevel.Ble.ServiceDefinitions;
+using static ShockLink.Tests.AppJobs.TheApp;
+
+namespace ShockLink.Tests.AppJobs
+{
+    [Collection("Serial")]
+    public class AppJobTests
+    {
+        [Fact]
+        public async Task TheLocationPermissionPromptRefusedShowsTheInfoTextAndAllowedGrantsIt()
+        {
+            var home = await LaunchAsync(alertAnswers: false);
+            await Until(() => home.IsInfoTextVisible);
+            Assert.True(HasAlert("Permission Needed"));
+            Assert.Equal(PermissionStatus.Denied, home.PermissionStatus);
+
+            // Back from the phone's settings, the page asks again and the user allows.
+            Do(() => { CurrentPage.SendDisappearing(); CurrentPage.SendAppearing(); });
+            await Until(() => home.PermissionStatus == PermissionStatus.Granted);
+        }
+
+        [Fact]
+        public async Task LocationOffPromptsToOpenTheSettingsFromTheBroadcastAndFromHome()
+        {
+            var home = await LaunchAsync(alertAnswers: false);
+            await Until(() => home.IsInfoTextVisible);
+
+            // The provider change is broadcast to GpsLocationReceiver, whose prompt's Enable opens the settings.
+            AndroidSystem.LocationEnabled = false;
+            await Until(() => AndroidSystem.OpenedSettings.Count == 1);
+            Do(() => { CurrentPage.SendDisappearing(); CurrentPage.SendAppearing(); });
+            await Until(() => AndroidSystem.OpenedSettings.Count == 2);
+            Assert.Equal(2, Forms.Alerts.Count(alert => alert.Title == " Enable Locations?"));
+            Assert.All(AndroidSystem.OpenedSettings, action => Assert.Equal(Android.Provider.Settings.ActionLocationSourceSettings, action));
+        }
+
+        [Fact]
+        public async Task TheShockLinkIsListedAsAvailableWithItsSignalAndARefreshKeepsTheList()
+        {
+            var connection = await ToConnectionAsync();
+            Assert.Equal(-60, Listed(connection).SignalStrengthDbm);
+            Assert.Equal("Available", connection.DeviceList.Single().ToString());
+
+            Tap(connection.RefreshCommand);
+            await Until(() => Listed(connection) != null && !connection.IsRefreshing);
+        }
+
+        [Fact]
+        public async Task ConnectingShowsItAsConnectedAndContinueOpensTheControlPage()
+        {
+            var control = await ToControlAsync();
+            Assert.Equal(ShockLinkEcgRhythms.NormalSinus, control.CurrentRhythm);
+        }
+
+        [Fact]
+        public async Task OnTheControlPageTheChoicesReachTheShockLinkAndItsReadingsShow()
+        {
+            var control = await ToControlAsync();
+            Click(ShockLinkEcgRhythms.Vtach);
+            await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.Vtach && control.CurrentRhythm == ShockLinkEcgRhythms.Vtach);
+            Click(ScenarioEnum.Scenario1);
+            await Until(() => Simulated.Scenario == ScenarioEnum.Scenario1 && control.CurrentScenario == ScenarioEnum.Scenario1);
+            Click("ArtifactButton");
+            await Until(() => Simulated.CprArtifact);
+            // The page has no pads button: the command gets one as a pads button would give itself.
+            Do(() => control.OverridePadsClickCommand.Execute(new ShockLinkImageButton { EnabledPads = false }));
+            await Until(() => Simulated.PadsOverride == OverridePadsEnum.DisableConnectedPads);
+
+            Simulated.SendBatteryVoltage(3700);
+            Simulated.SendInternalVoltage(5200);
+            await Until(() => control.BatteryVoltageLevel == 3.7 && control.InternalVoltageLevel == 5.2 && control.BatteryLevel != BatteryLevel.NONE);
+        }
+
+        [Fact]
+        public async Task AShockIsCountedWithItsEnergyAndSwitchesAShockableRhythmToTheAwaitedOne()
+        {
+            var control = await ToControlAsync();
+            Click(ShockLinkEcgRhythms.Vfa);
+            await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.Vfa);
+            Tap(control.OnAwaitedRhythmSet, Button(ShockLinkEcgRhythms.NormalSinus));
+
+            Simulated.DeliverShock(150);
+            await Until(() => control.ShockDelivered == 1 && control.EnergyDelivered == 150);
+            await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.NormalSinus && control.CurrentRhythm == ShockLinkEcgRhythms.NormalSinus);
+        }
+
+        [Fact]
+        public async Task AnUnexpectedDisconnectionAlertsAndGoesBackToTheConnectionPage()
+        {
+            await ToControlAsync();
+            Simulated.DropLink();
+            await At<ConnectionPage, ConnectionPageViewModel>();
+            Assert.True(HasAlert("Error", "Connection to the ShockLink device has been lost"));
+        }
+
+        [Fact]
+        public async Task TheMenuShowsTheBatteryOpensAboutAndSettingsAndDisconnectsAfterConfirmation()
+        {
+            var control = await ToControlAsync();
+            Simulated.SendBatteryVoltage(3900);
+            await Until(() => control.BatteryVoltageLevel == 3.9);
+            Tap(control.OnTopBarMenuClick);
+            var menu = await At<MenuPage, MenuPageViewModel>();
+            Tap(menu.OnTopBarBatteryClick);
+            await Until(() => HasAlert("Battery", "Battery Voltage: 3.9V"));
+
+            Tap(menu.AboutButtonCommand);
+            Tap((await At<AboutPage, AboutPageViewModel>()).MenuButtonClick);
+            await At<MenuPage, MenuPageViewModel>();
+            Tap(menu.SettingsButtonCommand);
+            Tap(Command(await At<SettingsPage, BaseViewModel>(), "MenuButtonClick"));
+            await At<MenuPage, MenuPageViewModel>();
+
+            Forms.AlertAnswers.Enqueue(false);
+            Tap(menu.DisconnectButtonCommand);
+            await Until(() => Forms.Alerts.Count(alert => alert.Title == "Disconnect Your ShockLink") == 1);
+            Assert.True(Simulated.Peripheral.IsConnected);
+            Tap(menu.DisconnectButtonCommand);
+            await At<ConnectionPage, ConnectionPageViewModel>();
+            await Until(() => !Simulated.Peripheral.IsConnected);
+        }
+
+        [Fact]
+        public async Task AboutShowsTheDeviceFactsAndRenamesIt()
+        {
+            Tap((await ToControlAsync()).OnTopBarMenuClick);
+            Tap((await At<MenuPage, MenuPageViewModel>()).AboutButtonCommand);
+            var about = await At<AboutPage, AboutPageViewModel>();
+            await Until(() => about.FirmwareVersion == "1.10.0.25");
+            Assert.Equal(("ShockLink", Address, ZalrevelDeviceType.ShockLink, "1.0(1)"), (about.DeviceName, about.SerialNumber, about.ShockLinkType, about.AppVersion));
+
+            Tap(about.EditNameClickCommand, "Trainer 2");
+            await Until(() => Simulated.Name == "Trainer 2");
+        }
+
+        [Fact]
+        public async Task SettingsSavesThePadsThresholdToTheShockLink()
+        {
+            Tap((await ToControlAsync()).OnTopBarMenuClick);
+            Tap((await At<MenuPage, MenuPageViewModel>()).SettingsButtonCommand);
+            var settings = await At<SettingsPage, BaseViewModel>();
+            Assert.Equal("SettingsPageViewModel", settings.GetType().Name);
+
+            Do(() => CurrentPage.FindByName<RangeSlider>("PadsThresholdSlider").UpperValue = 0.45);
+            Tap(Command(settings, "SaveButtonCommand"));
+            await Until(() => Simulated.PadsThreshold == 45);
+            await At<MenuPage, MenuPageViewModel>();
+        }
+
+        [Fact]
+        public async Task TheFirmwarePageUpdatesAnOlderShockLinkAfterTryingAgainWhenItsTargetWasLost()
+        {
+            await ConnectAsync(new Version(1, 9, 0, 0));
+            var firmware = await At<FirmwareUpdatePage, FirmwareUpdatePageViewModel>();
+            Tap(firmware.UpdateCommand);
+            var installation = firmware.FirmwareInstallation;
+            installation.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(installation.Progress) && installation.Progress > 0) Simulated.DfuTarget.LeaveRange();
+            };
+            await Until(() => firmware.IsTryAgainVisible, 40);
+
+            // The device leaves its bootloader and comes back with its old firmware.
+            Simulated.EnterRange();
+            Tap(firmware.TryAgainCommand);
+            await Until(() => firmware.IsUpdateVisible);
+            Tap(firmware.UpdateCommand);
+            await Until(() => firmware.IsContinueVisible, 40);
+
+            Tap(firmware.ContinueCommand);
+            await At<ControlPage, ControlPageViewModel>();
+            Assert.Equal(new Version(1, 10, 0, 25), Simulated.FirmwareVersion);
+        }
+
+        [Fact]
+        public async Task AScreenMessageIsShownAsAToast()
+        {
+            await LaunchAsync();
+            Do(() => DependencyService.Get<IScreenMessage>().ShowMessage("Pads threshold saved"));
+            Assert.Equal(new[] { "Pads threshold saved" }, AndroidSystem.Toasts);
+        }
+
+        [Fact]
+        public async Task ALongPressOnARhythmButtonMarksItAwaited()
+        {
+            var control = await ToControlAsync();
+            var vt = Button(ShockLinkEcgRhythms.Vtach);
+            Do(() =>
+            {
+                var container = new ViewGroup(Android.App.Application.Context);
+                PlatformEffect.AttachTo(vt, "ShockLinkApp.CustomControls.Effects.LongPressEffect", container);
+                container.PerformLongClick();
+            });
+            await Until(() => control.CurrentAwaitedRhythm == ShockLinkEcgRhythms.Vtach && vt.Awaited);
+        }
+
+        // A command of a view model whose type the app keeps internal.
+        private static ICommand Command(object viewModel, string name) => (ICommand)viewModel.GetType().GetProperty(name).GetValue(viewModel);
+    }
+}
