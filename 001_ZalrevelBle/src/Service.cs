@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.Bluetooth;
 using Zalrevel.Ble.Specific;
-using Zalrevel.Helpers;
 using Zalrevel.Helpers.Logging;
 
 namespace Zalrevel.Ble
@@ -13,7 +12,7 @@ namespace Zalrevel.Ble
     /// A GATT service found on a device. Its characteristics are built from the native service on
     /// first use and kept until cleared.
     /// </summary>
-    public class Service : BindableObject, ILoggableObject
+    public class Service : ILoggableObject
     {
         private readonly List<Characteristic> _characteristics = new List<Characteristic>();
 

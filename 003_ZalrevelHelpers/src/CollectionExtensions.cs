@@ -8,7 +8,7 @@ namespace Zalrevel.Helpers
     public static class CollectionExtensions
     {
         public static T GetOrDefault<T>(this IList<T> list, int index, T defaultValue = default)
-            => list != null && index >= 0 && index < list.Count ? list[index] : defaultValue;
+            => index >= 0 && index < list.Count ? list[index] : defaultValue;
 
         /// <summary>
         /// Enqueues the value, then drops the oldest values beyond maxCount.

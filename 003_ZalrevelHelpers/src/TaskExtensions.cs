@@ -14,16 +14,10 @@ namespace Zalrevel.Helpers
         /// <summary>
         /// Throws a TimeoutException when the task has not ended within the time; -1 waits forever.
         /// </summary>
-        public static async Task WithTimeoutInMs(this Task task, int timeoutInMs)
+        public static async Task<T> WithTimeoutInMs<T>(this Task<T> task, int timeoutInMs)
         {
             if (await Task.WhenAny(task, Task.Delay(timeoutInMs)) != task)
                 throw new TimeoutException($"Timed out after {timeoutInMs} ms");
-            await task;
-        }
-
-        public static async Task<T> WithTimeoutInMs<T>(this Task<T> task, int timeoutInMs)
-        {
-            await ((Task)task).WithTimeoutInMs(timeoutInMs);
             return await task;
         }
 

@@ -27,17 +27,10 @@ namespace Android.Content
         public virtual Permission CheckSelfPermission(string permission) => AndroidSystem.CheckSelfPermission(permission);
     }
 
-    public class ContextWrapper : Context
-    {
-    }
-
     [Flags]
     public enum ActivityFlags
     {
-        ClearTop = 0x4000000,
-        NewTask = 0x10000000,
-        SingleTop = 0x20000000,
-        NoHistory = 0x40000000
+        NewTask = 0x10000000
     }
 
     public class Intent : Java.Lang.Object
@@ -52,17 +45,12 @@ namespace Android.Content
             ActivityType = type;
         }
 
-        public string Action { get; set; }
-
-        public ActivityFlags Flags { get; set; }
+        public string Action { get; }
 
         internal Type ActivityType { get; }
 
-        public Intent SetFlags(ActivityFlags flags)
-        {
-            Flags = flags;
-            return this;
-        }
+        // How the activity is started makes no difference here.
+        public Intent SetFlags(ActivityFlags flags) => this;
     }
 
     public abstract class BroadcastReceiver : Java.Lang.Object
@@ -75,8 +63,6 @@ namespace Android.Content
     {
         public bool Enabled { get; set; }
         public bool Exported { get; set; }
-        public string Label { get; set; }
-        public string Name { get; set; }
     }
 }
 
@@ -90,25 +76,13 @@ namespace Android.Content.PM
 
     public enum ScreenOrientation
     {
-        Unspecified = -1,
-        Landscape = 0,
         Portrait = 1
-    }
-
-    [Flags]
-    public enum ConfigChanges
-    {
-        Orientation = 0x80,
-        ScreenLayout = 0x100,
-        UiMode = 0x200,
-        ScreenSize = 0x400,
-        SmallestScreenSize = 0x800
     }
 }
 
 namespace Android.App
 {
-    public class Application : ContextWrapper
+    public class Application : Context
     {
         private static readonly Application _context = new Application();
 
@@ -126,7 +100,6 @@ namespace Android.App
         public bool MainLauncher { get; set; }
         public bool NoHistory { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; }
-        public ConfigChanges ConfigurationChanges { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -138,43 +111,24 @@ namespace Android.App
         }
 
         public string[] Actions { get; }
-        public string[] Categories { get; set; }
     }
 
-    public class Activity : ContextWrapper
+    public class Activity : Context
     {
-        private bool _started;
-        private bool _resumed;
-
-        public bool IsFinishing { get; private set; }
-
         protected virtual void OnCreate(Bundle savedInstanceState)
         {
         }
 
         public virtual void OnCreate(Bundle savedInstanceState, PersistableBundle persistentState) => OnCreate(savedInstanceState);
 
-        protected virtual void OnStart()
-        {
-        }
-
         protected virtual void OnResume()
         {
         }
 
-        protected virtual void OnPause()
+        // Nothing presses Back here.
+        public virtual void OnBackPressed()
         {
         }
-
-        protected virtual void OnStop()
-        {
-        }
-
-        protected virtual void OnDestroy()
-        {
-        }
-
-        public virtual void OnBackPressed() => Finish();
 
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
@@ -182,61 +136,21 @@ namespace Android.App
 
         public void RequestPermissions(string[] permissions, int requestCode) => AndroidSystem.RequestPermissions(this, permissions, requestCode);
 
-        public virtual void Finish() => AndroidSystem.Finish(this);
-
-        // Lifecycle steps the system runs on the main thread.
-        internal void Create() => OnCreate(null);
-
-        internal void Show()
+        // The lifecycle steps the system runs on the main thread when it starts the activity.
+        internal void Start()
         {
-            if (!_started)
-            {
-                _started = true;
-                OnStart();
-            }
-
-            if (!_resumed)
-            {
-                _resumed = true;
-                OnResume();
-            }
-        }
-
-        internal void Pause()
-        {
-            if (_resumed)
-            {
-                _resumed = false;
-                OnPause();
-            }
-        }
-
-        internal void Hide()
-        {
-            Pause();
-            if (_started)
-            {
-                _started = false;
-                OnStop();
-            }
-        }
-
-        internal void Destroy()
-        {
-            IsFinishing = true;
-            Hide();
-            OnDestroy();
+            OnCreate(null);
+            OnResume();
         }
     }
 
     /// <summary>
-    /// Stand-in only: the system's side of the phone (activity stack, main thread, permissions the
+    /// Stand-in only: the system's side of the phone (current activity, main thread, permissions the
     /// user grants, the location setting, broadcasts, toasts and settings screens shown).
     /// </summary>
     public static class AndroidSystem
     {
         private static readonly object Sync = new object();
-        private static readonly List<Activity> _activities = new List<Activity>();
         private static readonly HashSet<string> _granted = new HashSet<string>();
         private static readonly Dictionary<Type, BroadcastReceiver> _receivers = new Dictionary<Type, BroadcastReceiver>();
         private static readonly List<string> _toasts = new List<string>();
@@ -244,15 +158,7 @@ namespace Android.App
         private static readonly LocationManager _locationManager = new LocationManager();
         private static bool _locationEnabled = true;
 
-        public static Activity CurrentActivity
-        {
-            get { lock (Sync) return _activities.LastOrDefault(); }
-        }
-
-        public static IReadOnlyList<Activity> Activities
-        {
-            get { lock (Sync) return _activities.ToArray(); }
-        }
+        public static Activity CurrentActivity { get; private set; }
 
         public static IReadOnlyList<string> Toasts
         {
@@ -264,12 +170,9 @@ namespace Android.App
             get { lock (Sync) return _openedSettings.ToArray(); }
         }
 
-        /// <summary>The answer the user gives to a runtime permission prompt.</summary>
-        public static Permission PermissionAnswer { get; set; } = Permission.Granted;
-
         /// <summary>The package's versionName and versionCode, as in the manifest.</summary>
-        public static string VersionName { get; set; } = "1.0";
-        public static int VersionCode { get; set; } = 1;
+        public static string VersionName { get; } = "1.0";
+        public static int VersionCode { get; } = 1;
 
         /// <summary>The location setting; a change is broadcast as ProvidersChangedAction.</summary>
         public static bool LocationEnabled
@@ -288,8 +191,6 @@ namespace Android.App
             }
         }
 
-        public static bool IsMainThread => MainLoop.Instance.IsCurrent;
-
         /// <summary>Runs the action on the main thread and waits for it.</summary>
         public static void RunOnMainThread(Action action) => MainLoop.Instance.Run(action);
 
@@ -298,11 +199,6 @@ namespace Android.App
         {
             var launcher = AppTypes().FirstOrDefault(type => typeof(Activity).IsAssignableFrom(type)
                                                              && type.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-            if (launcher == null)
-            {
-                throw new InvalidOperationException("No MainLauncher activity in the loaded assemblies");
-            }
-
             RunOnMainThread(() => Start(launcher));
         }
 
@@ -311,13 +207,12 @@ namespace Android.App
         {
             lock (Sync)
             {
-                _activities.Clear();
+                CurrentActivity = null;
                 _granted.Clear();
                 _receivers.Clear();
                 _toasts.Clear();
                 _openedSettings.Clear();
                 _locationEnabled = true;
-                PermissionAnswer = Permission.Granted;
             }
         }
 
@@ -351,68 +246,23 @@ namespace Android.App
 
         private static void Start(Type type)
         {
-            var previous = CurrentActivity;
-            previous?.Pause();
             var activity = (Activity)Activator.CreateInstance(type);
-            lock (Sync) _activities.Add(activity);
+            CurrentActivity = activity;
             Console.WriteLine($"Activity: {type.Name}");
-            activity.Create();
-            activity.Show();
-            if (previous == null)
-            {
-                return;
-            }
-
-            previous.Hide();
-            if (previous.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true)
-            {
-                lock (Sync) _activities.Remove(previous);
-                previous.Destroy();
-            }
+            activity.Start();
         }
-
-        internal static void Finish(Activity activity) => MainLoop.Instance.Post(_ =>
-        {
-            bool wasCurrent;
-            lock (Sync)
-            {
-                wasCurrent = activity == _activities.LastOrDefault();
-                if (!_activities.Remove(activity))
-                {
-                    return;
-                }
-            }
-
-            activity.Pause();
-            if (wasCurrent)
-            {
-                CurrentActivity?.Show();
-            }
-
-            activity.Destroy();
-        }, null);
 
         internal static Permission CheckSelfPermission(string permission)
         {
             lock (Sync) return _granted.Contains(permission) ? Permission.Granted : Permission.Denied;
         }
 
+        // The user grants what is asked.
         internal static void RequestPermissions(Activity activity, string[] permissions, int requestCode) => MainLoop.Instance.Post(_ =>
         {
-            var results = permissions.Select(permission =>
-            {
-                lock (Sync)
-                {
-                    if (PermissionAnswer == Permission.Granted)
-                    {
-                        _granted.Add(permission);
-                    }
-
-                    return _granted.Contains(permission) ? Permission.Granted : Permission.Denied;
-                }
-            }).ToArray();
-            Console.WriteLine($"Permission request: {string.Join(", ", permissions)} -> {string.Join(", ", results)}");
-            activity.OnRequestPermissionsResult(requestCode, permissions, results);
+            lock (Sync) _granted.UnionWith(permissions);
+            Console.WriteLine($"Permission request: {string.Join(", ", permissions)} -> Granted");
+            activity.OnRequestPermissionsResult(requestCode, permissions, permissions.Select(permission => Permission.Granted).ToArray());
         }, null);
 
         // Receivers declared with [BroadcastReceiver] and a matching [IntentFilter], as the manifest registers them.

@@ -13,69 +13,48 @@ namespace Android.Bluetooth
 {
     public enum State
     {
-        Disconnected = 0,
-        Connecting = 1,
-        Connected = 2,
-        Disconnecting = 3,
         Off = 10,
-        TurningOn = 11,
-        On = 12,
-        TurningOff = 13
+        On = 12
     }
 
     public enum ScanMode
     {
         None = 20,
-        Connectable = 21,
-        ConnectableDiscoverable = 23
+        Connectable = 21
     }
 
     public enum ProfileType
     {
-        Gatt = 7,
-        GattServer = 8
+        Gatt = 7
     }
 
     public enum ProfileState
     {
         Disconnected = 0,
         Connecting = 1,
-        Connected = 2,
-        Disconnecting = 3
+        Connected = 2
     }
 
     public enum BluetoothTransports
     {
-        Auto = 0,
-        Bredr = 1,
         Le = 2
     }
 
     public enum GattStatus
     {
         Success = 0,
-        ReadNotPermitted = 2,
-        WriteNotPermitted = 3,
-        InsufficientAuthentication = 5,
-        RequestNotSupported = 6,
-        InvalidOffset = 7,
-        InvalidAttributeLength = 13,
-        InsufficientEncryption = 15,
-        ConnectionCongested = 143,
         Failure = 257
     }
 
     [Flags]
     public enum GattProperty
     {
-        Broadcast = 1,
         Read = 2,
         WriteNoResponse = 4,
         Write = 8,
         Notify = 16,
         Indicate = 32,
-        SignedWrite = 64,
-        ExtendedProps = 128
+        SignedWrite = 64
     }
 
     public enum GattWriteType
@@ -83,12 +62,6 @@ namespace Android.Bluetooth
         NoResponse = 1,
         Default = 2,
         Signed = 4
-    }
-
-    public enum GattServiceType
-    {
-        Primary = 0,
-        Secondary = 1
     }
 
     public sealed class BluetoothManager : Java.Lang.Object
@@ -146,21 +119,12 @@ namespace Android.Bluetooth
         // The system's cached name: the one advertised now, else the last one seen.
         public string Name => SimulatedRadio.Find(Address)?.Name ?? _name;
 
-        public BluetoothGatt ConnectGatt(Context context, bool autoConnect, BluetoothGattCallback callback)
-            => ConnectGatt(context, autoConnect, callback, BluetoothTransports.Auto);
-
         public BluetoothGatt ConnectGatt(Context context, bool autoConnect, BluetoothGattCallback callback, BluetoothTransports transport)
         {
             var gatt = new BluetoothGatt(this, callback);
             gatt.Connect();
             return gatt;
         }
-
-        public override bool Equals(object obj) => obj is BluetoothDevice other && other.Address == Address;
-
-        public override int GetHashCode() => Address?.GetHashCode() ?? 0;
-
-        public override string ToString() => Address;
     }
 
     public abstract class BluetoothGattCallback : Java.Lang.Object
@@ -239,8 +203,6 @@ namespace Android.Bluetooth
 
         public IList<BluetoothGattService> Services { get; private set; } = new List<BluetoothGattService>();
 
-        public BluetoothGattService GetService(UUID uuid) => Services.FirstOrDefault(service => service.Uuid.Equals(uuid));
-
         internal void Connect() => Enqueue(() =>
         {
             SimulatedPeripheral peripheral;
@@ -252,10 +214,9 @@ namespace Android.Bluetooth
                 }
 
                 peripheral = SimulatedRadio.Find(Device.Address);
-                if (peripheral == null || !peripheral.Connectable)
+                if (peripheral == null)
                 {
                     _state = ProfileState.Disconnected;
-                    peripheral = null;
                 }
                 else
                 {
@@ -271,13 +232,11 @@ namespace Android.Bluetooth
                 return;
             }
 
-            peripheral.RaiseConnected();
             _callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Connected);
         }, ConnectDelayInMs);
 
         public void Disconnect()
         {
-            SimulatedPeripheral peripheral;
             lock (SimulatedRadio.Sync)
             {
                 if (_state == ProfileState.Disconnected)
@@ -285,24 +244,20 @@ namespace Android.Bluetooth
                     return;
                 }
 
-                peripheral = Unlink();
+                Unlink();
             }
 
-            peripheral?.RaiseDisconnected();
             Enqueue(() => _callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Disconnected));
         }
 
         /// <summary>Releases the client: the link ends without a callback and no later callback comes.</summary>
         public void Close()
         {
-            SimulatedPeripheral peripheral;
             lock (SimulatedRadio.Sync)
             {
                 _closed = true;
-                peripheral = Unlink();
+                Unlink();
             }
-
-            peripheral?.RaiseDisconnected();
         }
 
         public bool DiscoverServices() => Run(peripheral =>
@@ -357,16 +312,14 @@ namespace Android.Bluetooth
             var value = descriptor.GetValue()?.ToArray() ?? new byte[0];
             return Run(_ =>
             {
-                if (descriptor.Uuid.Equals(BluetoothGattDescriptor.ClientCharacteristicConfiguration))
+                // The only descriptor is the client characteristic configuration.
+                var characteristic = descriptor.Characteristic;
+                lock (SimulatedRadio.Sync)
                 {
-                    var characteristic = descriptor.Characteristic;
-                    lock (SimulatedRadio.Sync)
+                    characteristic.Simulated.Subscribers.Remove(characteristic);
+                    if (value.Length > 0 && (value[0] & 0x03) != 0)
                     {
-                        characteristic.Simulated.Subscribers.Remove(characteristic);
-                        if (value.Length > 0 && (value[0] & 0x03) != 0)
-                        {
-                            characteristic.Simulated.Subscribers.Add(characteristic);
-                        }
+                        characteristic.Simulated.Subscribers.Add(characteristic);
                     }
                 }
 
@@ -375,8 +328,6 @@ namespace Android.Bluetooth
         }
 
         public bool ReadRemoteRssi() => Run(peripheral => _callback.OnReadRemoteRssi(this, peripheral.Rssi, GattStatus.Success));
-
-        public bool RequestMtu(int mtu) => Run(_ => _callback.OnMtuChanged(this, Math.Min(mtu, 517), GattStatus.Success));
 
         private bool IsConnected
         {
@@ -407,7 +358,7 @@ namespace Android.Bluetooth
         }
 
         // Called under SimulatedRadio.Sync: ends the link and its subscriptions.
-        internal SimulatedPeripheral Unlink()
+        internal void Unlink()
         {
             var peripheral = _peripheral;
             _peripheral = null;
@@ -420,8 +371,6 @@ namespace Android.Bluetooth
                     characteristic.Subscribers.RemoveAll(mirror => mirror.Service.Gatt == this);
                 }
             }
-
-            return peripheral;
         }
 
         internal void LinkLost(GattStatus status) => Enqueue(() => _callback.OnConnectionStateChange(this, status, ProfileState.Disconnected));
@@ -483,15 +432,12 @@ namespace Android.Bluetooth
 
         public int InstanceId { get; }
 
-        public GattServiceType Type => GattServiceType.Primary;
-
         public IList<BluetoothGattCharacteristic> Characteristics { get; }
-
-        public BluetoothGattCharacteristic GetCharacteristic(UUID uuid) => Characteristics.FirstOrDefault(characteristic => characteristic.Uuid.Equals(uuid));
     }
 
     public class BluetoothGattCharacteristic : Java.Lang.Object
     {
+        private readonly List<BluetoothGattDescriptor> _descriptors = new List<BluetoothGattDescriptor>();
         private byte[] _value;
 
         internal BluetoothGattCharacteristic(BluetoothGattService service, SimulatedCharacteristic simulated)
@@ -501,10 +447,9 @@ namespace Android.Bluetooth
             Uuid = UUID.FromGuid(simulated.Uuid);
             Properties = simulated.Properties;
             WriteType = Properties.HasFlag(GattProperty.WriteNoResponse) ? GattWriteType.NoResponse : GattWriteType.Default;
-            Descriptors = new List<BluetoothGattDescriptor>();
             if ((Properties & (GattProperty.Notify | GattProperty.Indicate)) != 0)
             {
-                Descriptors.Add(new BluetoothGattDescriptor(this, BluetoothGattDescriptor.ClientCharacteristicConfiguration));
+                _descriptors.Add(new BluetoothGattDescriptor(this, BluetoothGattDescriptor.ClientCharacteristicConfiguration));
             }
         }
 
@@ -518,9 +463,7 @@ namespace Android.Bluetooth
 
         public GattWriteType WriteType { get; set; }
 
-        public IList<BluetoothGattDescriptor> Descriptors { get; }
-
-        public BluetoothGattDescriptor GetDescriptor(UUID uuid) => Descriptors.FirstOrDefault(descriptor => descriptor.Uuid.Equals(uuid));
+        public BluetoothGattDescriptor GetDescriptor(UUID uuid) => _descriptors.FirstOrDefault(descriptor => descriptor.Uuid.Equals(uuid));
 
         public byte[] GetValue() => _value;
 
@@ -545,7 +488,6 @@ namespace Android.Bluetooth
 
         public static IList<byte> EnableNotificationValue => new byte[] { 0x01, 0x00 };
         public static IList<byte> EnableIndicationValue => new byte[] { 0x02, 0x00 };
-        public static IList<byte> DisableNotificationValue => new byte[] { 0x00, 0x00 };
 
         public BluetoothGattCharacteristic Characteristic { get; }
 

@@ -9,34 +9,23 @@ namespace Android.Bluetooth.LE
 {
     public enum ScanMode
     {
-        Opportunistic = -1,
-        LowPower = 0,
-        Balanced = 1,
         LowLatency = 2
     }
 
     public enum ScanCallbackType
     {
-        AllMatches = 1,
-        FirstMatch = 2,
-        MatchLost = 4
+        AllMatches = 1
     }
 
     public enum ScanFailure
     {
         AlreadyStarted = 1,
         ApplicationRegistrationFailed = 2,
-        InternalError = 3,
-        FeatureUnsupported = 4,
-        OutOfHardwareResources = 5,
-        ScanningTooFrequently = 6
+        FeatureUnsupported = 4
     }
 
     public enum ScanSettingsPhy
     {
-        Le1m = 1,
-        LeCoded = 3,
-        AllSupported = 255
     }
 
     public class ScanFilter : Java.Lang.Object
@@ -76,8 +65,6 @@ namespace Android.Bluetooth.LE
         {
         }
 
-        public void StartScan(ScanCallback callback) => SimulatedRadio.StartScan(callback);
-
         public void StartScan(IList<ScanFilter> filters, ScanSettings settings, ScanCallback callback) => SimulatedRadio.StartScan(callback);
 
         public void StopScan(ScanCallback callback) => SimulatedRadio.StopScan(callback);
@@ -85,12 +72,11 @@ namespace Android.Bluetooth.LE
 
     public class ScanResult : Java.Lang.Object
     {
-        internal ScanResult(BluetoothDevice device, ScanRecord scanRecord, int rssi, bool isConnectable)
+        internal ScanResult(BluetoothDevice device, ScanRecord scanRecord, int rssi)
         {
             Device = device;
             ScanRecord = scanRecord;
             Rssi = rssi;
-            IsConnectable = isConnectable;
         }
 
         public BluetoothDevice Device { get; }
@@ -99,57 +85,26 @@ namespace Android.Bluetooth.LE
 
         public int Rssi { get; }
 
-        public bool IsConnectable { get; }
+        // Every simulated peripheral takes connections.
+        public bool IsConnectable => true;
     }
 
     public class ScanRecord : Java.Lang.Object
     {
         private readonly byte[] _bytes;
-        private readonly IDictionary<int, byte[]> _manufacturerData;
 
         internal ScanRecord(string deviceName, IList<Guid> serviceUuids, IDictionary<int, byte[]> manufacturerData)
         {
             DeviceName = deviceName;
-            _manufacturerData = manufacturerData;
             if (serviceUuids.Any())
             {
                 ServiceUuids = serviceUuids.Select(uuid => new ParcelUuid(Java.Util.UUID.FromGuid(uuid))).ToList();
             }
 
-            // Advertising AD structures: [length, type, payload...].
-            var bytes = new List<byte>();
-            void Add(byte type, IEnumerable<byte> payload)
-            {
-                var data = payload.ToArray();
-                bytes.Add((byte)(data.Length + 1));
-                bytes.Add(type);
-                bytes.AddRange(data);
-            }
-
-            Add(0x01, new byte[] { 0x06 });
-            var shortUuids = serviceUuids.Where(IsSigUuid).ToList();
-            if (shortUuids.Any())
-            {
-                Add(0x03, shortUuids.SelectMany(uuid => BigEndian(uuid).Skip(2).Take(2).Reverse()));
-            }
-
-            var longUuids = serviceUuids.Where(uuid => !IsSigUuid(uuid)).ToList();
-            if (longUuids.Any())
-            {
-                Add(0x07, longUuids.SelectMany(uuid => BigEndian(uuid).Reverse()));
-            }
-
-            if (!string.IsNullOrEmpty(deviceName))
-            {
-                Add(0x09, System.Text.Encoding.UTF8.GetBytes(deviceName));
-            }
-
-            foreach (var entry in manufacturerData)
-            {
-                Add(0xFF, new[] { (byte)entry.Key, (byte)(entry.Key >> 8) }.Concat(entry.Value ?? new byte[0]));
-            }
-
-            _bytes = bytes.ToArray();
+            // AD structures [length, type, payload...]: the flags, then each manufacturer's data after its little-endian company id.
+            _bytes = new byte[] { 0x02, 0x01, 0x06 }
+                .Concat(manufacturerData.SelectMany(entry => new[] { (byte)(entry.Value.Length + 3), (byte)0xFF, (byte)entry.Key, (byte)(entry.Key >> 8) }.Concat(entry.Value)))
+                .ToArray();
         }
 
         public string DeviceName { get; }
@@ -160,21 +115,5 @@ namespace Android.Bluetooth.LE
         public int TxPowerLevel => int.MinValue;
 
         public byte[] GetBytes() => _bytes;
-
-        public byte[] GetManufacturerSpecificData(int manufacturerId)
-            => _manufacturerData.TryGetValue(manufacturerId, out var data) ? data : null;
-
-        private static byte[] BigEndian(Guid uuid)
-        {
-            var hex = uuid.ToString("N");
-            return Enumerable.Range(0, 16).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
-        }
-
-        // 0000xxxx-0000-1000-8000-00805f9b34fb: a 16-bit Bluetooth SIG UUID.
-        private static bool IsSigUuid(Guid uuid)
-        {
-            var text = uuid.ToString("D");
-            return text.StartsWith("0000") && text.EndsWith("-0000-1000-8000-00805f9b34fb");
-        }
     }
 }

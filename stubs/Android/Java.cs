@@ -26,8 +26,6 @@ namespace Java.Util
 
         internal static UUID FromGuid(Guid value) => new UUID(value);
 
-        internal Guid Guid => _value;
-
         // Java's UUID.toString(): lower-case 8-4-4-4-12 form; equals compares the value.
         public override string ToString() => _value.ToString("D");
 

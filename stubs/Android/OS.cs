@@ -23,17 +23,10 @@ namespace Android.OS
         }
 
         public UUID Uuid { get; }
-
-        public override string ToString() => Uuid.ToString();
     }
 
     public enum BuildVersionCodes
     {
-        M = 23,
-        O = 26,
-        OMr1 = 27,
-        P = 28,
-        Q = 29,
         R = 30
     }
 

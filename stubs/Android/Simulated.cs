@@ -11,20 +11,15 @@ namespace Android.Bluetooth
     {
         internal readonly List<BluetoothGatt> Clients = new List<BluetoothGatt>();
 
-        public SimulatedPeripheral(string address, string name, int rssi = -60)
+        public SimulatedPeripheral(string address, string name)
         {
             Address = address;
             Name = name;
-            Rssi = rssi;
         }
-
-        public event Action Connected;
-        public event Action Disconnected;
 
         public string Address { get; }
         public string Name { get; set; }
-        public int Rssi { get; set; }
-        public bool Connectable { get; set; } = true;
+        internal int Rssi { get; } = -60;
 
         /// <summary>Company id -> the bytes after the id.</summary>
         public IDictionary<int, byte[]> ManufacturerData { get; } = new Dictionary<int, byte[]>();
@@ -32,8 +27,6 @@ namespace Android.Bluetooth
         public IList<Guid> AdvertisedServiceUuids { get; } = new List<Guid>();
 
         public IList<SimulatedService> Services { get; } = new List<SimulatedService>();
-
-        public bool IsInRange => SimulatedRadio.InRange.Contains(this);
 
         public bool IsConnected
         {
@@ -77,19 +70,14 @@ namespace Android.Bluetooth
 
             foreach (var client in clients)
             {
-                RaiseDisconnected();
                 client.LinkLost(status);
             }
         }
 
-        internal void RaiseConnected() => Connected?.Invoke();
-
-        internal void RaiseDisconnected() => Disconnected?.Invoke();
-
         internal ScanResult ToScanResult()
         {
             var record = new ScanRecord(Name, AdvertisedServiceUuids.ToList(), ManufacturerData.ToDictionary(entry => entry.Key, entry => entry.Value));
-            return new ScanResult(new BluetoothDevice(Address, Name), record, Rssi, Connectable);
+            return new ScanResult(new BluetoothDevice(Address, Name), record, Rssi);
         }
     }
 
@@ -125,7 +113,7 @@ namespace Android.Bluetooth
         }
 
         public Guid Uuid { get; }
-        public GattProperty Properties { get; set; }
+        public GattProperty Properties { get; }
 
         /// <summary>A read returns it, a write stores it.</summary>
         public byte[] Value { get; set; }
@@ -169,18 +157,12 @@ namespace Android.Bluetooth
         private static readonly object _tickLock = new object();
         private static Timer _timer;
 
-        public static IReadOnlyList<SimulatedPeripheral> InRange
-        {
-            get
-            {
-                lock (Sync) return _inRange.ToArray();
-            }
-        }
-
         /// <summary>Drops every link, empties the range and stops the scans.</summary>
         public static void Reset()
         {
-            foreach (var peripheral in InRange)
+            SimulatedPeripheral[] inRange;
+            lock (Sync) inRange = _inRange.ToArray();
+            foreach (var peripheral in inRange)
             {
                 peripheral.LeaveRange();
             }
@@ -192,17 +174,10 @@ namespace Android.Bluetooth
         {
             lock (Sync)
             {
-                if (_inRange.Contains(peripheral))
+                if (!_inRange.Contains(peripheral))
                 {
-                    return;
+                    _inRange.Add(peripheral);
                 }
-
-                if (Find(peripheral.Address) != null)
-                {
-                    throw new InvalidOperationException($"Another peripheral in range has the address {peripheral.Address}");
-                }
-
-                _inRange.Add(peripheral);
             }
         }
 

@@ -8,7 +8,6 @@ namespace Android.Widget
 {
     public enum ToastLength
     {
-        Short = 0,
         Long = 1
     }
 
@@ -40,21 +39,10 @@ namespace Android.Views
         public event EventHandler<LongClickEventArgs> LongClick;
 
         /// <summary>Stand-in only: the user long-presses the view.</summary>
-        public bool PerformLongClick()
-        {
-            var args = new LongClickEventArgs(true);
-            LongClick?.Invoke(this, args);
-            return args.Handled;
-        }
+        public void PerformLongClick() => LongClick?.Invoke(this, new LongClickEventArgs());
 
         public class LongClickEventArgs : EventArgs
         {
-            public LongClickEventArgs(bool handled)
-            {
-                Handled = handled;
-            }
-
-            public bool Handled { get; set; }
         }
     }
 

@@ -1,6 +1,5 @@
 // Stand-in for Microsoft.AppCenter (AppCenter, Analytics, Crashes): an analytics and crash-report service that writes what it is given to the console.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace Microsoft.AppCenter
@@ -25,10 +24,9 @@ namespace Microsoft.AppCenter.Crashes
 {
     public static class Crashes
     {
-        public static void TrackError(Exception exception, IDictionary<string, string> properties = null)
+        public static void TrackError(Exception exception)
         {
-            var details = properties == null ? "" : " " + string.Join(", ", properties.Select(property => $"{property.Key}={property.Value}"));
-            Console.WriteLine($"AppCenter: error {exception?.GetType().Name}: {exception?.Message}{details}");
+            Console.WriteLine($"AppCenter: error {exception.GetType().Name}: {exception.Message}");
         }
     }
 }

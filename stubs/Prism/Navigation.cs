@@ -78,7 +78,7 @@ namespace Prism.Navigation
     /// <summary>
     /// One service for the whole app: relative paths start at the page on top of the main page's stack.
     /// "A/B" pushes, each leading "../" removes one page below the pushed ones, "../" alone goes back,
-    /// "scheme:///A" or "/A" replaces the main page (kept in a NavigationPage if it was one).
+    /// "scheme:///A" replaces the main page (kept in a NavigationPage if it was one).
     /// </summary>
     internal class PageNavigationService : INavigationService
     {
@@ -117,7 +117,7 @@ namespace Prism.Navigation
         {
             try
             {
-                var absolute = name.Contains(":/") || name.StartsWith("/");
+                var absolute = name.Contains(":/");
                 var segments = name.Substring(name.IndexOf(":/") + 1).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                 var pops = segments.TakeWhile(segment => segment == "..").Count();
                 segments.RemoveRange(0, pops);

@@ -6,15 +6,11 @@ namespace Prism.Services
 {
     public interface IPageDialogService
     {
-        Task<bool> DisplayAlertAsync(string title, string message, string acceptButton, string cancelButton);
         Task DisplayAlertAsync(string title, string message, string cancelButton);
     }
 
     internal class PageDialogService : IPageDialogService
     {
-        public Task<bool> DisplayAlertAsync(string title, string message, string acceptButton, string cancelButton) =>
-            Device.InvokeOnMainThreadAsync(() => Application.Current.MainPage.DisplayAlert(title, message, acceptButton, cancelButton));
-
         public Task DisplayAlertAsync(string title, string message, string cancelButton) =>
             Device.InvokeOnMainThreadAsync(() => Application.Current.MainPage.DisplayAlert(title, message, cancelButton));
     }

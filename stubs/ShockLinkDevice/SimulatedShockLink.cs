@@ -23,14 +23,14 @@ namespace ShockLinkDevice
     {
         private const GattProperty ReadWriteNotify = GattProperty.Read | GattProperty.Write | GattProperty.Notify;
 
-        public SimulatedShockLink(string address, string name, Version firmwareVersion, string serialNumber = null)
+        public SimulatedShockLink(string address, string name, Version firmwareVersion)
         {
             FirmwareVersion = firmwareVersion;
             Peripheral = new SimulatedPeripheral(address, name);
             Peripheral.ManufacturerData[(int)ManufacturerIdConstants.Zalrevel_Medical_AS] = new[] { (byte)ZalrevelDeviceType.ShockLink };
 
             Add(DeviceInformationServiceDefinition.Id, DeviceInformationServiceDefinition.FirmwareRevision, GattProperty.Read).OnRead = () => Encoding.UTF8.GetBytes(FirmwareVersion.ToString());
-            Add(DeviceInformationServiceDefinition.Id, DeviceInformationServiceDefinition.SerialNumber, GattProperty.Read, Encoding.UTF8.GetBytes(serialNumber ?? "SL" + address.Replace(":", "")));
+            Add(DeviceInformationServiceDefinition.Id, DeviceInformationServiceDefinition.SerialNumber, GattProperty.Read, Encoding.UTF8.GetBytes("SL" + address.Replace(":", "")));
             Add(DeviceServiceDefinition.Id, DeviceServiceDefinition.DeviceName, GattProperty.Read | GattProperty.Write, Encoding.UTF8.GetBytes(name)).OnWrite = bytes =>
             {
                 Peripheral.Name = Encoding.UTF8.GetString(bytes);
@@ -67,22 +67,17 @@ namespace ShockLinkDevice
         public OverridePadsEnum PadsOverride => (OverridePadsEnum)Value(ShockLinkServiceDefinition.PadsOverride)[0];
 
         public void EnterRange() => Peripheral.EnterRange();
-        public void LeaveRange() => Peripheral.LeaveRange();
         public void DropLink() => Peripheral.DropLink();
 
         /// <summary>Voltages in millivolts.</summary>
         public void SendBatteryVoltage(ushort millivolts) => SendConfig(ConfigEnum.BatteryVoltage, millivolts);
         public void SendInternalVoltage(ushort millivolts) => SendConfig(ConfigEnum.VoltageLevel, millivolts);
-        public void SendLinkStatus(ushort signal) => SendConfig(ConfigEnum.LinkStatusSignal, signal);
 
         /// <summary>Notifies the energy in joules; the app counts the shocks.</summary>
         public void DeliverShock(ushort energy) => Characteristic(ShockLinkServiceDefinition.ShockDelivered).Notify(BitConverter.GetBytes(energy));
 
-        /// <summary>Stores a value as the device's own and notifies it, e.g. a rhythm changed on the device.</summary>
-        public void Notify(CharacteristicAccessService definition, byte[] value) => Characteristic(definition).Notify(value);
-
         /// <summary>Drops the link and advertises as the DFU target instead.</summary>
-        public void RebootToDfu()
+        private void RebootToDfu()
         {
             Peripheral.DropLink();
             Peripheral.LeaveRange();

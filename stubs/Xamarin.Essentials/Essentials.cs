@@ -28,17 +28,15 @@ namespace Xamarin.Essentials
 
     public static class FileSystem
     {
-        private static string _appDataDirectory = Path.Combine(Path.GetTempPath(), "essentials-app-data");
-
-        /// <summary>The app's files folder; settable by the stand-in only (tests).</summary>
+        /// <summary>The app's files folder.</summary>
         public static string AppDataDirectory
         {
             get
             {
-                Directory.CreateDirectory(_appDataDirectory);
-                return _appDataDirectory;
+                var folder = Path.Combine(Path.GetTempPath(), "essentials-app-data");
+                Directory.CreateDirectory(folder);
+                return folder;
             }
-            set => _appDataDirectory = value;
         }
     }
 
@@ -116,7 +114,7 @@ namespace Xamarin.Essentials
         }
     }
 
-    public readonly struct DevicePlatform : IEquatable<DevicePlatform>
+    public readonly struct DevicePlatform
     {
         private readonly string _name;
 
@@ -128,17 +126,13 @@ namespace Xamarin.Essentials
         public static DevicePlatform Android { get; } = new DevicePlatform("Android");
         public static DevicePlatform iOS { get; } = new DevicePlatform("iOS");
 
-        public bool Equals(DevicePlatform other) => _name == other._name;
-
-        public override bool Equals(object obj) => obj is DevicePlatform other && Equals(other);
+        public override bool Equals(object obj) => obj is DevicePlatform other && other._name == _name;
 
         public override int GetHashCode() => _name?.GetHashCode() ?? 0;
 
-        public override string ToString() => _name ?? string.Empty;
+        public static bool operator ==(DevicePlatform left, DevicePlatform right) => left._name == right._name;
 
-        public static bool operator ==(DevicePlatform left, DevicePlatform right) => left.Equals(right);
-
-        public static bool operator !=(DevicePlatform left, DevicePlatform right) => !left.Equals(right);
+        public static bool operator !=(DevicePlatform left, DevicePlatform right) => !(left == right);
     }
 
     public static class DeviceInfo

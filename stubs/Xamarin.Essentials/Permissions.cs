@@ -1,5 +1,4 @@
 // Stand-in for Xamarin.Essentials (Android build): Platform.Init and runtime permissions through the Android stand-in.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -48,7 +47,6 @@ namespace Xamarin.Essentials
 
         internal static Task<PermissionStatus> RequestPermissionsAsync(string[] permissions)
         {
-            var activity = Activity ?? throw new InvalidOperationException("The current Activity can not be detected. Ensure that you have called Init in your Activity.");
             var request = new TaskCompletionSource<PermissionStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
             int requestCode;
             lock (_requests)
@@ -57,37 +55,30 @@ namespace Xamarin.Essentials
                 _requests[requestCode] = request;
             }
 
-            activity.RequestPermissions(permissions, requestCode);
+            Activity.RequestPermissions(permissions, requestCode);
             return request.Task;
         }
     }
 
     public static class Permissions
     {
-        public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePermission, new()
+        public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePlatformPermission, new()
             => new TPermission().CheckStatusAsync();
 
-        public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : BasePermission, new()
+        public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : BasePlatformPermission, new()
             => new TPermission().RequestAsync();
 
-        public abstract class BasePermission
-        {
-            public abstract Task<PermissionStatus> CheckStatusAsync();
-
-            public abstract Task<PermissionStatus> RequestAsync();
-        }
-
-        public abstract class BasePlatformPermission : BasePermission
+        public abstract class BasePlatformPermission
         {
             protected abstract string[] RequiredPermissions { get; }
 
-            public override Task<PermissionStatus> CheckStatusAsync()
+            public Task<PermissionStatus> CheckStatusAsync()
             {
                 var granted = RequiredPermissions.All(permission => Application.Context.CheckSelfPermission(permission) == Permission.Granted);
                 return Task.FromResult(granted ? PermissionStatus.Granted : PermissionStatus.Denied);
             }
 
-            public override async Task<PermissionStatus> RequestAsync()
+            public async Task<PermissionStatus> RequestAsync()
             {
                 if (await CheckStatusAsync() == PermissionStatus.Granted)
                 {

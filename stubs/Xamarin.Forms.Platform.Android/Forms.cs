@@ -2,10 +2,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.OS;
@@ -26,7 +23,6 @@ namespace Xamarin.Forms
         public static void Init(Activity activity, Bundle bundle)
         {
             Device.PlatformServices = new HeadlessPlatformServices();
-            Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResourcesProvider>();
             Registrar.RegisterAll(new Type[0]);
             MessagingCenter.Unsubscribe<Page, AlertArguments>(typeof(Forms), Page.AlertSignalName);
@@ -77,13 +73,9 @@ namespace Xamarin.Forms
 
             public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
 
-            public string GetHash(string input) => GetMD5Hash(input);
+            public string GetHash(string input) => throw new NotSupportedException();
 
-            public string GetMD5Hash(string input)
-            {
-                using (var md5 = MD5.Create())
-                    return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(input)).Select(b => b.ToString("x2")));
-            }
+            public string GetMD5Hash(string input) => throw new NotSupportedException();
 
             public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
             {
@@ -102,19 +94,11 @@ namespace Xamarin.Forms
 
             public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
 
-            public void OpenUriAction(Uri uri) => Console.WriteLine($"OpenUri: {uri}");
+            public void OpenUriAction(Uri uri) => throw new NotSupportedException();
 
-            public void StartTimer(TimeSpan interval, Func<bool> callback)
-            {
-                Task.Run(async () =>
-                {
-                    do
-                        await Task.Delay(interval);
-                    while (await Device.InvokeOnMainThreadAsync(callback));
-                });
-            }
+            public void StartTimer(TimeSpan interval, Func<bool> callback) => throw new NotSupportedException();
 
-            public void QuitApplication() => Console.WriteLine("QuitApplication");
+            public void QuitApplication() => throw new NotSupportedException();
 
             public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest(Size.Zero);
         }

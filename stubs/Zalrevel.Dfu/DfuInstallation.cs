@@ -1,10 +1,8 @@
 // Stand-in for the Zalrevel.Dfu library (firmware transfer to a BLE DFU target), written from its callers in this repo.
 //
 // Wire protocol of this stand-in (the simulated target implements the receiving side):
-//  DFU service: secure 0000fe59-0000-1000-8000-00805f9b34fb with control point 8ec90001-f315-4f60-9fb8-838830daea50
-//               and packet 8ec90002-f315-4f60-9fb8-838830daea50, or legacy 00001530-1212-efde-1523-785feabcd123
-//               with control point 00001531-1212-efde-1523-785feabcd123 and packet 00001532-1212-efde-1523-785feabcd123.
-//               Control point: Write + Notify (with its 0x2902 descriptor); packet: Write (with response).
+//  DFU service 0000fe59-0000-1000-8000-00805f9b34fb with control point 8ec90001-f315-4f60-9fb8-838830daea50
+//  (Write + Notify, with its 0x2902 descriptor) and packet 8ec90002-f315-4f60-9fb8-838830daea50 (Write with response).
 //  1. The client connects to the target's address, discovers services and enables control point notifications.
 //  2. Start: control point write [0x01, file size as uint32 little-endian]; the target notifies [0x60, 0x01, 0x01].
 //  3. Data: packet writes of up to 20 bytes, in order, until the file size is reached.
@@ -17,7 +15,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Bluetooth;
-using Android.Content;
 using Zalrevel.Dfu.Enums;
 using Zalrevel.Dfu.EventArgs;
 using Application = Android.App.Application;
@@ -29,16 +26,12 @@ namespace Zalrevel.Dfu
         public static readonly Guid SecureDfuService = Guid.Parse("0000fe59-0000-1000-8000-00805f9b34fb");
         public static readonly Guid SecureDfuControlPoint = Guid.Parse("8ec90001-f315-4f60-9fb8-838830daea50");
         public static readonly Guid SecureDfuPacket = Guid.Parse("8ec90002-f315-4f60-9fb8-838830daea50");
-        public static readonly Guid LegacyDfuService = Guid.Parse("00001530-1212-efde-1523-785feabcd123");
-        public static readonly Guid LegacyDfuControlPoint = Guid.Parse("00001531-1212-efde-1523-785feabcd123");
-        public static readonly Guid LegacyDfuPacket = Guid.Parse("00001532-1212-efde-1523-785feabcd123");
         public const byte OpStart = 0x01, OpValidate = 0x02, OpResponse = 0x60, ResponseSuccess = 0x01;
-        private const int ChunkSize = 20, ConnectTimeoutInMs = 10000, OperationTimeoutInMs = 10000;
+        private const int ChunkSize = 20;
 
         private readonly TaskCompletionSource<bool> _tcs = new TaskCompletionSource<bool>();
         private readonly CancellationTokenSource _abort = new CancellationTokenSource();
         private BluetoothGatt _gatt;
-        private Callback _callback;
         private TaskCompletionSource<bool> _operation;
         private TaskCompletionSource<byte[]> _response;
 
@@ -75,12 +68,13 @@ namespace Zalrevel.Dfu
             {
                 var data = File.ReadAllBytes(FilePath);
                 SetState(DfuState.Connecting);
-                await ConnectAsync();
+                Log(DfuLogLevel.Info, $"Connecting to {DeviceAddress}");
+                await RunOperationAsync(() => (_gatt = BluetoothAdapter.DefaultAdapter.GetRemoteDevice(DeviceAddress).ConnectGatt(Application.Context, false, new Callback(this), BluetoothTransports.Le)) != null);
                 await RunOperationAsync(() => _gatt.DiscoverServices());
-                var service = _gatt.Services.FirstOrDefault(s => Is(s.Uuid, SecureDfuService) || Is(s.Uuid, LegacyDfuService))
+                var service = _gatt.Services.FirstOrDefault(s => Is(s.Uuid, SecureDfuService))
                               ?? throw new DfuException("No DFU service on the target", 0);
-                var controlPoint = service.Characteristics.FirstOrDefault(c => Is(c.Uuid, SecureDfuControlPoint) || Is(c.Uuid, LegacyDfuControlPoint));
-                var packet = service.Characteristics.FirstOrDefault(c => Is(c.Uuid, SecureDfuPacket) || Is(c.Uuid, LegacyDfuPacket));
+                var controlPoint = service.Characteristics.FirstOrDefault(c => Is(c.Uuid, SecureDfuControlPoint));
+                var packet = service.Characteristics.FirstOrDefault(c => Is(c.Uuid, SecureDfuPacket));
                 if (controlPoint == null || packet == null) throw new DfuException("The DFU service has no control point or packet characteristic", 0);
 
                 SetState(DfuState.Starting);
@@ -116,39 +110,12 @@ namespace Zalrevel.Dfu
             }
         }
 
-        /// <summary>
-        /// Connects again until the target answers or the connection timeout has passed, as a target that has just
-        /// rebooted can take a moment to advertise.
-        /// </summary>
-        private async Task ConnectAsync()
-        {
-            var adapter = (Application.Context.GetSystemService(Context.BluetoothService) as BluetoothManager)?.Adapter ?? BluetoothAdapter.DefaultAdapter;
-            var deadline = DateTime.UtcNow.AddMilliseconds(ConnectTimeoutInMs);
-            while (true)
-            {
-                _abort.Token.ThrowIfCancellationRequested();
-                try
-                {
-                    Log(DfuLogLevel.Info, $"Connecting to {DeviceAddress}");
-                    await RunOperationAsync(() => (_gatt = adapter.GetRemoteDevice(DeviceAddress).ConnectGatt(Application.Context, false, _callback = new Callback(this), BluetoothTransports.Le)) != null);
-                    Log(DfuLogLevel.Info, $"Connected to {DeviceAddress}");
-                    return;
-                }
-                catch (DfuException exception) when (DateTime.UtcNow < deadline)
-                {
-                    Log(DfuLogLevel.Debug, exception.Message);
-                    Close();
-                    await Task.Delay(500, _abort.Token);
-                }
-            }
-        }
-
         private async Task CommandAsync(BluetoothGattCharacteristic controlPoint, byte[] command)
         {
             _response = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             var response = _response.Task;
             await WriteAsync(controlPoint, command);
-            var bytes = await WaitAsync(response, $"response to 0x{command[0]:x2}");
+            var bytes = await WaitAsync(response);
             if (bytes.Length < 3 || bytes[0] != OpResponse || bytes[1] != command[0] || bytes[2] != ResponseSuccess)
                 throw new DfuException($"The target refused 0x{command[0]:x2}: {BitConverter.ToString(bytes)}", bytes.Length > 2 ? bytes[2] : 0);
         }
@@ -167,17 +134,13 @@ namespace Zalrevel.Dfu
         {
             var operation = _operation = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             if (!request()) throw new DfuException("The GATT request could not be sent", 0);
-            return WaitAsync(operation.Task, "GATT request");
+            return WaitAsync(operation.Task);
         }
 
-        private async Task<T> WaitAsync<T>(Task<T> task, string what)
+        private async Task<T> WaitAsync<T>(Task<T> task)
         {
             using (_abort.Token.Register(() => Fail(new OperationCanceledException())))
-            {
-                if (await Task.WhenAny(task, Task.Delay(OperationTimeoutInMs)) != task)
-                    throw new DfuException($"Timeout waiting for the {what}", 0);
                 return await task;
-            }
         }
 
         private void Fail(Exception exception)
@@ -190,7 +153,6 @@ namespace Zalrevel.Dfu
         {
             var gatt = _gatt;
             _gatt = null;
-            _callback = null;
             gatt?.Disconnect();
             gatt?.Close();
         }
@@ -221,8 +183,6 @@ namespace Zalrevel.Dfu
 
             public override void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState)
             {
-                // Late news from an earlier, closed connection attempt is ignored.
-                if (_owner._callback != this) return;
                 if (newState == ProfileState.Connected && status == GattStatus.Success) _owner._operation?.TrySetResult(true);
                 else if (newState == ProfileState.Disconnected) _owner.Fail(new DfuException($"Link to {_owner.DeviceAddress} lost: {status}", (int)status));
             }

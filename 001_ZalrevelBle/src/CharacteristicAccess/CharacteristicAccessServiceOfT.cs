@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Zalrevel.Helpers;
@@ -66,23 +65,18 @@ namespace Zalrevel.Ble.CharacteristicAccess
             await characteristic.StartListeningAsync();
         }
 
-        /// <summary>
-        /// Notifications are turned off once the last handler of the characteristic is removed.
-        /// </summary>
         public async Task UnsubscribeAsync(Device device, Action<T> handler)
         {
             var (_, characteristic) = await device.GetCharacteristicOrDefault(this);
             if (characteristic == null) return;
 
-            bool isLast;
             lock (_subscriptions)
             {
                 if (!_subscriptions.TryGetValue((characteristic, handler), out var onValueNotified)) return;
                 characteristic.ValueNotified -= onValueNotified;
                 _subscriptions.Remove((characteristic, handler));
-                isLast = _subscriptions.Keys.All(key => key.Item1 != characteristic);
             }
-            if (isLast) await characteristic.StopListeningAsync();
+            await characteristic.StopListeningAsync();
         }
 
         private static T FromByteArray(byte[] bytes)

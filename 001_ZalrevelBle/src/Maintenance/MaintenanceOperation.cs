@@ -30,7 +30,6 @@ namespace Zalrevel.Ble.Maintenance
             {
                 if (!SetValue(value)) return;
                 this.Info($"State : {value}", LoggingFlags.Maintenance);
-                RaisePropertyChanged(nameof(IsRunning));
                 StateChanged?.Invoke(this, value);
             }
         }

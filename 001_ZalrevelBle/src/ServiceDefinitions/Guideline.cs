@@ -38,17 +38,11 @@ namespace Zalrevel.Ble.ServiceDefinitions
         /// <summary>
         /// Minimum and maximum ventilation volume in millilitres, two little-endian bytes each.
         /// </summary>
-        public class VentilationVolumeGuideline : IPredefinedReadableCharacteristicObject, IPredefinedWritableCharacteristicObject
+        public class VentilationVolumeGuideline : IPredefinedWritableCharacteristicObject
         {
             public ushort MinVentilationVolumeInMl { get; set; }
 
             public ushort MaxVentilationVolumeInMl { get; set; }
-
-            public void FromByteArray(byte[] byteArray)
-            {
-                MinVentilationVolumeInMl = byteArray.ToUInt16(0);
-                MaxVentilationVolumeInMl = byteArray.ToUInt16(2);
-            }
 
             public byte[] ToByteArray() => new[] { (byte)MinVentilationVolumeInMl, (byte)(MinVentilationVolumeInMl >> 8), (byte)MaxVentilationVolumeInMl, (byte)(MaxVentilationVolumeInMl >> 8) };
         }
@@ -56,30 +50,22 @@ namespace Zalrevel.Ble.ServiceDefinitions
         /// <summary>
         /// Lower and upper ventilation rate per minute, one byte each.
         /// </summary>
-        public class VentilationRateGuideline : IPredefinedReadableCharacteristicObject, IPredefinedWritableCharacteristicObject
+        public class VentilationRateGuideline : IPredefinedWritableCharacteristicObject
         {
             public byte LowerLimit { get; set; }
 
             public byte UpperLimit { get; set; }
 
-            public void FromByteArray(byte[] byteArray)
-            {
-                LowerLimit = byteArray.ToByte(0);
-                UpperLimit = byteArray.ToByte(1);
-            }
-
             public byte[] ToByteArray() => new[] { LowerLimit, UpperLimit };
         }
 
         /// <summary>
-        /// A guideline setting whose fields this library does not interpret: its bytes are kept
-        /// as read and written back as they are.
+        /// A guideline setting whose fields this library does not interpret: its bytes are written
+        /// as they are.
         /// </summary>
-        public abstract class RawGuideline : IPredefinedReadableCharacteristicObject, IPredefinedWritableCharacteristicObject
+        public abstract class RawGuideline : IPredefinedWritableCharacteristicObject
         {
             public byte[] Bytes { get; set; } = Array.Empty<byte>();
-
-            public void FromByteArray(byte[] byteArray) => Bytes = byteArray;
 
             public byte[] ToByteArray() => Bytes;
         }

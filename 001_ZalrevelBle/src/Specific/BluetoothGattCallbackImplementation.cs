@@ -1,6 +1,5 @@
 using Android.Bluetooth;
 using Android.Bluetooth.LE;
-using Zalrevel.Helpers.Logging;
 
 namespace Zalrevel.Ble.Specific
 {
@@ -8,7 +7,7 @@ namespace Zalrevel.Ble.Specific
     /// Shared by every connection: each callback goes to the Device of the gatt's address, and to
     /// its Characteristic when it is about one. A failing status is reported as a Bluetooth error.
     /// </summary>
-    public class BluetoothGattCallbackImplementation : BluetoothGattCallback, ILoggableObject
+    public class BluetoothGattCallbackImplementation : BluetoothGattCallback
     {
         public static BluetoothGattCallbackImplementation Instance { get; } = new BluetoothGattCallbackImplementation();
 
@@ -16,23 +15,18 @@ namespace Zalrevel.Ble.Specific
         {
         }
 
-        private Device GetDevice(BluetoothGatt gatt, GattStatus status = GattStatus.Success)
+        private static Device GetDevice(BluetoothGatt gatt, GattStatus status = GattStatus.Success)
         {
-            var device = Scanner.Instance.GetDeviceOrDefault(gatt?.Device);
-            if (device == null) this.Warn($"Callback from an unknown device {gatt?.Device?.Address} ({status})", LoggingFlags.BluetoothNative);
-            else device.OnBluetoothError(status.ToBluetoothStatus());
+            var device = Scanner.Instance.GetDeviceOrDefault(gatt.Device);
+            device?.OnBluetoothError(status.ToBluetoothStatus());
             return device;
         }
 
-        private Characteristic GetCharacteristic(BluetoothGatt gatt, BluetoothGattCharacteristic native, GattStatus status = GattStatus.Success)
-        {
-            var characteristic = GetDevice(gatt, status)?.GetServiceOrDefault(native?.Service)?.GetCharacteristicOrDefault(native);
-            if (characteristic == null) this.Warn($"Callback from an unknown characteristic {native?.Uuid} of {gatt?.Device?.Address}", LoggingFlags.BluetoothNative);
-            return characteristic;
-        }
+        private static Characteristic GetCharacteristic(BluetoothGatt gatt, BluetoothGattCharacteristic native, GattStatus status = GattStatus.Success)
+            => GetDevice(gatt, status)?.GetServiceOrDefault(native.Service)?.GetCharacteristicOrDefault(native);
 
         public override void OnConnectionStateChange(BluetoothGatt gatt, GattStatus status, ProfileState newState)
-            => Scanner.Instance.GetDeviceOrDefault(gatt?.Device)?.OnConnectionStateChange(newState, status);
+            => Scanner.Instance.GetDeviceOrDefault(gatt.Device)?.OnConnectionStateChange(newState, status);
 
         public override void OnServicesDiscovered(BluetoothGatt gatt, GattStatus status)
             => GetDevice(gatt, status)?.OnServicesDiscovered();
@@ -47,10 +41,10 @@ namespace Zalrevel.Ble.Specific
             => GetCharacteristic(gatt, characteristic)?.OnCharacteristicChanged(characteristic);
 
         public override void OnDescriptorRead(BluetoothGatt gatt, BluetoothGattDescriptor descriptor, GattStatus status)
-            => GetCharacteristic(gatt, descriptor?.Characteristic, status)?.OnDescriptorRead(descriptor);
+            => GetCharacteristic(gatt, descriptor.Characteristic, status)?.OnDescriptorRead(descriptor);
 
         public override void OnDescriptorWrite(BluetoothGatt gatt, BluetoothGattDescriptor descriptor, GattStatus status)
-            => GetCharacteristic(gatt, descriptor?.Characteristic, status)?.OnDescriptorWrite(descriptor);
+            => GetCharacteristic(gatt, descriptor.Characteristic, status)?.OnDescriptorWrite(descriptor);
 
         public override void OnReadRemoteRssi(BluetoothGatt gatt, int rssi, GattStatus status)
             => GetDevice(gatt, status)?.OnReadRemoteRssi(rssi);

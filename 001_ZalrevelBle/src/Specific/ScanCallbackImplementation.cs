@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Android.Bluetooth.LE;
 
 namespace Zalrevel.Ble.Specific
@@ -17,14 +16,6 @@ namespace Zalrevel.Ble.Specific
 
         public override void OnScanResult(ScanCallbackType callbackType, ScanResult result)
             => Scanner.Instance.OnScanResult(callbackType, result);
-
-        public override void OnBatchScanResults(IList<ScanResult> results)
-        {
-            foreach (var result in results)
-            {
-                Scanner.Instance.OnScanResult(ScanCallbackType.AllMatches, result);
-            }
-        }
 
         public override void OnScanFailed(ScanFailure errorCode)
             => Scanner.Instance.OnScanFailed(errorCode);

@@ -6,7 +6,6 @@ namespace Zalrevel.Helpers.Logging
     /// </summary>
     public enum LogLevel
     {
-        None,
         Error,
         Warn,
         Info,

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.App;
 using ShockLinkApp.Converters;
 using ShockLinkApp.ViewUtils;
@@ -107,13 +108,13 @@ namespace ShockLink.Tests.App
         }
 
         [Fact]
-        public void BatteryIconsAreEmbedded()
+        public async Task BatteryIconsAreEmbedded()
         {
             var converter = new BatteryEnumToBatteryIconConverter();
             foreach (var level in new[] { BatteryLevel.NONE, BatteryLevel.FULL, BatteryLevel.GOOD, BatteryLevel.OKAY, BatteryLevel.REPLACE })
             {
                 var icon = Assert.IsType<StreamImageSource>(converter.Convert(level, null, null, null));
-                Assert.NotNull(icon.Stream(default).Result);
+                Assert.NotNull(await icon.Stream(default));
             }
             Assert.Same(Binding.DoNothing, converter.Convert(1.3, null, null, null));
         }

@@ -74,7 +74,7 @@ namespace ShockLink.Tests.AppJobs
         }
 
         [Fact]
-        public async Task OnTheControlPageTheChoicesReachTheShockLinkAndItsReadingsShow()
+        public async Task OnTheControlPageTheChoicesReachTheShockLinkItsReadingsShowAndTheTimerRestarts()
         {
             var control = await ToControlAsync();
             Click(ShockLinkEcgRhythms.Vtach);
@@ -89,7 +89,12 @@ namespace ShockLink.Tests.AppJobs
 
             Simulated.SendBatteryVoltage(3700);
             Simulated.SendInternalVoltage(5200);
-            await Until(() => control.BatteryVoltageLevel == 3.7 && control.InternalVoltageLevel == 5.2 && control.BatteryLevel != BatteryLevel.NONE);
+            Simulated.Peripheral.Characteristic(ShockLinkServiceDefinition.PadLinkStatus.CharacteristicId).Notify(new byte[] { 2 });
+            await Until(() => control.BatteryVoltageLevel == 3.7 && control.InternalVoltageLevel == 5.2 && control.BatteryLevel != BatteryLevel.NONE && control.LinkStatusSignal == 2);
+
+            // The timer restarts the session: the clock, an idle rhythm, no artifact and no scenario.
+            Tap(control.OnTimerClick);
+            await Until(() => control.ElapsedTime == "00:00" && Simulated.Rhythm == ShockLinkEcgRhythms.Rythm_Idle && !Simulated.CprArtifact && Simulated.Scenario == ScenarioEnum.None);
         }
 
         [Fact]
@@ -115,7 +120,7 @@ namespace ShockLink.Tests.AppJobs
         }
 
         [Fact]
-        public async Task TheMenuShowsTheBatteryOpensAboutAndSettingsAndDisconnectsAfterConfirmation()
+        public async Task TheMenuShowsTheBatteryOpensAboutAndSettingsClosesAndDisconnectsAfterConfirmation()
         {
             var control = await ToControlAsync();
             Simulated.SendBatteryVoltage(3900);
@@ -131,6 +136,9 @@ namespace ShockLink.Tests.AppJobs
             Tap(menu.SettingsButtonCommand);
             Tap(Command(await At<SettingsPage, BaseViewModel>(), "MenuButtonClick"));
             await At<MenuPage, MenuPageViewModel>();
+            Tap(menu.MenuButtonClick);
+            Tap((await At<ControlPage, ControlPageViewModel>()).OnTopBarMenuClick);
+            menu = await At<MenuPage, MenuPageViewModel>();
 
             Forms.AlertAnswers.Enqueue(false);
             Tap(menu.DisconnectButtonCommand);
@@ -169,10 +177,16 @@ namespace ShockLink.Tests.AppJobs
         }
 
         [Fact]
-        public async Task TheFirmwarePageUpdatesAnOlderShockLinkAfterTryingAgainWhenItsTargetWasLost()
+        public async Task TheFirmwarePageSkipsThenUpdatesAnOlderShockLinkAfterTryingAgainWhenItsTargetWasLost()
         {
             await ConnectAsync(new Version(1, 9, 0, 0));
             var firmware = await At<FirmwareUpdatePage, FirmwareUpdatePageViewModel>();
+            // Skipping disconnects and goes back to the list; connecting again comes back here.
+            Tap(firmware.SkipCommand);
+            var connection = await At<ConnectionPage, ConnectionPageViewModel>();
+            await Until(() => !Simulated.Peripheral.IsConnected && Listed(connection) != null);
+            Do(() => connection.ConnectDeviceCommand.Execute(new Frame { BindingContext = Listed(connection) }));
+            firmware = await At<FirmwareUpdatePage, FirmwareUpdatePageViewModel>();
             Tap(firmware.UpdateCommand);
             var installation = firmware.FirmwareInstallation;
             installation.PropertyChanged += (sender, e) =>

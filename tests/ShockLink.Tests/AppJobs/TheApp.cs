@@ -40,7 +40,7 @@ namespace ShockLink.Tests.AppJobs
         {
             foreach (var device in Scanner.Instance.GetDevices())
             {
-                if (device.IsConnected) await device.DisconnectAsync().WaitAsync(TimeSpan.FromSeconds(10));
+                if (device.IsConnected) await device.DisconnectAsync().WaitAsync(Ble.Peripherals.Timeout);
                 Scanner.Instance.Clean(device);
             }
             await Scanner.Instance.StopScanningForDevicesAsync();

@@ -207,21 +207,40 @@ namespace ShockLink.Tests.Ble
         {
             var peripheral = New("5A:4C:00:00:0B:01", ZalrevelDeviceType.ResusciAnneMk2);
             peripheral.Add(LegacyDfuServiceDefinition.Id, LegacyDfuServiceDefinition.LegacyDfuVersion, GattProperty.Read, new byte[] { 1, 0 });
-            var control = peripheral.Add(DfuSupplementalServiceDefinition.Id, DfuSupplementalServiceDefinition.DfuControl, GattProperty.Write);
-            var response = peripheral.Add(DfuSupplementalServiceDefinition.Id, DfuSupplementalServiceDefinition.ControlResponse, GattProperty.Notify);
-            control.OnWrite = bytes => { Task.Run(() => response.Notify(new[] { (byte)DfuControlResult.Success })); return true; };
+            var controlWrites = peripheral.AddDfuControl();
             var device = await peripheral.ConnectAsync();
             Assert.False(await device.ReadIsInDfuModeAsync());
 
             var cleaned = new TaskCompletionSource<bool>();
             Scanner.Instance.DeviceDisappeared += (sender, gone) => { if (gone == device) cleaned.TrySetResult(true); };
             Assert.True(await device.EnterDfuModeAsync(CanModuleNodeId.MainApplication, FirmwareLevel.CanLibrary, true));
-            Assert.Equal(new byte[] { 1, 0, 1, 1 }, control.Value);
+            Assert.Equal(new byte[] { 1, 0, 1, 1 }, controlWrites.Single());
             await cleaned.Task.WaitAsync(Timeout);
 
             device = await peripheral.ConnectAsync();
             Assert.True(await device.ExitDfuModeAsync());
-            Assert.Equal(new byte[] { 0 }, control.Value);
+            Assert.Equal(new byte[] { 0 }, controlWrites.Last());
+        }
+
+        [Fact]
+        public void ConfigurationIsAutoSavedAndLoaded()
+        {
+            var original = Configuration.Instance;
+            try
+            {
+                Configuration.Load(new Configuration());
+                Configuration.StartAutoSave();
+                Configuration.Instance.MaxSimultaneousConnections = 3;
+                Configuration.StopAutoSave();
+                Configuration.Instance.MaxSimultaneousConnections = 4;
+
+                Configuration.Load();
+                Assert.Equal(3, Configuration.Instance.MaxSimultaneousConnections);
+            }
+            finally
+            {
+                Configuration.Load(original);
+            }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -8,6 +9,7 @@ using Zalrevel.Ble;
 using Zalrevel.Ble.CharacteristicAccess;
 using Zalrevel.Ble.Constants;
 using Zalrevel.Ble.Constants.Enums;
+using Zalrevel.Ble.ServiceDefinitions;
 
 namespace ShockLink.Tests.Ble
 {
@@ -42,6 +44,21 @@ namespace ShockLink.Tests.Ble
         {
             var service = peripheral.Services.FirstOrDefault(s => s.Uuid == serviceId) ?? peripheral.AddService(serviceId);
             return service.AddCharacteristic(definition.CharacteristicId, properties, value);
+        }
+
+        /// <summary>The DFU supplemental service: each DfuControl write is kept and answered with Success.</summary>
+        public static List<byte[]> AddDfuControl(this SimulatedPeripheral peripheral)
+        {
+            var writes = new List<byte[]>();
+            var control = peripheral.Add(DfuSupplementalServiceDefinition.Id, DfuSupplementalServiceDefinition.DfuControl, GattProperty.Write);
+            var response = peripheral.Add(DfuSupplementalServiceDefinition.Id, DfuSupplementalServiceDefinition.ControlResponse, GattProperty.Notify);
+            control.OnWrite = bytes =>
+            {
+                writes.Add(bytes);
+                response.Notify(new[] { (byte)DfuControlResult.Success });
+                return true;
+            };
+            return writes;
         }
 
         public static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);

@@ -39,21 +39,6 @@ namespace ShockLink.Tests.Firmware
             return peripheral;
         }
 
-        /// <summary>The DFU supplemental service: each DfuControl write is kept and answered with Success.</summary>
-        public static List<byte[]> AddDfuControl(this SimulatedPeripheral peripheral)
-        {
-            var writes = new List<byte[]>();
-            var control = peripheral.Add(DfuSupplementalServiceDefinition.Id, DfuSupplementalServiceDefinition.DfuControl, GattProperty.Write);
-            var response = peripheral.Add(DfuSupplementalServiceDefinition.Id, DfuSupplementalServiceDefinition.ControlResponse, GattProperty.Notify);
-            control.OnWrite = bytes =>
-            {
-                writes.Add(bytes);
-                response.Notify(new[] { (byte)DfuControlResult.Success });
-                return true;
-            };
-            return writes;
-        }
-
         /// <summary>
         /// Keeps the guidelines (description bytes, numbered from 1): Enumeration and Activation show one in Description,
         /// a Description write adds or replaces the guideline of its number; the settings are stored.

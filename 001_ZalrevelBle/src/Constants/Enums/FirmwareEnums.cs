@@ -44,7 +44,6 @@ namespace Zalrevel.Ble.Constants.Enums
 
     public enum CanModuleBoardType : byte
     {
-        Unknown = 0,
     }
 
     public enum CanModuleCanLibId : byte

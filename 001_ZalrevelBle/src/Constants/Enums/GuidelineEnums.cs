@@ -2,7 +2,6 @@ namespace Zalrevel.Ble.Constants.Enums
 {
     public enum GuidelinesOrganisation : byte
     {
-        Unknown = 0,
         Aha = 1,
     }
 

@@ -171,8 +171,8 @@ namespace ShockLinkApp.Pages.ConnectionPage
         
         private void StartScanning()
         {                                                                            
-            // matchAll false passes devices that advertise any of the listed types; only ShockLink
-            // is listed.
+            // showDfuTarg false passes only devices of the listed types, not DFU targets; only
+            // ShockLink is listed.
             Scanner.Instance.SetZalrevelAdvertisementFilter(new[] { ZalrevelDeviceType.ShockLink }, showDfuTarg: false);
 
             Scanner.Instance.StartScanningForDevicesAsync();

@@ -215,33 +215,13 @@ namespace ShockLinkApp.Pages.ControlPage
             get => _onTimerClick;
             internal set => SetProperty(ref _onTimerClick, value);
         }
-        private bool _finishedScenario;
-        private bool _recommendedSignalOfPAVT;
-        private string _formattedNonMonochromaticSignalDescription;
-        private string _formattedImportantRecommendation;
         /// <summary>
         /// The page shows its summary statistics while this is false.
         /// </summary>
-        public bool FinishedScenario
-        {
-            get => _finishedScenario;
-            internal set => SetProperty(ref _finishedScenario, value);
-        }
-        public bool RecommendedSignalOfPAVT
-        {
-            get => _recommendedSignalOfPAVT;
-            internal set => SetProperty(ref _recommendedSignalOfPAVT, value);
-        }
-        public string FormattedNonMonochromaticSignalDescription
-        {
-            get => _formattedNonMonochromaticSignalDescription;
-            internal set => SetProperty(ref _formattedNonMonochromaticSignalDescription, value);
-        }
-        public string FormattedImportantRecommendation
-        {
-            get => _formattedImportantRecommendation;
-            internal set => SetProperty(ref _formattedImportantRecommendation, value);
-        }
+        public bool FinishedScenario { get; }
+        public bool RecommendedSignalOfPAVT { get; }
+        public string FormattedNonMonochromaticSignalDescription { get; }
+        public string FormattedImportantRecommendation { get; }
         private bool _isWritingDone = true;
         /// <summary>
         /// These keys are the property names, "ShockDelivered" and "EnergyDelivered".

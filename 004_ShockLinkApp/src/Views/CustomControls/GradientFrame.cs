@@ -22,9 +22,5 @@ namespace ShockLinkApp.Views.CustomControls
     /// </summary>
     public class GradientBorderlessFrame : GradientFrame
     {
-        public GradientBorderlessFrame()
-        {
-            HasShadow = false;
-        }
     }
 }
