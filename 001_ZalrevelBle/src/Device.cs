@@ -933,6 +933,7 @@ namespace Zalrevel.Ble
             for (var index = 1; index <= numberOfAvailableGuidelines; index++)
             {
                 await GuidelinesServiceDefinition.Enumeration.WriteAsync(this, Convert.ToByte(index));
+                description = await GuidelinesServiceDefinition.Description.ReadAsync(this);
                 if (description.Organization == guidelinesOrganisation)
                 {
                     await GuidelinesServiceDefinition.Activation.WriteAsync(this, Convert.ToByte(description.Number));

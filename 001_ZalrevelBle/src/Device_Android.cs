@@ -61,7 +61,8 @@ namespace Zalrevel.Ble
 
                 // The connect starts only after a new advertisement has been received or the
                 // pre-connection wait has ended.
-                await WaitForNewAdvertisementInfoAsync(Configuration.Instance.PreConnectionPingTimeout);
+                try { await WaitForNewAdvertisementInfoAsync(Configuration.Instance.PreConnectionPingTimeout); }
+                catch (TimeoutException) { }
                 BluetoothGatt = BluetoothDevice.ConnectGatt(Application.Context, Configuration.Instance.UseAutoConnect, BluetoothGattCallbackImplementation.Instance, BluetoothTransports.Le);
             }
 
@@ -181,6 +182,9 @@ namespace Zalrevel.Ble
         }
         private void NativeOnUnexpectedDisconnection()
         {
+            // The lost link's services are cleared, so the next connection explores and listens
+            // again, as after a requested disconnection.
+            ClearServicesAsync().FireAndForgetSafeAsync();
         }
 
         #endregion

@@ -9,7 +9,7 @@ namespace Zalrevel.Ble.Firmware.Others
     public static class Packages
     {
         /// <summary>
-        /// Holds a single Main package for Tama devices, read from this assembly.
+        /// Holds a single Main package for ShockLink devices, read from this assembly.
         /// </summary>
         public static List<ZalrevelFirmwarePackage> Latest { get; } = new List<ZalrevelFirmwarePackage>() { new ZalrevelFirmwarePackage(typeof(Packages).Assembly, "fw_shocklink_ble_1.10.0.25.zip", new HashSet<ZalrevelDeviceType> { ZalrevelDeviceType.ShockLink }, FirmwarePackageType.Main, new Version(1, 10, 0, 25) ) };
 

@@ -19,7 +19,7 @@ namespace Android.Bluetooth
 
         public string Address { get; }
         public string Name { get; set; }
-        internal int Rssi { get; } = -60;
+        public int Rssi { get; set; } = -60;
 
         /// <summary>Company id -> the bytes after the id.</summary>
         public IDictionary<int, byte[]> ManufacturerData { get; } = new Dictionary<int, byte[]>();

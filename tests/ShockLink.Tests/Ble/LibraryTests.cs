@@ -66,6 +66,26 @@ namespace ShockLink.Tests.Ble
         }
 
         [Fact]
+        public async Task AConnectToAPeripheralThatLeftRangeFailsAndTheNextConnectGoesThrough()
+        {
+            var gone = New("5A:4C:00:00:02:02");
+            var goneDevice = await gone.AppearAsync();
+            var device = await New("5A:4C:00:00:02:03").AppearAsync();
+            gone.LeaveRange();
+            var original = Configuration.Instance.PreConnectionPingTimeout;
+            Configuration.Instance.PreConnectionPingTimeout = 500;
+            try
+            {
+                Assert.False(await goneDevice.ConnectAsync().WaitAsync(Timeout));
+                Assert.True(await device.ConnectAsync().WaitAsync(Timeout));
+            }
+            finally
+            {
+                Configuration.Instance.PreConnectionPingTimeout = original;
+            }
+        }
+
+        [Fact]
         public async Task ExploringServicesNamesTheKnownServicesAndCharacteristics()
         {
             var peripheral = New("5A:4C:00:00:03:01");
