@@ -2,8 +2,6 @@ using Android.App;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
-using Prism;
-using Prism.Ioc;
 using ShockLinkApp.Android.CustomControl;
 using ShockLinkApp.Android.LocationServices;
 using Xamarin.Forms;
@@ -28,21 +26,13 @@ namespace ShockLinkApp.Android
 
             Forms.Init(this, savedInstanceState);
             Zalrevel.Ble.Platform.Init(this, savedInstanceState);
-            LoadApplication(new App(new AndroidInitializer()));
+            LoadApplication(new App());
         }
 
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
         {
             Zalrevel.Ble.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
-        }
-    }
-
-    public class AndroidInitializer : IPlatformInitializer
-    {
-        public void RegisterTypes(IContainerRegistry containerRegistry)
-        {
-            // Register any platform specific implementations
         }
     }
 }

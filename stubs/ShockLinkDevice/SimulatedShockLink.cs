@@ -15,7 +15,7 @@ using Zalrevel.Ble.ServiceDefinitions.ShockLink;
 namespace ShockLinkDevice
 {
     /// <summary>
-    /// Keeps its state: writes to the rhythm, scenario, CPR artifact and pads override are stored and notified back.
+    /// Keeps its state: writes to the rhythm, scenario, CPR artifact and pads override are stored and notified back a moment after the write.
     /// Readings come as Config notifications. The Boot config reboots it as the DFU target "DfuTarg" (its address + 1);
     /// a completed DFU brings it back under its own address with the version found in the package's .dat file.
     /// </summary>
@@ -118,7 +118,8 @@ namespace ShockLinkDevice
             var characteristic = Add(ShockLinkServiceDefinition.Id, definition, ReadWriteNotify, new[] { initialValue });
             characteristic.OnWrite = bytes =>
             {
-                characteristic.Notify(bytes);
+                // The echo comes a moment after the write is acknowledged.
+                Task.Delay(50).ContinueWith(_ => characteristic.Notify(bytes));
                 return true;
             };
         }

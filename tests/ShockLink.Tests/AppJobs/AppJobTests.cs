@@ -56,14 +56,18 @@ namespace ShockLink.Tests.AppJobs
         }
 
         [Fact]
-        public async Task TheShockLinkIsListedAsAvailableWithItsSignalAndARefreshKeepsTheList()
+        public async Task TheShockLinkIsListedAsAvailableWithItsSignalAndARefreshRegroupsTheList()
         {
             var connection = await ToConnectionAsync();
-            Assert.Equal(-60, Listed(connection).SignalStrengthDbm);
+            Simulated.Peripheral.Rssi = -47;
+            await Until(() => Listed(connection).SignalStrengthDbm == -47);
             Assert.Equal("Available", connection.DeviceList.Single().ToString());
 
+            // Connected outside the list, it stays under Available until a refresh.
+            Assert.True(await Listed(connection).ConnectAsync().WaitAsync(Ble.Peripherals.Timeout));
+            Assert.Null(OnMain(() => Listed(connection, connected: true)));
             Tap(connection.RefreshCommand);
-            await Until(() => Listed(connection) != null && !connection.IsRefreshing);
+            await Until(() => Listed(connection, connected: true) != null && !connection.IsRefreshing);
         }
 
         [Fact]
@@ -81,20 +85,29 @@ namespace ShockLink.Tests.AppJobs
             await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.Vtach && control.CurrentRhythm == ShockLinkEcgRhythms.Vtach);
             Click(ScenarioEnum.Scenario1);
             await Until(() => Simulated.Scenario == ScenarioEnum.Scenario1 && control.CurrentScenario == ScenarioEnum.Scenario1);
-            Click("ArtifactButton");
-            await Until(() => Simulated.CprArtifact);
-            // The page has no pads button: the command gets one as a pads button would give itself.
-            Do(() => control.OverridePadsClickCommand.Execute(new ShockLinkImageButton { EnabledPads = false }));
-            await Until(() => Simulated.PadsOverride == OverridePadsEnum.DisableConnectedPads);
+            // Each choice reaches the device, and a second tap, once the device has echoed the first, takes it back.
+            async Task TapTwice(string button, Func<bool> on, Func<bool> off)
+            {
+                Click(button);
+                await Until(on);
+                await Task.Delay(300);
+                Click(button);
+                await Until(off);
+                await Task.Delay(300);
+            }
+            await TapTwice("ARTIFACTS", () => Simulated.CprArtifact, () => !Simulated.CprArtifact);
+            await TapTwice("DISCONNECTED PADS ENABLED", () => Simulated.PadsOverride == OverridePadsEnum.RemovePadsTest, () => Simulated.PadsOverride == OverridePadsEnum.DefaultOperatingConditions);
+            await TapTwice("CONNECTED PADS DISABLED", () => Simulated.PadsOverride == OverridePadsEnum.DisableConnectedPads, () => Simulated.PadsOverride == OverridePadsEnum.EnableConnectedPads);
+            Assert.False(HasAlert("Error"));
 
             Simulated.SendBatteryVoltage(3700);
             Simulated.SendInternalVoltage(5200);
             Simulated.Peripheral.Characteristic(ShockLinkServiceDefinition.PadLinkStatus.CharacteristicId).Notify(new byte[] { 2 });
-            await Until(() => control.BatteryVoltageLevel == 3.7 && control.InternalVoltageLevel == 5.2 && control.BatteryLevel != BatteryLevel.NONE && control.LinkStatusSignal == 2);
+            await Until(() => control.BatteryVoltageLevel == 3.7 && control.InternalVoltageLevel == 5.2 && control.BatteryLevel != BatteryLevel.NONE && Shows("LINK STATUS: 2"));
 
-            // The timer restarts the session: the clock, an idle rhythm, no artifact and no scenario.
-            Tap(control.OnTimerClick);
-            await Until(() => control.ElapsedTime == "00:00" && Simulated.Rhythm == ShockLinkEcgRhythms.Rythm_Idle && !Simulated.CprArtifact && Simulated.Scenario == ScenarioEnum.None);
+            // The timer control restarts the session: the clock, an idle rhythm and no scenario.
+            TapTimer();
+            await Until(() => control.ElapsedTime == "00:00" && Simulated.Rhythm == ShockLinkEcgRhythms.Rythm_Idle && Simulated.Scenario == ScenarioEnum.None);
         }
 
         [Fact]
@@ -111,12 +124,19 @@ namespace ShockLink.Tests.AppJobs
         }
 
         [Fact]
-        public async Task AnUnexpectedDisconnectionAlertsAndGoesBackToTheConnectionPage()
+        public async Task AnUnexpectedDisconnectionAlertsGoesBackToTheListAndAReconnectionWorksAgain()
         {
             await ToControlAsync();
             Simulated.DropLink();
-            await At<ConnectionPage, ConnectionPageViewModel>();
+            var connection = await At<ConnectionPage, ConnectionPageViewModel>();
             Assert.True(HasAlert("Error", "Connection to the ShockLink device has been lost"));
+
+            await Until(() => Listed(connection) != null);
+            Do(() => connection.ConnectDeviceCommand.Execute(new Frame { BindingContext = Listed(connection) }));
+            var control = await ContinueAsync(connection);
+            Simulated.DeliverShock(150);
+            Simulated.SendBatteryVoltage(3800);
+            await Until(() => control.ShockDelivered == 1 && control.BatteryVoltageLevel == 3.8);
         }
 
         [Fact]

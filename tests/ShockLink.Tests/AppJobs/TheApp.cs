@@ -91,11 +91,20 @@ namespace ShockLink.Tests.AppJobs
 
         public static void Tap(ICommand command, object parameter = null) => Do(() => command.Execute(parameter));
 
-        /// <summary>The control page's button of that rhythm or scenario, or its artifact button.</summary>
+        /// <summary>The control page's button of that rhythm or scenario, or of that name or text.</summary>
         public static ShockLinkImageButton Button(object what) => OnMain(() => Tree(CurrentPage).OfType<ShockLinkImageButton>().First(button =>
-            what is ShockLinkEcgRhythms rhythm ? button.Rhythm == rhythm : what is ScenarioEnum scenario ? button.ScenarioId == scenario : button.StyleId == (string)what));
+            what is ShockLinkEcgRhythms rhythm ? button.Rhythm == rhythm : what is ScenarioEnum scenario ? button.ScenarioId == scenario : button.StyleId == (string)what || Equals(button.Text, what)));
 
         public static void Click(object button) => Do(() => ((IButtonController)Button(button)).SendClicked());
+
+        /// <summary>Taps the page's timer control as a finger would.</summary>
+        public static void TapTimer() => Do(() =>
+        {
+            var frame = Tree(CurrentPage).OfType<TimerViewControl>().Single().FindByName<Frame>("TimerFrameButton");
+            frame.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(frame);
+        });
+
+        public static bool Shows(string text) => OnMain(() => Tree(CurrentPage).OfType<Label>().Any(label => label.Text == text));
 
         private static IEnumerable<Element> Tree(Element element) => ((IElementController)element).LogicalChildren.SelectMany(Tree).Prepend(element);
 
@@ -124,9 +133,10 @@ namespace ShockLink.Tests.AppJobs
         }
 
         /// <summary>Connects, continues, and waits for the control page to have read and subscribed.</summary>
-        public static async Task<ControlPageViewModel> ToControlAsync()
+        public static async Task<ControlPageViewModel> ToControlAsync() => await ContinueAsync(await ConnectAsync());
+
+        public static async Task<ControlPageViewModel> ContinueAsync(ConnectionPageViewModel connection)
         {
-            var connection = await ConnectAsync();
             await Until(() => connection.IsContinueButtonVisible && Listed(connection, connected: true) != null);
             Tap(connection.ContinueButtonClickCommand);
             var control = await At<ControlPage, ControlPageViewModel>();

@@ -887,10 +887,9 @@ namespace ShockLinkApp.Pages.ControlPage
             {
                 CurrentArtifactButton.Selected = newValue;
             }
-            // The artifact write lock follows the value the device reports. A reported "on" keeps
-            // _isWritingCPR set until the device reports "off", and OnArtifactsClick shows an
-            // alert while it is set.
-            _isWritingCPR = newValue;
+            // The device reporting its value ends the artifact write, so the lock is released
+            // whichever value it reports, as OnRhythmChanged does for the rhythm lock.
+            _isWritingCPR = false;
         }
 
         /// <summary>

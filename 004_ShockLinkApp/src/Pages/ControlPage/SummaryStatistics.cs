@@ -3,7 +3,7 @@ using Xamarin.Forms;
 namespace ShockLinkApp.Pages.ControlPage
 {
     /// <summary>
-    /// The session's shocks, last energy and elapsed time, read from the page's view model.
+    /// The session's shocks, last energy and link status, read from the page's view model.
     /// </summary>
     public class SummaryStatistics : ContentView
     {
@@ -13,9 +13,9 @@ namespace ShockLinkApp.Pages.ControlPage
             shocks.SetBinding(Label.TextProperty, nameof(ControlPageViewModel.ShockDelivered), stringFormat: "SHOCKS: {0}");
             var energy = new Label();
             energy.SetBinding(Label.TextProperty, nameof(ControlPageViewModel.EnergyDelivered), stringFormat: "LAST SHOCK: {0} J");
-            var time = new Label();
-            time.SetBinding(Label.TextProperty, nameof(ControlPageViewModel.ElapsedTime), stringFormat: "TIME: {0}");
-            Content = new StackLayout { Children = { shocks, energy, time } };
+            var linkStatus = new Label();
+            linkStatus.SetBinding(Label.TextProperty, nameof(ControlPageViewModel.LinkStatusSignal), stringFormat: "LINK STATUS: {0}");
+            Content = new StackLayout { Children = { shocks, energy, linkStatus } };
         }
     }
 }
