@@ -927,9 +927,8 @@ namespace Zalrevel.Ble
                 return null;
             }
 
-            description = description ?? await GuidelinesServiceDefinition.Description.ReadAsync(this);
-
-            // Guideline indices are 1-based, from 1 to the available count.
+            // Guideline indices are 1-based, from 1 to the available count; each enumerated
+            // description is read after its index is written.
             for (var index = 1; index <= numberOfAvailableGuidelines; index++)
             {
                 await GuidelinesServiceDefinition.Enumeration.WriteAsync(this, Convert.ToByte(index));
