@@ -132,7 +132,7 @@ namespace ShockLink.Tests.AppJobs
             Assert.True(HasAlert("Error", "Connection to the ShockLink device has been lost"));
 
             await Until(() => Listed(connection) != null);
-            Do(() => connection.ConnectDeviceCommand.Execute(new Frame { BindingContext = Listed(connection) }));
+            TapListed(connection);
             var control = await ContinueAsync(connection);
             Simulated.DeliverShock(150);
             Simulated.SendBatteryVoltage(3800);
@@ -205,7 +205,7 @@ namespace ShockLink.Tests.AppJobs
             Tap(firmware.SkipCommand);
             var connection = await At<ConnectionPage, ConnectionPageViewModel>();
             await Until(() => !Simulated.Peripheral.IsConnected && Listed(connection) != null);
-            Do(() => connection.ConnectDeviceCommand.Execute(new Frame { BindingContext = Listed(connection) }));
+            TapListed(connection);
             firmware = await At<FirmwareUpdatePage, FirmwareUpdatePageViewModel>();
             Tap(firmware.UpdateCommand);
             var installation = firmware.FirmwareInstallation;

@@ -124,13 +124,15 @@ namespace ShockLink.Tests.AppJobs
             return connection;
         }
 
-        /// <summary>Taps the ShockLink's item in the list (the command gets the item's frame).</summary>
         public static async Task<ConnectionPageViewModel> ConnectAsync(Version firmware = null)
         {
             var connection = await ToConnectionAsync(firmware);
-            Do(() => connection.ConnectDeviceCommand.Execute(new Frame { BindingContext = Listed(connection) }));
+            TapListed(connection);
             return connection;
         }
+
+        /// <summary>Taps the ShockLink's item in the list (the command gets the item's frame).</summary>
+        public static void TapListed(ConnectionPageViewModel connection) => Do(() => connection.ConnectDeviceCommand.Execute(new Frame { BindingContext = Listed(connection) }));
 
         /// <summary>Connects, continues, and waits for the control page to have read and subscribed.</summary>
         public static async Task<ControlPageViewModel> ToControlAsync() => await ContinueAsync(await ConnectAsync());
