@@ -927,17 +927,19 @@ namespace Zalrevel.Ble
                 return null;
             }
 
-            // Guideline indices are 1-based, from 1 to the available count; each enumerated
-            // description is read after its index is written.
-            for (var index = 1; index <= numberOfAvailableGuidelines; index++)
+            description = description ?? await GuidelinesServiceDefinition.Description.ReadAsync(this);
+
+            // A description of the organisation is activated as it is. Otherwise indices 1 to the
+            // available count are enumerated, each description read, and the first one of the
+            // organisation activated.
+            for (var index = 1; index <= numberOfAvailableGuidelines && description.Organization != guidelinesOrganisation; index++)
             {
                 await GuidelinesServiceDefinition.Enumeration.WriteAsync(this, Convert.ToByte(index));
                 description = await GuidelinesServiceDefinition.Description.ReadAsync(this);
-                if (description.Organization == guidelinesOrganisation)
-                {
-                    await GuidelinesServiceDefinition.Activation.WriteAsync(this, Convert.ToByte(description.Number));
-                    break;
-                }
+            }
+            if (description.Organization == guidelinesOrganisation)
+            {
+                await GuidelinesServiceDefinition.Activation.WriteAsync(this, Convert.ToByte(description.Number));
             }
 
             return await GuidelinesServiceDefinition.Description.ReadAsync(this);

@@ -39,5 +39,19 @@ namespace ShockLink.Tests.Firmware
             Assert.Equal(new byte[] { 3 }, activation.Value);
             Assert.Equal(3, guidelines.Count);
         }
+
+        [Fact]
+        public async Task AnActiveGuidelineOfTheOrganisationStaysActive()
+        {
+            var guidelines = new List<byte[]> { GuidelineBytes(1, GuidelinesOrganisation.Aha, 2010, false), GuidelineBytes(2, GuidelinesOrganisation.Aha, 2020, false) };
+            var peripheral = NewGuidelineDevice("5A:4C:00:00:31:02", guidelines);
+            peripheral.Characteristic(GuidelinesServiceDefinition.Description.CharacteristicId).Value = guidelines[1];
+            var activation = peripheral.Characteristic(GuidelinesServiceDefinition.Activation.CharacteristicId);
+            var device = await peripheral.ConnectAsync();
+
+            var active = await device.ActivateAha2020Guideline(CprProtocolEnum.Automatic);
+            Assert.Equal((2, 2020), (active.Number, active.Year));
+            Assert.Equal(new byte[] { 2 }, activation.Value);
+        }
     }
 }
