@@ -441,8 +441,7 @@ namespace Zalrevel.Helpers
         /// <summary>
         /// The default is converted to its byte value before the read, so a default greater than
         /// 255 throws OverflowException even when the buffer is valid. The default value is still
-        /// passed through GetEnum, so a default of 0 comes back as the zero member, and it throws
-        /// if there is no zero member.
+        /// passed through GetEnum, so a default of 0 comes back as 0.
         /// </summary>
         public static T ToEnumOrDefault<T>(this byte[] array, ref int position, T defaultValue = default) where T : Enum => GetEnum<T>(
             byteValue: array.ToByteOrDefault(
@@ -578,18 +577,18 @@ namespace Zalrevel.Helpers
             var values = new List<string>();
 
             // ReSharper disable once LoopCanBeConvertedToQuery
-            foreach (byte enumValue in Enum.GetValues(enumType: typeof(T)))
+            foreach (Enum member in Enum.GetValues(enumType: typeof(T)))
             {
-                // The foreach casts each enum value to byte, so T must have a byte underlying
-                // type; any other underlying type makes the cast fail at runtime.
+                // Each value is converted to Int64, so T may have any underlying type; a member
+                // above 255 or below 0 never matches a byte.
+                var enumValue = Convert.ToInt64(member);
                 if ((enumValue & byteValue) == enumValue)
-                    values.Add(Enum.GetName(typeof(T), enumValue));
+                    values.Add(Enum.GetName(typeof(T), member));
             }
 
-            // If no member matches, the joined string is empty and Enum.Parse throws, so even the
-            // OrDefault variants can throw here. Bits with no declared member are dropped instead
-            // of being kept in the result.
-            return (T) Enum.Parse(
+            // If no member matches, the result is the value 0, even when T declares no zero member.
+            // Bits with no declared member are dropped instead of being kept in the result.
+            return values.Count == 0 ? default : (T) Enum.Parse(
                 enumType: typeof(T),
                 value: string.Join(" ,", values)
             );

@@ -17,6 +17,13 @@ namespace ShockLink.Tests.Helpers
             Blue = 4
         }
 
+        [Flags]
+        public enum Mode
+        {
+            Slow = 1,
+            Loud = 2
+        }
+
         [Fact]
         public void ByteArrayReadsMoveTheRefPositionAndDefaultsLeaveIt()
         {
@@ -37,6 +44,9 @@ namespace ShockLink.Tests.Helpers
             Assert.Equal(0, bytes.ToInt64OrDefault());
             Assert.Equal("[1,0]", new byte[] { 1, 0 }.ToDebugString());
             Assert.Equal(Color.Red | Color.Blue, new byte[] { 5 }.ToEnum<Color>());
+            Assert.Equal(Mode.Slow | Mode.Loud, new byte[] { 3 }.ToEnum<Mode>());
+            Assert.Equal(default(Mode), new byte[] { 0 }.ToEnumOrDefault<Mode>());
+            Assert.Equal(default(Mode), new byte[0].ToEnumOrDefault<Mode>());
         }
 
         [Fact]
