@@ -470,28 +470,18 @@ namespace Zalrevel.Helpers
             byteValue: array.ToByte(position: ref position)
         );
         
-        /// <summary>
-        /// Convert.ToByte on a null default returns 0, so a short buffer yields GetObject(0), not
-        /// null. A non-null default must itself be convertible to byte.
-        /// </summary>
-        public static T ToObjectOrDefault<T>(this byte[] array, ref int position, T defaultValue = null) where T : class => GetObject<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToObjectOrDefault<T>(this byte[] array, ref int position, T defaultValue = null) where T : class => ExecuteConversionToTypeOrDefault(
+            array: array,
+            position: ref position,
+            bitConverterFunction: (bytes, i) => GetObject<T>(bytes[i]),
+            size: 1,
+            defaultValue: defaultValue
         );
 
-        public static T ToObjectOrDefault<T>(this byte[] array, int position = 0, T defaultValue = null) where T : class => GetObject<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToObjectOrDefault<T>(this byte[] array, int position = 0, T defaultValue = null) where T : class => ToObjectOrDefault(
+            array: array,
+            position: ref position,
+            defaultValue: defaultValue
         );
 
         /// <summary>

@@ -47,6 +47,9 @@ namespace ShockLink.Tests.Helpers
             Assert.Equal(Mode.Slow | Mode.Loud, new byte[] { 3 }.ToEnum<Mode>());
             Assert.Equal(default(Mode), new byte[] { 0 }.ToEnumOrDefault<Mode>());
             Assert.Equal(default(Mode), new byte[0].ToEnumOrDefault<Mode>());
+            Assert.Equal("42", new byte[] { 42 }.ToObjectOrDefault<string>());
+            Assert.Null(new byte[0].ToObjectOrDefault<string>());
+            Assert.Equal("none", new byte[0].ToObjectOrDefault(defaultValue: "none"));
         }
 
         [Fact]
