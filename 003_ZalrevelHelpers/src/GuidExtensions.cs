@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.Linq;
 
 namespace Zalrevel.Helpers
 {
@@ -8,18 +6,16 @@ namespace Zalrevel.Helpers
     {
         public static Guid GetPlusOne(this Guid input)
         {
-            var v1 = input.ToString().Split(':').Select(p => int.Parse(p, NumberStyles.HexNumber)).ToList();
-            v1[v1.Count - 1] = v1[v1.Count - 1] + 1;
-            var v2 = string.Join(":", v1.Select(p => p.ToString("X2")));
-            return new Guid(v2);
+            var v1 = input.ToByteArray();
+            v1[v1.Length - 1] = (byte) (v1[v1.Length - 1] + 1);
+            return new Guid(v1);
         }
 
         public static Guid GetMinusOne(this Guid input)
         {
-            var v1 = input.ToString().Split(':').Select(p => int.Parse(p, NumberStyles.HexNumber)).ToList();
-            v1[v1.Count - 1] = v1[v1.Count - 1] - 1;
-            var v2 = string.Join(":", v1.Select(p => p.ToString("X2")));
-            return new Guid(v2);
+            var v1 = input.ToByteArray();
+            v1[v1.Length - 1] = (byte) (v1[v1.Length - 1] - 1);
+            return new Guid(v1);
         }
     }
 }

@@ -65,6 +65,10 @@ namespace ShockLink.Tests.Helpers
             Assert.Equal("Nothing", Color.None.GetDescription());
             Assert.Equal("Red", Color.Red.GetDescription());
 
+            var id = Guid.Parse("00000000-0000-0000-0000-c0ffee000001");
+            Assert.Equal(Guid.Parse("00000000-0000-0000-0000-c0ffee000002"), id.GetPlusOne());
+            Assert.Equal(Guid.Parse("00000000-0000-0000-0000-c0ffee000000"), id.GetMinusOne());
+
             Exception failure = null;
             this.Try(() => false, e => failure = e);
             Assert.Equal("Operation failed", failure.Message);
