@@ -438,29 +438,18 @@ namespace Zalrevel.Helpers
             byteValue: array.ToByte(position: ref position)
         );
 
-        /// <summary>
-        /// The default is converted to its byte value before the read, so a default greater than
-        /// 255 throws OverflowException even when the buffer is valid. The default value is still
-        /// passed through GetEnum, so a default of 0 comes back as 0.
-        /// </summary>
-        public static T ToEnumOrDefault<T>(this byte[] array, ref int position, T defaultValue = default) where T : Enum => GetEnum<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToEnumOrDefault<T>(this byte[] array, ref int position, T defaultValue = default) where T : Enum => ExecuteConversionToTypeOrDefault(
+            array: array,
+            position: ref position,
+            bitConverterFunction: (bytes, i) => GetEnum<T>(bytes[i]),
+            size: 1,
+            defaultValue: defaultValue
         );
 
-        public static T ToEnumOrDefault<T>(this byte[] array, int position = 0, T defaultValue = default) where T : Enum => GetEnum<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToEnumOrDefault<T>(this byte[] array, int position = 0, T defaultValue = default) where T : Enum => ToEnumOrDefault(
+            array: array,
+            position: ref position,
+            defaultValue: defaultValue
         );
 
         public static T ToObject<T>(this byte[] array, ref int position) where T : class => GetObject<T>(

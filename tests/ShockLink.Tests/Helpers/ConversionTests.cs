@@ -21,7 +21,8 @@ namespace ShockLink.Tests.Helpers
         public enum Mode
         {
             Slow = 1,
-            Loud = 2
+            Loud = 2,
+            Wide = 256
         }
 
         [Fact]
@@ -47,6 +48,7 @@ namespace ShockLink.Tests.Helpers
             Assert.Equal(Mode.Slow | Mode.Loud, new byte[] { 3 }.ToEnum<Mode>());
             Assert.Equal(default(Mode), new byte[] { 0 }.ToEnumOrDefault<Mode>());
             Assert.Equal(default(Mode), new byte[0].ToEnumOrDefault<Mode>());
+            Assert.Equal(Mode.Wide, new byte[0].ToEnumOrDefault(defaultValue: Mode.Wide));
             Assert.Equal("42", new byte[] { 42 }.ToObjectOrDefault<string>());
             Assert.Null(new byte[0].ToObjectOrDefault<string>());
             Assert.Equal("none", new byte[0].ToObjectOrDefault(defaultValue: "none"));
