@@ -394,15 +394,13 @@ namespace Zalrevel.Helpers
         );
 
         /// <summary>
-        /// The parser reads from position to the end of the buffer, yet position only moves forward
-        /// by 2. A caller reading fields after a version must know how many bytes the text really
-        /// used.
+        /// The parser reads from position to the end of the buffer, and position moves to the end.
         /// </summary>
         public static Version ToVersion(this byte[] array, ref int position) => ExecuteConversionToType(
             array: array,
             position: ref position,
             bitConverterFunction: (bytes, i) => Version.Parse(Encoding.UTF8.GetString(bytes, i, bytes.Length - i)),
-            size: 2
+            size: array.Length - position
         );
 
         public static Version ToVersion(this byte[] array, int position = 0) => ToVersion(
@@ -414,7 +412,7 @@ namespace Zalrevel.Helpers
             array: array,
             position: ref position,
             bitConverterFunction: (bytes, i) => Version.Parse(Encoding.UTF8.GetString(bytes, i, bytes.Length - i)),
-            size: 2,
+            size: Math.Max(array?.Length - position ?? 0, 2),
             defaultValue: defaultValue
         );
         
