@@ -394,15 +394,13 @@ namespace Zalrevel.Helpers
         );
 
         /// <summary>
-        /// The parser reads from position to the end of the buffer, yet position only moves forward
-        /// by 2. A caller reading fields after a version must know how many bytes the text really
-        /// used.
+        /// The parser reads from position to the end of the buffer, and position moves to the end.
         /// </summary>
         public static Version ToVersion(this byte[] array, ref int position) => ExecuteConversionToType(
             array: array,
             position: ref position,
             bitConverterFunction: (bytes, i) => Version.Parse(Encoding.UTF8.GetString(bytes, i, bytes.Length - i)),
-            size: 2
+            size: array.Length - position
         );
 
         public static Version ToVersion(this byte[] array, int position = 0) => ToVersion(
@@ -414,7 +412,7 @@ namespace Zalrevel.Helpers
             array: array,
             position: ref position,
             bitConverterFunction: (bytes, i) => Version.Parse(Encoding.UTF8.GetString(bytes, i, bytes.Length - i)),
-            size: 2,
+            size: Math.Max(array?.Length - position ?? 0, 2),
             defaultValue: defaultValue
         );
         
@@ -438,30 +436,18 @@ namespace Zalrevel.Helpers
             byteValue: array.ToByte(position: ref position)
         );
 
-        /// <summary>
-        /// The default is converted to its byte value before the read, so a default greater than
-        /// 255 throws OverflowException even when the buffer is valid. The default value is still
-        /// passed through GetEnum, so a default of 0 comes back as the zero member, and it throws
-        /// if there is no zero member.
-        /// </summary>
-        public static T ToEnumOrDefault<T>(this byte[] array, ref int position, T defaultValue = default) where T : Enum => GetEnum<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToEnumOrDefault<T>(this byte[] array, ref int position, T defaultValue = default) where T : Enum => ExecuteConversionToTypeOrDefault(
+            array: array,
+            position: ref position,
+            bitConverterFunction: (bytes, i) => GetEnum<T>(bytes[i]),
+            size: 1,
+            defaultValue: defaultValue
         );
 
-        public static T ToEnumOrDefault<T>(this byte[] array, int position = 0, T defaultValue = default) where T : Enum => GetEnum<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToEnumOrDefault<T>(this byte[] array, int position = 0, T defaultValue = default) where T : Enum => ToEnumOrDefault(
+            array: array,
+            position: ref position,
+            defaultValue: defaultValue
         );
 
         public static T ToObject<T>(this byte[] array, ref int position) where T : class => GetObject<T>(
@@ -471,28 +457,18 @@ namespace Zalrevel.Helpers
             byteValue: array.ToByte(position: ref position)
         );
         
-        /// <summary>
-        /// Convert.ToByte on a null default returns 0, so a short buffer yields GetObject(0), not
-        /// null. A non-null default must itself be convertible to byte.
-        /// </summary>
-        public static T ToObjectOrDefault<T>(this byte[] array, ref int position, T defaultValue = null) where T : class => GetObject<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToObjectOrDefault<T>(this byte[] array, ref int position, T defaultValue = null) where T : class => ExecuteConversionToTypeOrDefault(
+            array: array,
+            position: ref position,
+            bitConverterFunction: (bytes, i) => GetObject<T>(bytes[i]),
+            size: 1,
+            defaultValue: defaultValue
         );
 
-        public static T ToObjectOrDefault<T>(this byte[] array, int position = 0, T defaultValue = null) where T : class => GetObject<T>(
-            byteValue: array.ToByteOrDefault(
-                position: ref position,
-                defaultValue: Convert.ToByte(
-                    value: defaultValue,
-                    provider: CultureInfo.InvariantCulture
-                )
-            )
+        public static T ToObjectOrDefault<T>(this byte[] array, int position = 0, T defaultValue = null) where T : class => ToObjectOrDefault(
+            array: array,
+            position: ref position,
+            defaultValue: defaultValue
         );
 
         /// <summary>
@@ -578,18 +554,18 @@ namespace Zalrevel.Helpers
             var values = new List<string>();
 
             // ReSharper disable once LoopCanBeConvertedToQuery
-            foreach (byte enumValue in Enum.GetValues(enumType: typeof(T)))
+            foreach (Enum member in Enum.GetValues(enumType: typeof(T)))
             {
-                // The foreach casts each enum value to byte, so T must have a byte underlying
-                // type; any other underlying type makes the cast fail at runtime.
+                // Each value is converted to Int64, so T may have any underlying type; a member
+                // above 255 or below 0 never matches a byte.
+                var enumValue = Convert.ToInt64(member);
                 if ((enumValue & byteValue) == enumValue)
-                    values.Add(Enum.GetName(typeof(T), enumValue));
+                    values.Add(Enum.GetName(typeof(T), member));
             }
 
-            // If no member matches, the joined string is empty and Enum.Parse throws, so even the
-            // OrDefault variants can throw here. Bits with no declared member are dropped instead
-            // of being kept in the result.
-            return (T) Enum.Parse(
+            // If no member matches, the result is the value 0, even when T declares no zero member.
+            // Bits with no declared member are dropped instead of being kept in the result.
+            return values.Count == 0 ? default : (T) Enum.Parse(
                 enumType: typeof(T),
                 value: string.Join(" ,", values)
             );

@@ -17,6 +17,14 @@ namespace ShockLink.Tests.Helpers
             Blue = 4
         }
 
+        [Flags]
+        public enum Mode
+        {
+            Slow = 1,
+            Loud = 2,
+            Wide = 256
+        }
+
         [Fact]
         public void ByteArrayReadsMoveTheRefPositionAndDefaultsLeaveIt()
         {
@@ -37,6 +45,13 @@ namespace ShockLink.Tests.Helpers
             Assert.Equal(0, bytes.ToInt64OrDefault());
             Assert.Equal("[1,0]", new byte[] { 1, 0 }.ToDebugString());
             Assert.Equal(Color.Red | Color.Blue, new byte[] { 5 }.ToEnum<Color>());
+            Assert.Equal(Mode.Slow | Mode.Loud, new byte[] { 3 }.ToEnum<Mode>());
+            Assert.Equal(default(Mode), new byte[] { 0 }.ToEnumOrDefault<Mode>());
+            Assert.Equal(default(Mode), new byte[0].ToEnumOrDefault<Mode>());
+            Assert.Equal(Mode.Wide, new byte[0].ToEnumOrDefault(defaultValue: Mode.Wide));
+            Assert.Equal("42", new byte[] { 42 }.ToObjectOrDefault<string>());
+            Assert.Null(new byte[0].ToObjectOrDefault<string>());
+            Assert.Equal("none", new byte[0].ToObjectOrDefault(defaultValue: "none"));
         }
 
         [Fact]
@@ -51,6 +66,10 @@ namespace ShockLink.Tests.Helpers
             Assert.False(new[] { Color.Red | Color.Green }.HasFlag(Color.Red));
             Assert.Equal("Nothing", Color.None.GetDescription());
             Assert.Equal("Red", Color.Red.GetDescription());
+
+            var id = Guid.Parse("00000000-0000-0000-0000-c0ffee000001");
+            Assert.Equal(Guid.Parse("00000000-0000-0000-0000-c0ffee000002"), id.GetPlusOne());
+            Assert.Equal(Guid.Parse("00000000-0000-0000-0000-c0ffee000000"), id.GetMinusOne());
 
             Exception failure = null;
             this.Try(() => false, e => failure = e);
