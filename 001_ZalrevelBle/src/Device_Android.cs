@@ -36,9 +36,9 @@ namespace Zalrevel.Ble
         #region Connection
 
         /// <summary>
-        /// Static, so one pending native connection is shared by every Device instance.
+        /// One per Device, so each device's pending native connection is its own.
         /// </summary>
-        private static TaskCompletionSource<bool> NativeConnectionTcs { get; set; }
+        private TaskCompletionSource<bool> NativeConnectionTcs { get; set; }
         protected async Task<bool> NativeConnectAsync()
         {
             if (NativeConnectionTcs == null || NativeConnectionTcs.Task.IsDone())
@@ -71,9 +71,9 @@ namespace Zalrevel.Ble
             return success;
         }
 
-        private static TaskCompletionSource<bool> NativeDisconnectionTcs { get; set; }
+        private TaskCompletionSource<bool> NativeDisconnectionTcs { get; set; }
         /// <summary>
-        /// Static like the connection source, so it is shared across devices.
+        /// One per Device like the connection source.
         /// </summary>
         protected async Task<bool> NativeDisconnectAsync()
         {

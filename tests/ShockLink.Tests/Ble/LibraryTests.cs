@@ -66,18 +66,25 @@ namespace ShockLink.Tests.Ble
         }
 
         [Fact]
-        public async Task AConnectToAPeripheralThatLeftRangeFailsAndTheNextConnectGoesThrough()
+        public async Task AConnectToAPeripheralThatLeftRangeFailsAndTheNextConnectsGoThroughEachOnItsOwnLink()
         {
             var gone = New("5A:4C:00:00:02:02");
             var goneDevice = await gone.AppearAsync();
-            var device = await New("5A:4C:00:00:02:03").AppearAsync();
+            var present = New("5A:4C:00:00:02:03");
+            var device = await present.AppearAsync();
+            var other = New("5A:4C:00:00:02:04");
+            var otherDevice = await other.AppearAsync();
             gone.LeaveRange();
             var original = Configuration.Instance.PreConnectionPingTimeout;
             Configuration.Instance.PreConnectionPingTimeout = 500;
             try
             {
                 Assert.False(await goneDevice.ConnectAsync().WaitAsync(Timeout));
-                Assert.True(await device.ConnectAsync().WaitAsync(Timeout));
+                // Two devices connecting, then disconnecting, at once.
+                Assert.Equal(new[] { true, true }, await Task.WhenAll(device.ConnectAsync(), otherDevice.ConnectAsync()).WaitAsync(Timeout));
+                Assert.True(present.IsConnected && other.IsConnected);
+                Assert.Equal(new[] { true, true }, await Task.WhenAll(device.DisconnectAsync(), otherDevice.DisconnectAsync()).WaitAsync(Timeout));
+                Assert.False(present.IsConnected || other.IsConnected);
             }
             finally
             {
