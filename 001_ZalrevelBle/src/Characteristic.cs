@@ -73,14 +73,15 @@ namespace Zalrevel.Ble
             this.Service.Device.AddIsBusy($"Reading characteristic {Id}");
             try
             {
-                // A failed read is logged, not rethrown; the caller gets whatever Value held
-                // before.
+                // A failed read is logged and rethrown, so the caller never takes the Value held
+                // before for a fresh one.
                 Value = await NativeReadValueAsync();
                 this.Info("Reading done " + Value.ToDebugString(), "CharacteristicAccess");
             }
             catch (Exception exception)
             {
                 this.Error(exception, "CharacteristicAccess");
+                throw;
             }
             finally
             {
@@ -104,13 +105,13 @@ namespace Zalrevel.Ble
                 try
                 {
                     this.Service.Device.AddIsBusy($"Writing characteristic {Id}");
-                    // Exceptions leave success true, so this returns true unless
-                    // NativeWriteValueAsync itself returns false, which the shown code never does.
+                    // A write that throws or times out returns false.
                     success = await NativeWriteValueAsync(value);
                     this.Info($"Writing done, success = {success}", "CharacteristicAccess");
                 }
                 catch (Exception exception)
                 {
+                    success = false;
                     this.Error(exception, "CharacteristicAccess");
                 }
                 finally
@@ -147,12 +148,13 @@ namespace Zalrevel.Ble
                 this.Service.Device.AddIsBusy($"Start listening characteristic {Id}");
                 await NativeStartListening();
                 // The state only flips when a descriptor callback runs UpdateIsListening; after
-                // 30000 ms the wait's failure is logged and swallowed.
+                // 30000 ms the wait's failure is logged and rethrown.
                 await WaitForNotificationState(true, 30000);
             }
             catch (Exception exception)
             {
                 this.Error(exception, "CharacteristicAccess");
+                throw;
             }
             finally
             {
@@ -288,8 +290,8 @@ namespace Zalrevel.Ble
                     });
 
                 // No-response writes never get a completion callback to wait for, so only
-                // acknowledged writes await, up to 30000 ms.
-                if (!writingWithoutResponse)
+                // acknowledged writes await, up to 30000 ms; a failed native call throws at once.
+                if (!writingWithoutResponse || WriteValueTcs.Task.IsFaulted)
                     await WriteValueTcs.Task.WithTimeoutInMs(30000);
             }
             finally
@@ -357,20 +359,25 @@ namespace Zalrevel.Ble
         private void UpdateIsListening()
         {
             var descriptor = BluetoothGattCharacteristic.GetDescriptor(Java.Util.UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
-            // Only the first byte is checked: non-zero means notify or indicate is on. An empty
-            // descriptor value would throw here.
-            IsListening = descriptor != null && descriptor.GetValue()?[0] != 0;
+            // Only the first byte is checked: non-zero means notify or indicate is on. A null or
+            // empty descriptor value means off.
+            IsListening = descriptor != null && descriptor.GetValue()?.FirstOrDefault() > 0;
         }
 
-        internal void OnCharacteristicRead(BluetoothGattCharacteristic bluetoothGattCharacteristic)
+        /// <summary>
+        /// A read or write the device answers with a failing status fails the pending request.
+        /// </summary>
+        internal void OnCharacteristicRead(BluetoothGattCharacteristic bluetoothGattCharacteristic, GattStatus status)
         {
             BluetoothGattCharacteristic = bluetoothGattCharacteristic;
+            if (status != GattStatus.Success) ReadValueTcs?.TrySetException(new Exception($"{status} ({(int)status})"));
             Value = BluetoothGattCharacteristic.GetValue() ?? Array.Empty<byte>();
             ReadValueTcs?.TrySetCompleted();
         }
-        internal void OnCharacteristicWrite(BluetoothGattCharacteristic bluetoothGattCharacteristic)
+        internal void OnCharacteristicWrite(BluetoothGattCharacteristic bluetoothGattCharacteristic, GattStatus status)
         {
             BluetoothGattCharacteristic = bluetoothGattCharacteristic;
+            if (status != GattStatus.Success) WriteValueTcs?.TrySetException(new Exception($"{status} ({(int)status})"));
             WriteValueTcs?.TrySetCompleted();
         }
         internal event EventHandler<byte[]> ValueNotified;

@@ -32,10 +32,10 @@ namespace Zalrevel.Ble.Specific
             => GetDevice(gatt, status)?.OnServicesDiscovered();
 
         public override void OnCharacteristicRead(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
-            => GetCharacteristic(gatt, characteristic, status)?.OnCharacteristicRead(characteristic);
+            => GetCharacteristic(gatt, characteristic, status)?.OnCharacteristicRead(characteristic, status);
 
         public override void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, GattStatus status)
-            => GetCharacteristic(gatt, characteristic, status)?.OnCharacteristicWrite(characteristic);
+            => GetCharacteristic(gatt, characteristic, status)?.OnCharacteristicWrite(characteristic, status);
 
         public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic)
             => GetCharacteristic(gatt, characteristic)?.OnCharacteristicChanged(characteristic);

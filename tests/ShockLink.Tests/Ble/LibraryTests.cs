@@ -118,6 +118,7 @@ namespace ShockLink.Tests.Ble
             var peripheral = New("5A:4C:00:00:04:01");
             var rhythm = peripheral.Add(ShockLinkServiceDefinition.Id, ShockLinkServiceDefinition.EcgRhythm, value: new[] { (byte)ShockLinkEcgRhythms.Vfa });
             var config = peripheral.Add(ShockLinkServiceDefinition.Id, ShockLinkServiceDefinition.Config, value: new byte[3]);
+            peripheral.Add(FeedbackServiceDefinition.Id, FeedbackServiceDefinition.PlaySound, GattProperty.WriteNoResponse);
             var device = await peripheral.ConnectAsync();
 
             Assert.Equal(ShockLinkEcgRhythms.Vfa, (await ShockLinkServiceDefinition.EcgRhythm.ReadAsync(device)).Rythms);
@@ -137,6 +138,16 @@ namespace ShockLink.Tests.Ble
             // A characteristic the device lacks: nothing is written, and reading it throws.
             Assert.False(await ShockLinkServiceDefinition.Scenario.WriteAsync(device, ScenarioEnum.Scenario1));
             await Assert.ThrowsAsync<InvalidOperationException>(() => ShockLinkServiceDefinition.Scenario.ReadAsync(device));
+
+            // A write the device refuses reports failure; once the link is lost, so do writes with and without response, and a read throws.
+            rhythm.OnWrite = bytes => false;
+            Assert.False(await ShockLinkServiceDefinition.EcgRhythm.WriteAsync(device, new ShockLinkEcgRhythm { Rythms = ShockLinkEcgRhythms.Vfa }));
+            var rhythmCharacteristic = await (await device.GetServiceOrDefaultAsync(ShockLinkServiceDefinition.Id)).GetCharacteristicOrDefaultAsync(rhythm.Uuid);
+            var soundCharacteristic = await (await device.GetServiceOrDefaultAsync(FeedbackServiceDefinition.Id)).GetCharacteristicOrDefaultAsync(FeedbackServiceDefinition.PlaySound.CharacteristicId);
+            peripheral.DropLink();
+            Assert.False(await rhythmCharacteristic.WriteValueAsync(new[] { (byte)ShockLinkEcgRhythms.Vfa }));
+            Assert.False(await soundCharacteristic.WriteValueAsync(new[] { (byte)Sound.Beep }));
+            await Assert.ThrowsAnyAsync<Exception>(() => rhythmCharacteristic.ReadValueAsync());
         }
 
         [Fact]
