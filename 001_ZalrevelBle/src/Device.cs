@@ -357,6 +357,7 @@ namespace Zalrevel.Ble
             }
             catch (Exception exc)
             {
+                success = false;
                 this.Error(exc, Trace.Connection);
                 ConnectionState = ConnectionState.Disconnected;
                 Scanner.Instance.Clean(this);

@@ -200,6 +200,20 @@ namespace ShockLink.Tests.Ble
             var withoutAuthentication = await New("5A:4C:00:00:07:02").ConnectAsync();
             await withoutAuthentication.AuthenticateIfNeededAsync();
             Assert.False(withoutAuthentication.IsAuthenticated);
+
+            // Authenticating during the connection, with a device that drops the link on the key: the connect fails.
+            var dropping = New("5A:4C:00:00:07:03");
+            dropping.Add(AuthenticationServiceDefinition.Id, AuthenticationServiceDefinition.AuthenticationStatus, GattProperty.Read, new[] { (byte)AuthenticationStatus.NotAuthenticated });
+            dropping.Add(AuthenticationServiceDefinition.Id, AuthenticationServiceDefinition.Authenticate, GattProperty.Write).OnWrite = bytes => { dropping.DropLink(); return true; };
+            Configuration.Instance.AuthenticationBehavior = AuthenticationBehavior.DuringConnection;
+            try
+            {
+                Assert.False(await (await dropping.AppearAsync()).ConnectAsync().WaitAsync(Timeout));
+            }
+            finally
+            {
+                Configuration.Instance.AuthenticationBehavior = AuthenticationBehavior.WhenNeeded;
+            }
         }
 
         [Fact]
