@@ -1165,22 +1165,31 @@ namespace Zalrevel.Ble
             if (DfuControlWriteTcs == null)
             {
                 DfuControlWriteTcs = new TaskCompletionSource<DfuControlResult>();
-                // Subscribed before writing, so a response that arrives right after the write is
-                // not missed.
-                await DfuSupplementalServiceDefinition.ControlResponse.SubscribeAsync(this, OnControlResponse);
-
-                var wasWritten = await WriteDfuControlObjectAsync(dfuObject);
-                if (wasWritten)
+                try
                 {
-                    // A disconnection completes the wait with OperationFailed instead of running
-                    // into the 10 s timeout.
-                    Disconnected += OnDisconnected;
-                    output = await DfuControlWriteTcs.Task.WithTimeoutInMs(10000);
-                }
+                    // Subscribed before writing, so a response that arrives right after the write is
+                    // not missed.
+                    await DfuSupplementalServiceDefinition.ControlResponse.SubscribeAsync(this, OnControlResponse);
 
-                this.Info($"Response = {output}", Trace.Maintenance);
-                await DfuSupplementalServiceDefinition.ControlResponse.UnsubscribeAsync(this, OnControlResponse);
-                DfuControlWriteTcs = null;
+                    var wasWritten = await WriteDfuControlObjectAsync(dfuObject);
+                    if (wasWritten)
+                    {
+                        // A disconnection completes the wait with OperationFailed instead of running
+                        // into the 10 s timeout.
+                        Disconnected += OnDisconnected;
+                        output = await DfuControlWriteTcs.Task.WithTimeoutInMs(10000);
+                    }
+                }
+                finally
+                {
+                    // Also after a timeout, so the next request starts afresh and a concurrent
+                    // caller is not left waiting.
+                    Disconnected -= OnDisconnected;
+                    this.Info($"Response = {output}", Trace.Maintenance);
+                    await DfuSupplementalServiceDefinition.ControlResponse.UnsubscribeAsync(this, OnControlResponse);
+                    DfuControlWriteTcs.TrySetResult(output);
+                    DfuControlWriteTcs = null;
+                }
             }
             else
             {
@@ -1202,7 +1211,8 @@ namespace Zalrevel.Ble
         }
 
         /// <summary>
-        /// Removes itself, so only the first disconnection is handled.
+        /// Removes itself, so only the first disconnection is handled; a request that ends
+        /// otherwise removes it too.
         /// </summary>
         private void OnDisconnected(object sender, EventArgs e)
         {

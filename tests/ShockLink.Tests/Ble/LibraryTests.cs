@@ -270,7 +270,12 @@ namespace ShockLink.Tests.Ble
             await cleaned.Task.WaitAsync(Timeout);
 
             device = await peripheral.ConnectAsync();
-            Assert.True(await device.ExitDfuModeAsync());
+            // A request the device leaves unanswered times out, and the next one is answered.
+            var control = peripheral.Characteristic(DfuSupplementalServiceDefinition.DfuControl.CharacteristicId);
+            var answer = control.OnWrite;
+            control.OnWrite = bytes => { control.OnWrite = answer; return true; };
+            await Assert.ThrowsAsync<TimeoutException>(() => device.ExitDfuModeAsync());
+            Assert.True(await device.ExitDfuModeAsync().WaitAsync(Timeout));
             Assert.Equal(new byte[] { 0 }, controlWrites.Last());
         }
 
