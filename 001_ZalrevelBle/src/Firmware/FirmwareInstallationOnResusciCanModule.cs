@@ -147,6 +147,8 @@ namespace Zalrevel.Ble.Firmware
             var scanner = Scanner.Instance;
             var device = await scanner.WaitForDeviceToAppearAsync(DeviceId, 10000);
             await device.ConnectAsync();
+            // DFU mode can be requested only once authenticated.
+            await device.AuthenticateIfNeededAsync();
 
             // Both packages are staged and both installations created up front, so the progress
             // handler can read both before either starts.

@@ -113,6 +113,12 @@ namespace ShockLink.Tests.Firmware
         {
             var peripheral = NewDfuDevice("5A:4C:00:00:25:01", ZalrevelDeviceType.ResusciAnneMk2, out var received);
             var controlWrites = peripheral.AddDfuControl();
+            // The device takes DFU control requests only once authenticated.
+            var status = peripheral.Add(AuthenticationServiceDefinition.Id, AuthenticationServiceDefinition.AuthenticationStatus, GattProperty.Read, new[] { (byte)AuthenticationStatus.NotAuthenticated });
+            peripheral.Add(AuthenticationServiceDefinition.Id, AuthenticationServiceDefinition.Authenticate, GattProperty.Write).OnWrite = bytes => { status.Value = new[] { (byte)AuthenticationStatus.Success }; return true; };
+            var control = peripheral.Characteristic(DfuSupplementalServiceDefinition.DfuControl.CharacteristicId);
+            var accept = control.OnWrite;
+            control.OnWrite = bytes => status.Value[0] == (byte)AuthenticationStatus.Success && accept(bytes);
             var device = await peripheral.ConnectAsync();
             var node = (CanModuleNodeId)3;
             var installation = new FirmwareInstallationOnResusciCanModule(device.Id, node, CanModuleApplicationId.Unknown, CanModuleCanLibId.Unknown, Package, Package);
