@@ -214,7 +214,10 @@ namespace Zalrevel.Ble
             => GetDeviceOrDefault(device => device.Id == id);
 
         public Device GetDeviceOrDefault(Func<Device, bool> filter)
-            => Devices.FirstOrDefault(filter);
+        {
+            // Locked, as the ticker thread removes idle devices.
+            lock (Devices) return Devices.FirstOrDefault(filter);
+        }
 
         /// <summary>
         /// With a filter the result is evaluated lazily over the live collection. Without one it is
@@ -227,7 +230,7 @@ namespace Zalrevel.Ble
                 return Devices.Where(filter);
             }
 
-            return Devices.ToList();
+            lock (Devices) return Devices.ToList();
         }
 
         #endregion
@@ -322,8 +325,11 @@ namespace Zalrevel.Ble
             }
 
             DeviceAppeared += OnAppeared;
-            // A timeout of -1 means wait with no limit. Any other value is in milliseconds.
-            return timeout == -1 ? tcs.Task : tcs.Task.WithTimeoutInMs(timeout);
+            // A timeout of -1 means wait with no limit. Any other value is in milliseconds; a wait
+            // that times out removes the handler too.
+            var task = timeout == -1 ? tcs.Task : tcs.Task.WithTimeoutInMs(timeout);
+            task.ContinueWith(_ => DeviceAppeared -= OnAppeared);
+            return task;
         }
 
         public Task<Device> WaitForDeviceToAppearAsync(Func<Device, bool> filter, int timeout = -1)
@@ -347,7 +353,9 @@ namespace Zalrevel.Ble
             }
 
             DeviceAppeared += OnAppeared;
-            return timeout == -1 ? tcs.Task : tcs.Task.WithTimeoutInMs(timeout);
+            var task = timeout == -1 ? tcs.Task : tcs.Task.WithTimeoutInMs(timeout);
+            task.ContinueWith(_ => DeviceAppeared -= OnAppeared);
+            return task;
         }
 
         #endregion
