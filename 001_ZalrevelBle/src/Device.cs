@@ -1279,12 +1279,13 @@ namespace Zalrevel.Ble
         public async Task ExploreServicesAsync(bool clearBeforeExploring = false, bool exploreCharacteristicsToo = false)
         {
             AddIsBusy("Exploring Services");
-            // Clearing happens before the semaphore is taken.
-            if (Services.Any() & clearBeforeExploring) await ClearServicesAsync();
 
             await _exploreServiceSemaphore.WaitAsync();
             try
             {
+                // Clearing happens inside the semaphore, so it never runs during another
+                // exploration.
+                if (Services.Any() & clearBeforeExploring) await ClearServicesAsync();
                 // Checked inside the semaphore, so a caller that waited behind another exploration
                 // does not explore again.
                 if (!Services.Any())
@@ -1357,7 +1358,7 @@ namespace Zalrevel.Ble
             catch (Exception exc)
             {
                 this.Error(exc, Trace.ServiceAndCharacteristicsExploration);
-                return null;
+                throw;
             }
         }
 

@@ -123,7 +123,7 @@ namespace Zalrevel.Ble
             // Identity is UUID plus InstanceId, so several instances of one service UUID stay
             // separate.
             bool AreRepresentingTheSameObject(BluetoothGattService native, Service shared) => native != null
-                                                                                             && shared.BluetoothGattService.Uuid == native.Uuid
+                                                                                             && shared.BluetoothGattService.Uuid.Equals(native.Uuid)
                                                                                              && shared.BluetoothGattService.InstanceId == native.InstanceId;
             ServicesExplorationTcs?.TrySetCompleted();
         }
@@ -192,6 +192,6 @@ namespace Zalrevel.Ble
         /// <summary>
         /// Uses the same UUID and InstanceId identity rule as OnServicesDiscovered.
         /// </summary>
-        public Service GetServiceOrDefault(BluetoothGattService native) => Services.SingleOrDefault(shared => native != null && shared.BluetoothGattService.Uuid == native.Uuid && shared.BluetoothGattService.InstanceId == native.InstanceId);
+        public Service GetServiceOrDefault(BluetoothGattService native) => Services.SingleOrDefault(shared => native != null && shared.BluetoothGattService.Uuid.Equals(native.Uuid) && shared.BluetoothGattService.InstanceId == native.InstanceId);
     }
 }

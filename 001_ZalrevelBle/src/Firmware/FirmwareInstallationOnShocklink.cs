@@ -109,6 +109,8 @@ namespace Zalrevel.Ble.Firmware
 			finally
 			{
 				Scanner.Instance.AdvertisementFilter = oldFilter;
+				// The handler goes also when no bootloader device showed up in time.
+				Scanner.Instance.DeviceAppeared -= SearchForDfuTargetDevice;
 			}
 
 			FirmwarePackageFileInfo = await AppFirmwarePackage.StageAsync();

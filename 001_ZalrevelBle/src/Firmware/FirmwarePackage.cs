@@ -56,7 +56,7 @@ namespace Zalrevel.Ble.Firmware
 
 			var resourceName = resourceNames.SingleOrDefault();
 
-			var stream = SourceAssembly.GetManifestResourceStream(resourceName);
+			using var stream = SourceAssembly.GetManifestResourceStream(resourceName);
 
 			var writePermissionGranted = false;
 			// With no permission handler registered, permission is treated as denied and nothing
