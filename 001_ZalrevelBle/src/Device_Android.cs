@@ -36,9 +36,9 @@ namespace Zalrevel.Ble
         #region Connection
 
         /// <summary>
-        /// Static, so one pending native connection is shared by every Device instance.
+        /// One per Device, so each device's pending native connection is its own.
         /// </summary>
-        private static TaskCompletionSource<bool> NativeConnectionTcs { get; set; }
+        private TaskCompletionSource<bool> NativeConnectionTcs { get; set; }
         protected async Task<bool> NativeConnectAsync()
         {
             if (NativeConnectionTcs == null || NativeConnectionTcs.Task.IsDone())
@@ -71,9 +71,9 @@ namespace Zalrevel.Ble
             return success;
         }
 
-        private static TaskCompletionSource<bool> NativeDisconnectionTcs { get; set; }
+        private TaskCompletionSource<bool> NativeDisconnectionTcs { get; set; }
         /// <summary>
-        /// Static like the connection source, so it is shared across devices.
+        /// One per Device like the connection source.
         /// </summary>
         protected async Task<bool> NativeDisconnectAsync()
         {
@@ -123,7 +123,7 @@ namespace Zalrevel.Ble
             // Identity is UUID plus InstanceId, so several instances of one service UUID stay
             // separate.
             bool AreRepresentingTheSameObject(BluetoothGattService native, Service shared) => native != null
-                                                                                             && shared.BluetoothGattService.Uuid == native.Uuid
+                                                                                             && shared.BluetoothGattService.Uuid.Equals(native.Uuid)
                                                                                              && shared.BluetoothGattService.InstanceId == native.InstanceId;
             ServicesExplorationTcs?.TrySetCompleted();
         }
@@ -192,6 +192,6 @@ namespace Zalrevel.Ble
         /// <summary>
         /// Uses the same UUID and InstanceId identity rule as OnServicesDiscovered.
         /// </summary>
-        public Service GetServiceOrDefault(BluetoothGattService native) => Services.SingleOrDefault(shared => native != null && shared.BluetoothGattService.Uuid == native.Uuid && shared.BluetoothGattService.InstanceId == native.InstanceId);
+        public Service GetServiceOrDefault(BluetoothGattService native) => Services.SingleOrDefault(shared => native != null && shared.BluetoothGattService.Uuid.Equals(native.Uuid) && shared.BluetoothGattService.InstanceId == native.InstanceId);
     }
 }

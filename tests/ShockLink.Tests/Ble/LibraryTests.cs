@@ -66,18 +66,25 @@ namespace ShockLink.Tests.Ble
         }
 
         [Fact]
-        public async Task AConnectToAPeripheralThatLeftRangeFailsAndTheNextConnectGoesThrough()
+        public async Task AConnectToAPeripheralThatLeftRangeFailsAndTheNextConnectsGoThroughEachOnItsOwnLink()
         {
             var gone = New("5A:4C:00:00:02:02");
             var goneDevice = await gone.AppearAsync();
-            var device = await New("5A:4C:00:00:02:03").AppearAsync();
+            var present = New("5A:4C:00:00:02:03");
+            var device = await present.AppearAsync();
+            var other = New("5A:4C:00:00:02:04");
+            var otherDevice = await other.AppearAsync();
             gone.LeaveRange();
             var original = Configuration.Instance.PreConnectionPingTimeout;
             Configuration.Instance.PreConnectionPingTimeout = 500;
             try
             {
                 Assert.False(await goneDevice.ConnectAsync().WaitAsync(Timeout));
-                Assert.True(await device.ConnectAsync().WaitAsync(Timeout));
+                // Two devices connecting, then disconnecting, at once.
+                Assert.Equal(new[] { true, true }, await Task.WhenAll(device.ConnectAsync(), otherDevice.ConnectAsync()).WaitAsync(Timeout));
+                Assert.True(present.IsConnected && other.IsConnected);
+                Assert.Equal(new[] { true, true }, await Task.WhenAll(device.DisconnectAsync(), otherDevice.DisconnectAsync()).WaitAsync(Timeout));
+                Assert.False(present.IsConnected || other.IsConnected);
             }
             finally
             {
@@ -111,6 +118,7 @@ namespace ShockLink.Tests.Ble
             var peripheral = New("5A:4C:00:00:04:01");
             var rhythm = peripheral.Add(ShockLinkServiceDefinition.Id, ShockLinkServiceDefinition.EcgRhythm, value: new[] { (byte)ShockLinkEcgRhythms.Vfa });
             var config = peripheral.Add(ShockLinkServiceDefinition.Id, ShockLinkServiceDefinition.Config, value: new byte[3]);
+            peripheral.Add(FeedbackServiceDefinition.Id, FeedbackServiceDefinition.PlaySound, GattProperty.WriteNoResponse);
             var device = await peripheral.ConnectAsync();
 
             Assert.Equal(ShockLinkEcgRhythms.Vfa, (await ShockLinkServiceDefinition.EcgRhythm.ReadAsync(device)).Rythms);
@@ -130,6 +138,16 @@ namespace ShockLink.Tests.Ble
             // A characteristic the device lacks: nothing is written, and reading it throws.
             Assert.False(await ShockLinkServiceDefinition.Scenario.WriteAsync(device, ScenarioEnum.Scenario1));
             await Assert.ThrowsAsync<InvalidOperationException>(() => ShockLinkServiceDefinition.Scenario.ReadAsync(device));
+
+            // A write the device refuses reports failure; once the link is lost, so do writes with and without response, and a read throws.
+            rhythm.OnWrite = bytes => false;
+            Assert.False(await ShockLinkServiceDefinition.EcgRhythm.WriteAsync(device, new ShockLinkEcgRhythm { Rythms = ShockLinkEcgRhythms.Vfa }));
+            var rhythmCharacteristic = await (await device.GetServiceOrDefaultAsync(ShockLinkServiceDefinition.Id)).GetCharacteristicOrDefaultAsync(rhythm.Uuid);
+            var soundCharacteristic = await (await device.GetServiceOrDefaultAsync(FeedbackServiceDefinition.Id)).GetCharacteristicOrDefaultAsync(FeedbackServiceDefinition.PlaySound.CharacteristicId);
+            peripheral.DropLink();
+            Assert.False(await rhythmCharacteristic.WriteValueAsync(new[] { (byte)ShockLinkEcgRhythms.Vfa }));
+            Assert.False(await soundCharacteristic.WriteValueAsync(new[] { (byte)Sound.Beep }));
+            await Assert.ThrowsAnyAsync<Exception>(() => rhythmCharacteristic.ReadValueAsync());
         }
 
         [Fact]
@@ -182,6 +200,20 @@ namespace ShockLink.Tests.Ble
             var withoutAuthentication = await New("5A:4C:00:00:07:02").ConnectAsync();
             await withoutAuthentication.AuthenticateIfNeededAsync();
             Assert.False(withoutAuthentication.IsAuthenticated);
+
+            // Authenticating during the connection, with a device that drops the link on the key: the connect fails.
+            var dropping = New("5A:4C:00:00:07:03");
+            dropping.Add(AuthenticationServiceDefinition.Id, AuthenticationServiceDefinition.AuthenticationStatus, GattProperty.Read, new[] { (byte)AuthenticationStatus.NotAuthenticated });
+            dropping.Add(AuthenticationServiceDefinition.Id, AuthenticationServiceDefinition.Authenticate, GattProperty.Write).OnWrite = bytes => { dropping.DropLink(); return true; };
+            Configuration.Instance.AuthenticationBehavior = AuthenticationBehavior.DuringConnection;
+            try
+            {
+                Assert.False(await (await dropping.AppearAsync()).ConnectAsync().WaitAsync(Timeout));
+            }
+            finally
+            {
+                Configuration.Instance.AuthenticationBehavior = AuthenticationBehavior.WhenNeeded;
+            }
         }
 
         [Fact]
@@ -238,7 +270,12 @@ namespace ShockLink.Tests.Ble
             await cleaned.Task.WaitAsync(Timeout);
 
             device = await peripheral.ConnectAsync();
-            Assert.True(await device.ExitDfuModeAsync());
+            // A request the device leaves unanswered times out, and the next one is answered.
+            var control = peripheral.Characteristic(DfuSupplementalServiceDefinition.DfuControl.CharacteristicId);
+            var answer = control.OnWrite;
+            control.OnWrite = bytes => { control.OnWrite = answer; return true; };
+            await Assert.ThrowsAsync<TimeoutException>(() => device.ExitDfuModeAsync());
+            Assert.True(await device.ExitDfuModeAsync().WaitAsync(Timeout));
             Assert.Equal(new byte[] { 0 }, controlWrites.Last());
         }
 
