@@ -180,15 +180,26 @@ namespace ShockLink.Tests.AppJobs
 
             Tap(about.EditNameClickCommand, "Trainer 2");
             await Until(() => Simulated.Name == "Trainer 2");
+
+            // A lost link leads to the list; the back button from there reaches the menu, which with no ShockLink goes on to the list.
+            Simulated.DropLink();
+            await At<ConnectionPage, ConnectionPageViewModel>();
+            Back();
+            await Until(() => CurrentPage is ConnectionPage && !CurrentPage.Navigation.NavigationStack.Any(page => page is MenuPage || page is ControlPage));
         }
 
         [Fact]
         public async Task SettingsSavesThePadsThresholdToTheShockLink()
         {
-            Tap((await ToControlAsync()).OnTopBarMenuClick);
+            var control = await ToControlAsync();
+            Simulated.SendBatteryVoltage(3900);
+            await Until(() => control.BatteryVoltageLevel == 3.9);
+            Tap(control.OnTopBarMenuClick);
             Tap((await At<MenuPage, MenuPageViewModel>()).SettingsButtonCommand);
             var settings = await At<SettingsPage, BaseViewModel>();
             Assert.Equal("SettingsPageViewModel", settings.GetType().Name);
+            // The battery voltage the menu passes on shows at once.
+            Assert.Equal(3.9, settings.GetType().GetProperty(nameof(control.BatteryVoltageLevel)).GetValue(settings));
 
             Do(() => CurrentPage.FindByName<RangeSlider>("PadsThresholdSlider").UpperValue = 0.45);
             Tap(Command(settings, "SaveButtonCommand"));

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Android.App;
 using Android.Bluetooth;
 using ShockLinkApp.Android;
+using ShockLinkApp.Pages.Base;
 using ShockLinkApp.Pages.ConnectionPage;
 using ShockLinkApp.Pages.ControlPage;
 using ShockLinkApp.Pages.HomePage;
@@ -90,6 +92,10 @@ namespace ShockLink.Tests.AppJobs
         public static void Do(Action action) => AndroidSystem.RunOnMainThread(action);
 
         public static void Tap(ICommand command, object parameter = null) => Do(() => command.Execute(parameter));
+
+        /// <summary>The phone's back button, which Prism turns into going back from the page on top.</summary>
+        public static void Back() => Do(() => ((Prism.Navigation.INavigationService)typeof(BaseViewModel)
+            .GetProperty("NavigationService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(CurrentPage.BindingContext)).GoBackAsync());
 
         /// <summary>The control page's button of that rhythm or scenario, or of that name or text.</summary>
         public static ShockLinkImageButton Button(object what) => OnMain(() => Tree(CurrentPage).OfType<ShockLinkImageButton>().First(button =>

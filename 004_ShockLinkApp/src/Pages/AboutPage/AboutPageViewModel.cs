@@ -222,6 +222,12 @@ namespace ShockLinkApp.Pages.AboutPage
                 TotalShocks = (int) parameters[NavigationParameterNumberOfShocks];
             }
 
+            // Kept only to be passed back to the menu page in OnNavigatedFrom.
+            if (parameters?[MenuPage.MenuPageViewModel.NavigationParameterLastShockValue] != null)
+            {
+                _lastShockValue = (ushort) parameters[MenuPage.MenuPageViewModel.NavigationParameterLastShockValue];
+            }
+
             // Example: version 1.2 with build 34 gives "1.2(34)".
             AppVersion = VersionTracking.CurrentVersion + "(" + VersionTracking.CurrentBuild + ")";
 

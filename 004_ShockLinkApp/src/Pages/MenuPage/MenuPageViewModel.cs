@@ -234,6 +234,7 @@ namespace ShockLinkApp.Pages.MenuPage
                 navigationParameters.Add(AboutPageViewModel.NavigationParameterNumberOfShocks, TotalShocks);
                 navigationParameters.Add(AboutPageViewModel.NavigationParameterBatteryVoltageLevel, BatteryVoltageLevel);
                 navigationParameters.Add(AboutPageViewModel.NavigationParameterInternalVoltageLevel, InternalVoltageLevel);
+                navigationParameters.Add(NavigationParameterLastShockValue, _lastShockValue);
                 // Not awaited, so a failed navigation result is not seen by the catch below; only
                 // exceptions thrown before the first await are caught.
                 NavigationService.NavigateAsync("AboutPage", navigationParameters);
@@ -273,10 +274,9 @@ namespace ShockLinkApp.Pages.MenuPage
             base.OnNavigatedTo(parameters);
             try
             {
-                // The device-type test runs first and also catches a null device, since a
-                // null-conditional comparison with a non-null enum value is true; the later null
-                // branch is then never reached when the device is null.
-                if (App.SelectedShockLinkDevice?.DeviceType != Zalrevel.Ble.Constants.Enums.ZalrevelDeviceType.ShockLink)
+                // The device-type test leaves a null device to the null branch below, which goes
+                // back to the connection page.
+                if (App.SelectedShockLinkDevice != null && App.SelectedShockLinkDevice.DeviceType != Zalrevel.Ble.Constants.Enums.ZalrevelDeviceType.ShockLink)
                 {
                     Console.WriteLine("SL is NULL (TYPE NOT SL)");
                     return;

@@ -171,18 +171,6 @@ namespace ShockLinkApp.Pages.SettingsPage
             // longer shown.
             App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
 
-            // Both voltages must be present; otherwise the previous values are kept and the
-            // battery level is derived from them.
-            if (parameters != null && parameters[NavigationParameterBatteryVoltageLevel] != null && parameters[NavigationParameterInternalVoltageLevel] != null)
-            {
-                BatteryVoltageLevel = (double)parameters[NavigationParameterBatteryVoltageLevel];
-                InternalVoltageLevel = (double)parameters[NavigationParameterInternalVoltageLevel];
-            }
-
-            // Runs even when no voltage was passed, so the level follows whatever voltage is
-            // currently held.
-            BatteryLevel = (BatteryLevel)BatteryVoltageToBatteryEnumConverter.Convert(BatteryVoltageLevel);
-
             base.OnNavigatedFrom(parameters);
         }
 
@@ -222,6 +210,18 @@ namespace ShockLinkApp.Pages.SettingsPage
             // Inverse of the save scaling: a stored threshold of 45 shows as a slider value of
             // 0.45, so the slider works in hundredths of the stored byte value.
             SliderValue = ControlPageViewModel.PadsThresholdValue / 100.0;
+
+            // Both voltages must be present; otherwise the previous values are kept and the
+            // battery level is derived from them.
+            if (parameters != null && parameters[NavigationParameterBatteryVoltageLevel] != null && parameters[NavigationParameterInternalVoltageLevel] != null)
+            {
+                BatteryVoltageLevel = (double)parameters[NavigationParameterBatteryVoltageLevel];
+                InternalVoltageLevel = (double)parameters[NavigationParameterInternalVoltageLevel];
+            }
+
+            // Runs even when no voltage was passed, so the level follows whatever voltage is
+            // currently held.
+            BatteryLevel = (BatteryLevel)BatteryVoltageToBatteryEnumConverter.Convert(BatteryVoltageLevel);
         }
     }
 }
