@@ -235,11 +235,12 @@ namespace ShockLinkApp.Pages.AboutPage
             base.OnNavigatedTo(parameters);
         }
 
-        public override async void OnNavigatedFrom(INavigationParameters parameters)
+        public override void OnNavigatedFrom(INavigationParameters parameters)
         {
+            // Without a device, OnNavigatedTo or the lost link has already alerted and gone to the
+            // connection page (as the menu page does when shown), so leaving shows no second alert.
             if (App.SelectedShockLinkDevice == null)
             {
-                await OnErrorAlertUserGoBack("There was an issue with the ShockLink Device, please reconnect", true);
                 return;
             }
             // Passes the shock count and last shock value back to the menu page through the

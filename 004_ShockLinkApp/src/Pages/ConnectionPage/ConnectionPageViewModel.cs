@@ -52,7 +52,7 @@ namespace ShockLinkApp.Pages.ConnectionPage
             if (!shouldGoBack)
                 return;
             
-            if (App.SelectedShockLinkDevice.IsConnected)
+            if (App.SelectedShockLinkDevice != null && App.SelectedShockLinkDevice.IsConnected)
                 await App.SelectedShockLinkDevice.DisconnectAsync();
 
             await NavigationService.GoBackAsync();
@@ -151,8 +151,8 @@ namespace ShockLinkApp.Pages.ConnectionPage
 
         private void OnContinueButtonClick()
         {
-            // NavigateToControlPage is async void and is not awaited, so the flag is reset right
-            // away and guards only against re-entry during this synchronous call.
+            // NavigateToControlPage is async void and is not awaited; it resets the flag once the
+            // navigation is done, so a second tap during its delay is ignored.
             if (_isContinueClicked)
             {
                 return;
@@ -160,8 +160,6 @@ namespace ShockLinkApp.Pages.ConnectionPage
             _isContinueClicked = true;
 
             NavigateToControlPage();
-
-            _isContinueClicked = false;
         }
                
 
@@ -235,8 +233,8 @@ namespace ShockLinkApp.Pages.ConnectionPage
                         if (App.SelectedShockLinkDevice.IsConnected)//If it is already connected, just show continue button
                         { 
                             IsContinueButtonVisible = true;
-                            _isConnectionClicked = false;
                         }
+                        _isConnectionClicked = false;
                         return;
                     }
                     else
@@ -254,6 +252,7 @@ namespace ShockLinkApp.Pages.ConnectionPage
                             Logger.Error(ex);
                             Crashes.TrackError(ex);
                             OnErrorAlertUserGoBack("There was an issue disconnecting from the previous device", false);
+                            _isConnectionClicked = false;
                             return;
                         }
                     }
@@ -335,8 +334,13 @@ namespace ShockLinkApp.Pages.ConnectionPage
                 }
 
                 OnErrorAlertUserGoBack("There was an error reading the firmware information", false);
-                // Selection is cleared without disconnecting, so the device may stay connected but
-                // unselected.
+                // Disconnected before the selection is cleared, as above, so no unselected device
+                // stays connected.
+                if (App.SelectedShockLinkDevice != null &&
+                    App.SelectedShockLinkDevice.IsConnected)
+                {
+                    await App.SelectedShockLinkDevice.DisconnectAsync();
+                }
                 App.SelectedShockLinkDevice = null;
                 _isConnectionClicked = false;
                 return;
@@ -372,8 +376,11 @@ namespace ShockLinkApp.Pages.ConnectionPage
                 await Task.Delay(500);
                 OnCollectionChanged(); //Update a last time if possible
                 NavigationParameters par = new NavigationParameters();
-                await _NavigationService.NavigateAsync("ControlPage", par);
+                var result = await _NavigationService.NavigateAsync("ControlPage", par);
+                if (!result.Success)
+                    throw result.Exception;
                 _isConnectionClicked = false;
+                _isContinueClicked = false;
             }
             catch (Exception err)
             {
@@ -382,14 +389,16 @@ namespace ShockLinkApp.Pages.ConnectionPage
                 OnErrorAlertUserGoBack("There was an Error navigating to Control Page, please Restart the application", true);
             }
         }
-        private void NavigateToFirmwareUpdatePage()
+        private async void NavigateToFirmwareUpdatePage()
         {
             try
             {
                 NavigationParameters par = new NavigationParameters();
-                // The relative "../" path replaces this page instead of pushing on top of it. The
-                // task is not awaited, so only synchronous failures reach the catch.
-                _NavigationService.NavigateAsync("../FirmwareUpdatePage", par);
+                // The relative "../" path replaces this page instead of pushing on top of it. A
+                // failed navigation reports through the result, so it is rethrown to the catch.
+                var result = await _NavigationService.NavigateAsync("../FirmwareUpdatePage", par);
+                if (!result.Success)
+                    throw result.Exception;
             }
             catch (Exception err)
             {

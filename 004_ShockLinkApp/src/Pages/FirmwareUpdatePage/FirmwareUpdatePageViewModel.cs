@@ -213,8 +213,8 @@ namespace ShockLinkApp.Pages.FirmwareUpdatePage
 
             if (App.SelectedShockLinkDevice != null)
             {
-                // Subscribed on each visit and never removed here, so repeat visits add more
-                // handlers to the same device.
+                // Subscribed on each visit and removed in OnNavigatedFrom, so each visit holds
+                // only one handler.
                 App.SelectedShockLinkDevice.UnexpectedDisconnection += OnDeviceDisconnected;
             }
 
@@ -322,8 +322,13 @@ namespace ShockLinkApp.Pages.FirmwareUpdatePage
 
         public override async void OnNavigatedFrom(INavigationParameters parameters)
         {
-            // Turned off on every navigation away, whatever the mode.
+            // The filter and the disconnect handler are turned off on every navigation away,
+            // whatever the mode.
             Scanner.Instance.SetZalrevelAdvertisementFilter(false);
+            if (App.SelectedShockLinkDevice != null)
+            {
+                App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
+            }
             // Everything below runs only when the user goes back; forward navigation leaves the
             // device and installation untouched.
             if (parameters.GetNavigationMode() != NavigationMode.Back)
@@ -347,6 +352,12 @@ namespace ShockLinkApp.Pages.FirmwareUpdatePage
                 {
                     await App.SelectedShockLinkDevice.DisconnectAsync();
                 }
+            }
+            // With no installation, before an update or after a failed one, the device is
+            // disconnected all the same.
+            else if (App.SelectedShockLinkDevice != null && App.SelectedShockLinkDevice.IsConnected)
+            {
+                await App.SelectedShockLinkDevice.DisconnectAsync();
             }
 
             FirmwareInstallation = null;

@@ -177,7 +177,7 @@ namespace ShockLinkApp.Pages.SettingsPage
         /// <summary>
         /// Invoked when Save Button is clicked.
         /// </summary>
-        private void OnSaveClicked(object obj)
+        private async void OnSaveClicked(object obj)
         {
             var configSetting = new ShockLinkConfig
             {
@@ -185,9 +185,19 @@ namespace ShockLinkApp.Pages.SettingsPage
                 Value = (SliderValue * 100).ToByte(),
             };
 
-            // The write is not awaited, so the shared threshold is updated and navigation starts
-            // before the device has confirmed the new value.
-            ShockLinkServiceDefinition.Config.WriteAsync(App.SelectedShockLinkDevice, configSetting, true);
+            // The shared threshold is updated and navigation starts only once the device has
+            // confirmed the new value; a failed write keeps the user here.
+            try
+            {
+                await ShockLinkServiceDefinition.Config.WriteAsync(App.SelectedShockLinkDevice, configSetting, true);
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e);
+                Crashes.TrackError(e);
+                OnErrorAlertUserGoBack("There was an issue saving the pads threshold, please try again.", false);
+                return;
+            }
             // The control page reads this shared value, and this page reads it on entry, so it
             // must be set here to stay in step with what was written.
             ControlPageViewModel.PadsThresholdValue = configSetting.Value;
