@@ -204,7 +204,12 @@ namespace ShockLink.Tests.AppJobs
             Do(() => CurrentPage.FindByName<RangeSlider>("PadsThresholdSlider").UpperValue = 0.45);
             Tap(Command(settings, "SaveButtonCommand"));
             await Until(() => Simulated.PadsThreshold == 45);
-            await At<MenuPage, MenuPageViewModel>();
+
+            // A lost link on the settings page leads to the list, which searches again.
+            Tap((await At<MenuPage, MenuPageViewModel>()).SettingsButtonCommand);
+            await At<SettingsPage, BaseViewModel>();
+            Simulated.DropLink();
+            await Until(() => CurrentPage.BindingContext is ConnectionPageViewModel { AnimateIndicator: true });
         }
 
         [Fact]

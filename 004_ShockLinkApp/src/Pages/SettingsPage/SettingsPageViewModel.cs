@@ -168,8 +168,11 @@ namespace ShockLinkApp.Pages.SettingsPage
         public override void OnNavigatedFrom(INavigationParameters parameters)
         {
             // Unsubscribes so a later disconnection does not raise an alert from a page that is no
-            // longer shown.
-            App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
+            // longer shown. The device is already null when the link was lost.
+            if (App.SelectedShockLinkDevice != null)
+            {
+                App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
+            }
 
             base.OnNavigatedFrom(parameters);
         }
