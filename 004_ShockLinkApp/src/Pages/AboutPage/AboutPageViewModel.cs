@@ -222,6 +222,12 @@ namespace ShockLinkApp.Pages.AboutPage
                 TotalShocks = (int) parameters[NavigationParameterNumberOfShocks];
             }
 
+            // Kept only to be passed back to the menu page in OnNavigatedFrom.
+            if (parameters?[MenuPage.MenuPageViewModel.NavigationParameterLastShockValue] != null)
+            {
+                _lastShockValue = (ushort) parameters[MenuPage.MenuPageViewModel.NavigationParameterLastShockValue];
+            }
+
             // Example: version 1.2 with build 34 gives "1.2(34)".
             AppVersion = VersionTracking.CurrentVersion + "(" + VersionTracking.CurrentBuild + ")";
 
@@ -229,11 +235,12 @@ namespace ShockLinkApp.Pages.AboutPage
             base.OnNavigatedTo(parameters);
         }
 
-        public override async void OnNavigatedFrom(INavigationParameters parameters)
+        public override void OnNavigatedFrom(INavigationParameters parameters)
         {
+            // Without a device, OnNavigatedTo or the lost link has already alerted and gone to the
+            // connection page (as the menu page does when shown), so leaving shows no second alert.
             if (App.SelectedShockLinkDevice == null)
             {
-                await OnErrorAlertUserGoBack("There was an issue with the ShockLink Device, please reconnect", true);
                 return;
             }
             // Passes the shock count and last shock value back to the menu page through the

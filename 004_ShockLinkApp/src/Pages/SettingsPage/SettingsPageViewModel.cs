@@ -168,20 +168,11 @@ namespace ShockLinkApp.Pages.SettingsPage
         public override void OnNavigatedFrom(INavigationParameters parameters)
         {
             // Unsubscribes so a later disconnection does not raise an alert from a page that is no
-            // longer shown.
-            App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
-
-            // Both voltages must be present; otherwise the previous values are kept and the
-            // battery level is derived from them.
-            if (parameters != null && parameters[NavigationParameterBatteryVoltageLevel] != null && parameters[NavigationParameterInternalVoltageLevel] != null)
+            // longer shown. The device is already null when the link was lost.
+            if (App.SelectedShockLinkDevice != null)
             {
-                BatteryVoltageLevel = (double)parameters[NavigationParameterBatteryVoltageLevel];
-                InternalVoltageLevel = (double)parameters[NavigationParameterInternalVoltageLevel];
+                App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
             }
-
-            // Runs even when no voltage was passed, so the level follows whatever voltage is
-            // currently held.
-            BatteryLevel = (BatteryLevel)BatteryVoltageToBatteryEnumConverter.Convert(BatteryVoltageLevel);
 
             base.OnNavigatedFrom(parameters);
         }
@@ -189,7 +180,7 @@ namespace ShockLinkApp.Pages.SettingsPage
         /// <summary>
         /// Invoked when Save Button is clicked.
         /// </summary>
-        private void OnSaveClicked(object obj)
+        private async void OnSaveClicked(object obj)
         {
             var configSetting = new ShockLinkConfig
             {
@@ -197,9 +188,19 @@ namespace ShockLinkApp.Pages.SettingsPage
                 Value = (SliderValue * 100).ToByte(),
             };
 
-            // The write is not awaited, so the shared threshold is updated and navigation starts
-            // before the device has confirmed the new value.
-            ShockLinkServiceDefinition.Config.WriteAsync(App.SelectedShockLinkDevice, configSetting, true);
+            // The shared threshold is updated and navigation starts only once the device has
+            // confirmed the new value; a failed write keeps the user here.
+            try
+            {
+                await ShockLinkServiceDefinition.Config.WriteAsync(App.SelectedShockLinkDevice, configSetting, true);
+            }
+            catch (Exception e)
+            {
+                Logger.Error(e);
+                Crashes.TrackError(e);
+                OnErrorAlertUserGoBack("There was an issue saving the pads threshold, please try again.", false);
+                return;
+            }
             // The control page reads this shared value, and this page reads it on entry, so it
             // must be set here to stay in step with what was written.
             ControlPageViewModel.PadsThresholdValue = configSetting.Value;
@@ -222,6 +223,18 @@ namespace ShockLinkApp.Pages.SettingsPage
             // Inverse of the save scaling: a stored threshold of 45 shows as a slider value of
             // 0.45, so the slider works in hundredths of the stored byte value.
             SliderValue = ControlPageViewModel.PadsThresholdValue / 100.0;
+
+            // Both voltages must be present; otherwise the previous values are kept and the
+            // battery level is derived from them.
+            if (parameters != null && parameters[NavigationParameterBatteryVoltageLevel] != null && parameters[NavigationParameterInternalVoltageLevel] != null)
+            {
+                BatteryVoltageLevel = (double)parameters[NavigationParameterBatteryVoltageLevel];
+                InternalVoltageLevel = (double)parameters[NavigationParameterInternalVoltageLevel];
+            }
+
+            // Runs even when no voltage was passed, so the level follows whatever voltage is
+            // currently held.
+            BatteryLevel = (BatteryLevel)BatteryVoltageToBatteryEnumConverter.Convert(BatteryVoltageLevel);
         }
     }
 }
