@@ -37,7 +37,14 @@ namespace ShockLink.Tests.AppJobs
 
             // Back from the phone's settings, the page asks again and the user allows.
             Do(() => { CurrentPage.SendDisappearing(); CurrentPage.SendAppearing(); });
-            await Until(() => home.PermissionStatus == PermissionStatus.Granted);
+            await Until(() => home.PermissionStatus == PermissionStatus.Granted && !home.IsInfoTextVisible);
+
+            // Refused again, then allowed in the phone's settings: back on the page, the hint goes.
+            home = await LaunchAsync(alertAnswers: false);
+            await Until(() => home.IsInfoTextVisible);
+            await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+            Do(() => { CurrentPage.SendDisappearing(); CurrentPage.SendAppearing(); });
+            await Until(() => !home.IsInfoTextVisible);
         }
 
         [Fact]

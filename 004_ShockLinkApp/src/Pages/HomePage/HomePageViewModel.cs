@@ -90,11 +90,8 @@ namespace ShockLinkApp.Pages.HomePage
             }
 
             // This also covers a refused request, so the settings hint stays visible until
-            // permission is granted.
-            if (PermissionStatus != PermissionStatus.Granted)
-            {
-                IsInfoTextVisible = true;
-            }
+            // permission is granted, and goes once it is.
+            IsInfoTextVisible = PermissionStatus != PermissionStatus.Granted;
 
             // Independent of the permission result, the location settings page opens whenever
             // location services are off.
@@ -161,8 +158,10 @@ namespace ShockLinkApp.Pages.HomePage
 
                     break;
 
-                case PermissionStatus.Unknown:
                 case PermissionStatus.Granted:
+                    IsInfoTextVisible = false;
+                    break;
+                case PermissionStatus.Unknown:
                 case PermissionStatus.Restricted:
                     break;
 
