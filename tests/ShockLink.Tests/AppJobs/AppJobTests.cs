@@ -34,6 +34,8 @@ namespace ShockLink.Tests.AppJobs
             await Until(() => home.IsInfoTextVisible);
             Assert.True(HasAlert("Permission Needed"));
             Assert.Equal(PermissionStatus.Denied, home.PermissionStatus);
+            var topBar = OnMain(() => CurrentPage.FindByName<TopBar>("TopBar"));
+            Assert.False(OnMain(() => topBar.FindByName<StackLayout>("MenuButtonArea").IsVisible || topBar.FindByName<StackLayout>("BatteryButtonArea").IsVisible));
 
             // Back from the phone's settings, the page asks again and the user allows.
             Do(() => { CurrentPage.SendDisappearing(); CurrentPage.SendAppearing(); });

@@ -9,28 +9,27 @@ namespace ShockLinkApp.Views.CustomControls
     {
         /// <summary>
         /// Bindable properties for the bar. Bindings set them through SetValue and bypass the CLR
-        /// setters, so only PageTitle, MenuIcon and BatteryIcon reach the child views from a
-        /// binding via their change callbacks.
+        /// setters, so PageTitle, MenuIcon, BatteryIcon and the Enable properties reach the child
+        /// views from a binding via their change callbacks.
         /// </summary>
         public static readonly BindableProperty MenuClickCommandProperty =
             BindableProperty.Create("MenuClickCommand", typeof(ICommand), typeof(TopBar), null, BindingMode.OneWay);
         public static readonly BindableProperty BatteryClickCommandProperty =
             BindableProperty.Create("BatteryClickCommand", typeof(ICommand), typeof(TopBar), null, BindingMode.OneWay);
         /// <summary>
-        /// EnableBattery, EnableTitle and EnableMenu have no change callback, so a binding or style
-        /// changes the stored value but not the visibility of BatteryButtonArea, Title or
-        /// MenuButtonArea.
+        /// EnableBattery, EnableTitle and EnableMenu show or hide BatteryButtonArea, Title and
+        /// MenuButtonArea through their change callbacks, so XAML, a binding or a style reaches them.
         /// </summary>
         public static readonly BindableProperty EnableBatteryProperty =
-            BindableProperty.Create("EnableBattery", typeof(bool), typeof(TopBar), true);
+            BindableProperty.Create("EnableBattery", typeof(bool), typeof(TopBar), true, propertyChanged: (bindable, oldvalue, newvalue) => ((TopBar)bindable).BatteryButtonArea.IsVisible = (bool)newvalue);
         public static readonly BindableProperty MenuIconProperty =
             BindableProperty.Create("MenuIcon", typeof(ImageSource), typeof(TopBar), null, BindingMode.OneWay, null, OnMenuIconChanged);
         public static readonly BindableProperty BatteryIconProperty =
             BindableProperty.Create("BatteryIcon", typeof(ImageSource), typeof(TopBar), null, BindingMode.OneWay, null, OnBatteryIconChanged);
         public static readonly BindableProperty EnableTitleProperty =
-            BindableProperty.Create("EnableTitle", typeof(bool), typeof(TopBar), true);
+            BindableProperty.Create("EnableTitle", typeof(bool), typeof(TopBar), true, propertyChanged: (bindable, oldvalue, newvalue) => ((TopBar)bindable).Title.IsVisible = (bool)newvalue);
         public static readonly BindableProperty EnableMenuProperty =
-            BindableProperty.Create("EnableMenu", typeof(bool), typeof(TopBar), true);
+            BindableProperty.Create("EnableMenu", typeof(bool), typeof(TopBar), true, propertyChanged: (bindable, oldvalue, newvalue) => ((TopBar)bindable).MenuButtonArea.IsVisible = (bool)newvalue);
         /// <summary>
         /// Defaults to "ShockLink" and is two-way, so a binding source receives that default if
         /// nothing sets the title first.
