@@ -18,7 +18,7 @@ namespace ShockLinkApp.ViewUtils
         private Comparison<GroupOfItems<TKey, TItem>> GroupReorderingFunction { get; }
         
         //eliminates overhead of writing in checks for every case
-        private Func<GroupOfItems<TKey, TItem>, string> ToStringFunction { get; } = (items) => items.ToString();
+        private Func<GroupOfItems<TKey, TItem>, string> ToStringFunction { get; } = (items) => items.Key?.ToString();
         /// <summary>
         /// Defaults let callers pass only the functions they need; by default every item falls into
         /// the default key and items match by reference.

@@ -64,6 +64,11 @@ namespace ShockLink.Tests.App
                 list.Update(new List<Item> { new Item { Id = 2 }, new Item { Id = 3 } }));
             Assert.Equal(new[] { "Available" }, list.Select(g => g.KeyAsString));
             Assert.Equal(new[] { 2, 3 }, list[0].Select(i => i.Id));
+
+            // Without functions, every item falls in the default group, which reads as its key.
+            var plain = new GroupedListOfItems<bool, Item>();
+            AndroidSystem.RunOnMainThread(() => plain.Update(new List<Item> { new Item() }));
+            Assert.Equal("False", plain.Single().KeyAsString);
         }
 
         [Fact]
