@@ -94,6 +94,13 @@ namespace ShockLink.Tests.AppJobs
             await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.Vtach && control.CurrentRhythm == ShockLinkEcgRhythms.Vtach);
             Click(ScenarioEnum.Scenario1);
             await Until(() => Simulated.Scenario == ScenarioEnum.Scenario1 && control.CurrentScenario == ScenarioEnum.Scenario1);
+            // A tap on the running scenario stops it, and another starts it again.
+            foreach (var scenario in new[] { ScenarioEnum.None, ScenarioEnum.Scenario1 })
+            {
+                await Task.Delay(300);
+                Click(ScenarioEnum.Scenario1);
+                await Until(() => Simulated.Scenario == scenario && control.CurrentScenario == scenario);
+            }
             // Each choice reaches the device, and a second tap, once the device has echoed the first, takes it back.
             async Task TapTwice(string button, Func<bool> on, Func<bool> off)
             {

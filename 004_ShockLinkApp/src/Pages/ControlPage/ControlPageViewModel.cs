@@ -330,10 +330,9 @@ namespace ShockLinkApp.Pages.ControlPage
             }
             _isWritingScenario = true;
 
-            // Only one scenario button is kept selected. The previous one is cleared before the
-            // clicked one becomes current, so clicking the same selected button clears it and then
-            // selects and writes it again instead of turning it off.
-            if (CurrentScenarioButton != null
+            // Only one scenario button is kept selected. Another selected one is cleared before the
+            // clicked one becomes current; clicking the selected button itself turns it off below.
+            if (CurrentScenarioButton != null && CurrentScenarioButton != obj
                 && CurrentScenarioButton.Selected)
             {
                 CurrentScenarioButton.Selected = false;
