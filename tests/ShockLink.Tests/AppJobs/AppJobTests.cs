@@ -153,6 +153,15 @@ namespace ShockLink.Tests.AppJobs
             Simulated.DeliverShock(150);
             Simulated.SendBatteryVoltage(3800);
             await Until(() => control.ShockDelivered == 1 && control.BatteryVoltageLevel == 3.8);
+
+            // After a visit to the menu, a lost link is still reported, once.
+            var pads = control.PadsStatus;
+            Tap(control.OnTopBarMenuClick);
+            Tap((await At<MenuPage, MenuPageViewModel>()).MenuButtonClick);
+            await Until(() => CurrentPage is ControlPage && control.PadsStatus != pads);
+            Simulated.DropLink();
+            await At<ConnectionPage, ConnectionPageViewModel>();
+            Assert.Equal(2, Forms.Alerts.Count(alert => alert.Title == "Error"));
         }
 
         [Fact]

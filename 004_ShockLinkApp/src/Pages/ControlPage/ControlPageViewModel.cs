@@ -820,9 +820,9 @@ namespace ShockLinkApp.Pages.ControlPage
             }
         }
         /// <summary>
-        /// Each visit re-reads the current rhythm and the stored pad override. Subscriptions are
-        /// set up only once per view model instance, and the disconnect handler is added only on
-        /// that first pass.
+        /// Each visit re-reads the current rhythm and the stored pad override and adds the
+        /// disconnect handler, which OnNavigatedFrom removes. Subscriptions are set up only once
+        /// per view model instance.
         /// </summary>
         public override async void OnNavigatedTo(INavigationParameters parameters)
         {
@@ -843,6 +843,7 @@ namespace ShockLinkApp.Pages.ControlPage
                 OriginalPadsStatus = await ShockLinkServiceDefinition.PadsOverride
                     .ReadAsync(App.SelectedShockLinkDevice, false);
                 PadsStatus = new PadStatus();
+                App.SelectedShockLinkDevice.UnexpectedDisconnection += OnDeviceDisconnected;
                 // On later visits this return skips _timer.Start(), so the timer stays as it was
                 // after the previous visit.
                 if (_isSubscribed)
@@ -861,7 +862,6 @@ namespace ShockLinkApp.Pages.ControlPage
                     .SubscribeAsync(App.SelectedShockLinkDevice, OnCprArtifactChange);
                 await ShockLinkServiceDefinition.PadsOverride
                     .SubscribeAsync(App.SelectedShockLinkDevice, OnOverridePadsChange);
-                App.SelectedShockLinkDevice.UnexpectedDisconnection += OnDeviceDisconnected;
                 _isSubscribed = true;
             }
             catch (Exception e)
@@ -894,13 +894,15 @@ namespace ShockLinkApp.Pages.ControlPage
         /// <summary>
         /// Guards against repeated disconnection events producing stacked alerts. The flag is
         /// cleared once the alert call has been posted on the main thread, not when the alert is
-        /// dismissed.
+        /// dismissed. The handler is removed here, since the page is left with the device cleared
+        /// and OnNavigatedFrom then has no device to remove it from.
         /// </summary>
         private void OnDeviceDisconnected(object sender, EventArgs device)
         {
             if (_onDisconnectTriggered)
                 return;
             _onDisconnectTriggered = true;
+            ((Zalrevel.Ble.Device)sender).UnexpectedDisconnection -= OnDeviceDisconnected;
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 OnErrorAlertUserGoBack("Connection to the ShockLink device has been lost, please check if ShockLink device is powered on and reconnect.", true);
@@ -909,9 +911,8 @@ namespace ShockLinkApp.Pages.ControlPage
         }
 
         /// <summary>
-        /// The disconnect handler is removed on every navigation away, but OnNavigatedTo adds it
-        /// again only on the first visit. After leaving once, a later unexpected disconnection is
-        /// no longer reported here.
+        /// The disconnect handler is removed on every navigation away, and OnNavigatedTo adds it
+        /// again on each visit.
         /// </summary>
         public override async void OnNavigatedFrom(INavigationParameters parameters)
         {
