@@ -137,6 +137,15 @@ namespace ShockLink.Tests.AppJobs
             Simulated.DeliverShock(150);
             await Until(() => control.ShockDelivered == 1 && control.EnergyDelivered == 150);
             await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.NormalSinus && control.CurrentRhythm == ShockLinkEcgRhythms.NormalSinus);
+
+            // The awaited rhythm is used once: a later shock on a shockable rhythm only counts.
+            await Task.Delay(300);
+            Click(ShockLinkEcgRhythms.Vfa);
+            await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.Vfa && control.CurrentRhythm == ShockLinkEcgRhythms.Vfa);
+            Simulated.DeliverShock(200);
+            await Until(() => control.ShockDelivered == 2 && control.EnergyDelivered == 200);
+            Assert.False(Button(ShockLinkEcgRhythms.NormalSinus).Awaited);
+            Assert.Equal(ShockLinkEcgRhythms.Vfa, OnMain(() => control.CurrentRhythm));
         }
 
         [Fact]

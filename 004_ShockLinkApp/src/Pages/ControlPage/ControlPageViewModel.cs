@@ -989,6 +989,8 @@ namespace ShockLinkApp.Pages.ControlPage
             WriteRhythmToDevice(_selectedShockLinkEcgRhythm);
             CurrentRhythm = CurrentAwaitedRhythm;
             CurrentAwaitedRhythm = ShockLinkEcgRhythms.Rythm_Idle;
+            CurrentAwaitedRhythmButton.Awaited = false;
+            CurrentAwaitedRhythmButton = null;
         }
         /// <summary>
         /// Runs on a timer thread, so the increment and the display update are moved to the main
