@@ -758,8 +758,19 @@ namespace ShockLinkApp.Pages.ControlPage
                         {
                             CurrentScenarioButton.Selected = false;
                         }
-                        await ShockLinkServiceDefinition.Scenario
-                            .WriteAsync(App.SelectedShockLinkDevice, ScenarioEnum.None, true);
+                        try
+                        {
+                            await ShockLinkServiceDefinition.Scenario
+                                .WriteAsync(App.SelectedShockLinkDevice, ScenarioEnum.None, true);
+                        }
+                        catch (Exception e)
+                        {
+                            _isWritingDone = true;
+                            Logger.Error(e);
+                            Crashes.TrackError(e);
+                            OnErrorAlertUserGoBack("There was a problem writing the scenario, please try again", false);
+                            return;
+                        }
                     }
 
                     // Selects the appropriate rhythm
