@@ -564,17 +564,17 @@ namespace ShockLinkApp.Pages.ControlPage
         }
 
         /// <summary>
-        /// The reset writes are not awaited, so the catch only sees synchronous failures. The
-        /// button is cleared before any write result is known.
+        /// The reset writes are awaited, so the catch sees their failures. The button is cleared
+        /// before the write result is known.
         /// </summary>
-        private void ResetScenarios()
+        private async void ResetScenarios()
         {
             try
             {
                 if (CurrentScenarioButton == null)
                     return;
                 CurrentScenarioButton.Selected = false;
-                ShockLinkServiceDefinition.Scenario.WriteAsync(
+                await ShockLinkServiceDefinition.Scenario.WriteAsync(
                     App.SelectedShockLinkDevice,
                     ScenarioEnum.None,
                     true);
@@ -586,14 +586,14 @@ namespace ShockLinkApp.Pages.ControlPage
                 OnErrorAlertUserGoBack("There was an issue with resetting scenarios, please reconnect", true);
             }
         }
-        private void ResetArtifacts()
+        private async void ResetArtifacts()
         {
             try
             {
                 if (CurrentArtifactButton == null)
                     return;
                 CurrentArtifactButton.Selected = false;
-                ShockLinkServiceDefinition.CprArtifact.WriteAsync(
+                await ShockLinkServiceDefinition.CprArtifact.WriteAsync(
                     App.SelectedShockLinkDevice,
                     false,
                     true);
