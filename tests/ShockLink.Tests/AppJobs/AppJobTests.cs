@@ -34,10 +34,19 @@ namespace ShockLink.Tests.AppJobs
             await Until(() => home.IsInfoTextVisible);
             Assert.True(HasAlert("Permission Needed"));
             Assert.Equal(PermissionStatus.Denied, home.PermissionStatus);
+            var topBar = OnMain(() => CurrentPage.FindByName<TopBar>("TopBar"));
+            Assert.False(OnMain(() => topBar.FindByName<StackLayout>("MenuButtonArea").IsVisible || topBar.FindByName<StackLayout>("BatteryButtonArea").IsVisible));
 
             // Back from the phone's settings, the page asks again and the user allows.
             Do(() => { CurrentPage.SendDisappearing(); CurrentPage.SendAppearing(); });
-            await Until(() => home.PermissionStatus == PermissionStatus.Granted);
+            await Until(() => home.PermissionStatus == PermissionStatus.Granted && !home.IsInfoTextVisible);
+
+            // Refused again, then allowed in the phone's settings: back on the page, the hint goes.
+            home = await LaunchAsync(alertAnswers: false);
+            await Until(() => home.IsInfoTextVisible);
+            await Permissions.RequestAsync<Permissions.LocationWhenInUse>();
+            Do(() => { CurrentPage.SendDisappearing(); CurrentPage.SendAppearing(); });
+            await Until(() => !home.IsInfoTextVisible);
         }
 
         [Fact]
@@ -85,6 +94,13 @@ namespace ShockLink.Tests.AppJobs
             await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.Vtach && control.CurrentRhythm == ShockLinkEcgRhythms.Vtach);
             Click(ScenarioEnum.Scenario1);
             await Until(() => Simulated.Scenario == ScenarioEnum.Scenario1 && control.CurrentScenario == ScenarioEnum.Scenario1);
+            // A tap on the running scenario stops it, and another starts it again.
+            foreach (var scenario in new[] { ScenarioEnum.None, ScenarioEnum.Scenario1 })
+            {
+                await Task.Delay(300);
+                Click(ScenarioEnum.Scenario1);
+                await Until(() => Simulated.Scenario == scenario && control.CurrentScenario == scenario);
+            }
             // Each choice reaches the device, and a second tap, once the device has echoed the first, takes it back.
             async Task TapTwice(string button, Func<bool> on, Func<bool> off)
             {
@@ -121,6 +137,15 @@ namespace ShockLink.Tests.AppJobs
             Simulated.DeliverShock(150);
             await Until(() => control.ShockDelivered == 1 && control.EnergyDelivered == 150);
             await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.NormalSinus && control.CurrentRhythm == ShockLinkEcgRhythms.NormalSinus);
+
+            // The awaited rhythm is used once: a later shock on a shockable rhythm only counts.
+            await Task.Delay(300);
+            Click(ShockLinkEcgRhythms.Vfa);
+            await Until(() => Simulated.Rhythm == ShockLinkEcgRhythms.Vfa && control.CurrentRhythm == ShockLinkEcgRhythms.Vfa);
+            Simulated.DeliverShock(200);
+            await Until(() => control.ShockDelivered == 2 && control.EnergyDelivered == 200);
+            Assert.False(Button(ShockLinkEcgRhythms.NormalSinus).Awaited);
+            Assert.Equal(ShockLinkEcgRhythms.Vfa, OnMain(() => control.CurrentRhythm));
         }
 
         [Fact]
@@ -137,6 +162,15 @@ namespace ShockLink.Tests.AppJobs
             Simulated.DeliverShock(150);
             Simulated.SendBatteryVoltage(3800);
             await Until(() => control.ShockDelivered == 1 && control.BatteryVoltageLevel == 3.8);
+
+            // After a visit to the menu, a lost link is still reported, once.
+            var pads = control.PadsStatus;
+            Tap(control.OnTopBarMenuClick);
+            Tap((await At<MenuPage, MenuPageViewModel>()).MenuButtonClick);
+            await Until(() => CurrentPage is ControlPage && control.PadsStatus != pads);
+            Simulated.DropLink();
+            await At<ConnectionPage, ConnectionPageViewModel>();
+            Assert.Equal(2, Forms.Alerts.Count(alert => alert.Title == "Error"));
         }
 
         [Fact]

@@ -330,10 +330,9 @@ namespace ShockLinkApp.Pages.ControlPage
             }
             _isWritingScenario = true;
 
-            // Only one scenario button is kept selected. The previous one is cleared before the
-            // clicked one becomes current, so clicking the same selected button clears it and then
-            // selects and writes it again instead of turning it off.
-            if (CurrentScenarioButton != null
+            // Only one scenario button is kept selected. Another selected one is cleared before the
+            // clicked one becomes current; clicking the selected button itself turns it off below.
+            if (CurrentScenarioButton != null && CurrentScenarioButton != obj
                 && CurrentScenarioButton.Selected)
             {
                 CurrentScenarioButton.Selected = false;
@@ -565,17 +564,17 @@ namespace ShockLinkApp.Pages.ControlPage
         }
 
         /// <summary>
-        /// The reset writes are not awaited, so the catch only sees synchronous failures. The
-        /// button is cleared before any write result is known.
+        /// The reset writes are awaited, so the catch sees their failures. The button is cleared
+        /// before the write result is known.
         /// </summary>
-        private void ResetScenarios()
+        private async void ResetScenarios()
         {
             try
             {
                 if (CurrentScenarioButton == null)
                     return;
                 CurrentScenarioButton.Selected = false;
-                ShockLinkServiceDefinition.Scenario.WriteAsync(
+                await ShockLinkServiceDefinition.Scenario.WriteAsync(
                     App.SelectedShockLinkDevice,
                     ScenarioEnum.None,
                     true);
@@ -587,14 +586,14 @@ namespace ShockLinkApp.Pages.ControlPage
                 OnErrorAlertUserGoBack("There was an issue with resetting scenarios, please reconnect", true);
             }
         }
-        private void ResetArtifacts()
+        private async void ResetArtifacts()
         {
             try
             {
                 if (CurrentArtifactButton == null)
                     return;
                 CurrentArtifactButton.Selected = false;
-                ShockLinkServiceDefinition.CprArtifact.WriteAsync(
+                await ShockLinkServiceDefinition.CprArtifact.WriteAsync(
                     App.SelectedShockLinkDevice,
                     false,
                     true);
@@ -759,8 +758,19 @@ namespace ShockLinkApp.Pages.ControlPage
                         {
                             CurrentScenarioButton.Selected = false;
                         }
-                        await ShockLinkServiceDefinition.Scenario
-                            .WriteAsync(App.SelectedShockLinkDevice, ScenarioEnum.None, true);
+                        try
+                        {
+                            await ShockLinkServiceDefinition.Scenario
+                                .WriteAsync(App.SelectedShockLinkDevice, ScenarioEnum.None, true);
+                        }
+                        catch (Exception e)
+                        {
+                            _isWritingDone = true;
+                            Logger.Error(e);
+                            Crashes.TrackError(e);
+                            OnErrorAlertUserGoBack("There was a problem writing the scenario, please try again", false);
+                            return;
+                        }
                     }
 
                     // Selects the appropriate rhythm
@@ -821,9 +831,9 @@ namespace ShockLinkApp.Pages.ControlPage
             }
         }
         /// <summary>
-        /// Each visit re-reads the current rhythm and the stored pad override. Subscriptions are
-        /// set up only once per view model instance, and the disconnect handler is added only on
-        /// that first pass.
+        /// Each visit re-reads the current rhythm and the stored pad override and adds the
+        /// disconnect handler, which OnNavigatedFrom removes. Subscriptions are set up only once
+        /// per view model instance.
         /// </summary>
         public override async void OnNavigatedTo(INavigationParameters parameters)
         {
@@ -844,6 +854,7 @@ namespace ShockLinkApp.Pages.ControlPage
                 OriginalPadsStatus = await ShockLinkServiceDefinition.PadsOverride
                     .ReadAsync(App.SelectedShockLinkDevice, false);
                 PadsStatus = new PadStatus();
+                App.SelectedShockLinkDevice.UnexpectedDisconnection += OnDeviceDisconnected;
                 // On later visits this return skips _timer.Start(), so the timer stays as it was
                 // after the previous visit.
                 if (_isSubscribed)
@@ -862,7 +873,6 @@ namespace ShockLinkApp.Pages.ControlPage
                     .SubscribeAsync(App.SelectedShockLinkDevice, OnCprArtifactChange);
                 await ShockLinkServiceDefinition.PadsOverride
                     .SubscribeAsync(App.SelectedShockLinkDevice, OnOverridePadsChange);
-                App.SelectedShockLinkDevice.UnexpectedDisconnection += OnDeviceDisconnected;
                 _isSubscribed = true;
             }
             catch (Exception e)
@@ -895,13 +905,15 @@ namespace ShockLinkApp.Pages.ControlPage
         /// <summary>
         /// Guards against repeated disconnection events producing stacked alerts. The flag is
         /// cleared once the alert call has been posted on the main thread, not when the alert is
-        /// dismissed.
+        /// dismissed. The handler is removed here, since the page is left with the device cleared
+        /// and OnNavigatedFrom then has no device to remove it from.
         /// </summary>
         private void OnDeviceDisconnected(object sender, EventArgs device)
         {
             if (_onDisconnectTriggered)
                 return;
             _onDisconnectTriggered = true;
+            ((Zalrevel.Ble.Device)sender).UnexpectedDisconnection -= OnDeviceDisconnected;
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 OnErrorAlertUserGoBack("Connection to the ShockLink device has been lost, please check if ShockLink device is powered on and reconnect.", true);
@@ -910,9 +922,8 @@ namespace ShockLinkApp.Pages.ControlPage
         }
 
         /// <summary>
-        /// The disconnect handler is removed on every navigation away, but OnNavigatedTo adds it
-        /// again only on the first visit. After leaving once, a later unexpected disconnection is
-        /// no longer reported here.
+        /// The disconnect handler is removed on every navigation away, and OnNavigatedTo adds it
+        /// again on each visit.
         /// </summary>
         public override async void OnNavigatedFrom(INavigationParameters parameters)
         {
@@ -989,6 +1000,8 @@ namespace ShockLinkApp.Pages.ControlPage
             WriteRhythmToDevice(_selectedShockLinkEcgRhythm);
             CurrentRhythm = CurrentAwaitedRhythm;
             CurrentAwaitedRhythm = ShockLinkEcgRhythms.Rythm_Idle;
+            CurrentAwaitedRhythmButton.Awaited = false;
+            CurrentAwaitedRhythmButton = null;
         }
         /// <summary>
         /// Runs on a timer thread, so the increment and the display update are moved to the main
