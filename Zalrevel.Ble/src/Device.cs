@@ -23,7 +23,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Application = Android.App.Application;
 using DfuControl = Zalrevel.Ble.ServiceDefinitions.DfuControl;
-using Trace = Zalrevel.Ble.LoggingFlags;
 
 namespace Zalrevel.Ble
 {
@@ -56,7 +55,7 @@ namespace Zalrevel.Ble
                 // LastSeen is in UTC; compare it with DateTime.UtcNow, not local time.
                 LastSeen = DateTime.UtcNow;
                 AdvertisementInfoReceived?.Invoke(this, value);
-                this.Trace("AdvertisementInfoReceived", Trace.Advertisement);
+                this.Trace("AdvertisementInfoReceived", LoggingFlags.Advertisement);
             }
         }
 
@@ -96,7 +95,7 @@ namespace Zalrevel.Ble
         /// <summary>
         /// Range is 0 to 1. Stays at -1 when the volume characteristic cannot be read.
         /// </summary>
-        public double AudioVolume { get => GetValue(-1d); internal set { if (SetValue(value)) this.Info($"AudioVolume : {value}", Trace.Audio); } } // between 0 & 1, -1 if invalid or unknown
+        public double AudioVolume { get => GetValue(-1d); internal set { if (SetValue(value)) this.Info($"AudioVolume : {value}", LoggingFlags.Audio); } } // between 0 & 1, -1 if invalid or unknown
 
         public async Task<double> ReadAudioVolumeAsync()
         {
@@ -157,14 +156,14 @@ namespace Zalrevel.Ble
             var (service, characteristic) = await GetCharacteristicOrDefault(FeedbackServiceDefinition.PlaySound);
             if (service == null || characteristic == null) return;
             var wasWritten = await characteristic.WriteValueAsync(sound.ToByteArray());
-            if (!wasWritten) this.Warn("Failed to write Sound bytes", Trace.Audio);
+            if (!wasWritten) this.Warn("Failed to write Sound bytes", LoggingFlags.Audio);
         }
 
         #endregion
 
         #region Authentication
 
-        public bool IsAuthenticated { get => GetValue<bool>(); internal set { if (SetValue(value)) this.Info($"IsAuthenticated : {value}", Trace.Authentication); } }
+        public bool IsAuthenticated { get => GetValue<bool>(); internal set { if (SetValue(value)) this.Info($"IsAuthenticated : {value}", LoggingFlags.Authentication); } }
         /// <summary>
         /// Authentication counts as needed exactly when the device exposes the authentication
         /// service.
@@ -181,7 +180,7 @@ namespace Zalrevel.Ble
             var needsAuthentication = await NeedsAuthenticationAsync();
             if (!needsAuthentication)
             {
-                this.Trace("No authentication needed, no authentication service found", Trace.Authentication);
+                this.Trace("No authentication needed, no authentication service found", LoggingFlags.Authentication);
                 return;
             }
             else
@@ -189,7 +188,7 @@ namespace Zalrevel.Ble
                 var isAuthenticated = await ReadIsAuthenticatedAsync();
                 if (isAuthenticated)
                 {
-                    this.Trace("Already authenticated", Trace.Authentication);
+                    this.Trace("Already authenticated", LoggingFlags.Authentication);
                     return;
                 }
                 else
@@ -197,8 +196,8 @@ namespace Zalrevel.Ble
                     await WriteAuthenticationBytesAsync();
                     // Forced so the status from before the key write is not reused.
                     isAuthenticated = await ReadIsAuthenticatedAsync(true);
-                    if (isAuthenticated) this.Info("Authentication successful", Trace.Authentication);
-                    else this.Warn("Authentication failed", Trace.Authentication);
+                    if (isAuthenticated) this.Info("Authentication successful", LoggingFlags.Authentication);
+                    else this.Warn("Authentication failed", LoggingFlags.Authentication);
                 }
             }
         }
@@ -208,7 +207,7 @@ namespace Zalrevel.Ble
             var (service, characteristic) = await GetCharacteristicOrDefault(AuthenticationServiceDefinition.Authenticate);
             if (service == null || characteristic == null) return;
             var wasWritten = await characteristic.WriteValueAsync(ZalrevelConstants.AuthenticationKey);
-            if (!wasWritten) this.Warn("Failed to write Authentication bytes", Trace.Authentication);
+            if (!wasWritten) this.Warn("Failed to write Authentication bytes", LoggingFlags.Authentication);
         }
 
         private async Task<bool> ReadIsAuthenticatedAsync(bool forceRead = false)
@@ -221,7 +220,7 @@ namespace Zalrevel.Ble
 
             var bytes = await characteristic.ReadValueAsync(!forceRead);
             var value = bytes.ToEnum<AuthenticationStatus>();
-            this.Trace($"Authentication status = {value}", Trace.Authentication);
+            this.Trace($"Authentication status = {value}", LoggingFlags.Authentication);
 
             // Any status other than Success counts as not authenticated.
             IsAuthenticated = value == AuthenticationStatus.Success;
@@ -237,12 +236,12 @@ namespace Zalrevel.Ble
         /// <summary>
         /// Between 0.0 & 1.0
         /// </summary>
-        public double BatteryLevelPercent { get => GetValue<double>(); private set { if (SetValue(value)) { this.Info($"BatteryLevelPercent : {value:P}", Trace.BatteryLevel); if (value <= 0) BatteryLevelEnum = BatteryLevel.Unknown; else if (value >= Configuration.Instance.BatteryLevelFullGoodThreshold) BatteryLevelEnum = BatteryLevel.Full; else if (value >= Configuration.Instance.BatteryLevelGoodBadThreshold) BatteryLevelEnum = BatteryLevel.Good; else if (value >= Configuration.Instance.BatteryLevelBadEmptyThreshold) BatteryLevelEnum = BatteryLevel.Bad; else BatteryLevelEnum = BatteryLevel.Empty; } } }
+        public double BatteryLevelPercent { get => GetValue<double>(); private set { if (SetValue(value)) { this.Info($"BatteryLevelPercent : {value:P}", LoggingFlags.BatteryLevel); if (value <= 0) BatteryLevelEnum = BatteryLevel.Unknown; else if (value >= Configuration.Instance.BatteryLevelFullGoodThreshold) BatteryLevelEnum = BatteryLevel.Full; else if (value >= Configuration.Instance.BatteryLevelGoodBadThreshold) BatteryLevelEnum = BatteryLevel.Good; else if (value >= Configuration.Instance.BatteryLevelBadEmptyThreshold) BatteryLevelEnum = BatteryLevel.Bad; else BatteryLevelEnum = BatteryLevel.Empty; } } }
         /// <summary>
         /// Derived only from BatteryLevelPercent: 0 or below is Unknown, and the configured
         /// thresholds are checked from Full down to Empty.
         /// </summary>
-        public BatteryLevel BatteryLevelEnum { get => GetValue<BatteryLevel>(BatteryLevel.Unknown); private set { if (SetValue(value)) this.Info($"BatteryLevelEnum : {value}", Trace.BatteryLevel); } }
+        public BatteryLevel BatteryLevelEnum { get => GetValue<BatteryLevel>(BatteryLevel.Unknown); private set { if (SetValue(value)) this.Info($"BatteryLevelEnum : {value}", LoggingFlags.BatteryLevel); } }
 
         // methods
 
@@ -268,7 +267,7 @@ namespace Zalrevel.Ble
                 // Captured before SetValue so the log can show the transition.
                 var oldValue = ConnectionState;
                 if (!SetValue(value)) return;
-                this.Info($"ConnectionState {oldValue} => {value}", Trace.Connection);
+                this.Info($"ConnectionState {oldValue} => {value}", LoggingFlags.Connection);
                 OnConnectionStateChanged(value);
             }
         }
@@ -293,7 +292,7 @@ namespace Zalrevel.Ble
 
             if (c == ConnectionState.Connected)
             {
-                this.Info("Connected", Trace.Connection);
+                this.Info("Connected", LoggingFlags.Connection);
                 Connected?.Invoke(this, EventArgs.Empty);
             }
             else
@@ -305,7 +304,7 @@ namespace Zalrevel.Ble
 
             if (c == ConnectionState.Disconnected)
             {
-                this.Info("Disconnected", Trace.Connection);
+                this.Info("Disconnected", LoggingFlags.Connection);
                 Disconnected?.Invoke(this, EventArgs.Empty);
             }
             Scanner.Instance.OnDeviceConnectionStateChanged(this, c);
@@ -319,7 +318,7 @@ namespace Zalrevel.Ble
         public async Task WaitForConnectionState(ConnectionState state, int timeout = Timeout.Infinite)
         {
             if (ConnectionState == state) return;
-            await WaitForPropertyToBeOfValue(nameof(ConnectionState), state, timeout, Trace.Connection);
+            await WaitForPropertyToBeOfValue(nameof(ConnectionState), state, timeout, LoggingFlags.Connection);
         }
 
         internal TaskCompletionSource<bool> ConnectionTcs { get; set; }
@@ -342,7 +341,7 @@ namespace Zalrevel.Ble
             var success = false;
             try
             {
-                AddIsBusy(Trace.Connection);
+                AddIsBusy(LoggingFlags.Connection);
                 success = await NativeConnectAsync();
                 // Thrown so a failed native connect takes the same cleanup path as any other
                 // failure: state goes back to Disconnected and the Scanner cleans the device.
@@ -358,13 +357,13 @@ namespace Zalrevel.Ble
             catch (Exception exc)
             {
                 success = false;
-                this.Error(exc, Trace.Connection);
+                this.Error(exc, LoggingFlags.Connection);
                 ConnectionState = ConnectionState.Disconnected;
                 Scanner.Instance.Clean(this);
             }
             finally
             {
-                RemoveIsBusy(Trace.Connection);
+                RemoveIsBusy(LoggingFlags.Connection);
             }
 
             // Completed after the finally block, so waiting callers see the same success value as
@@ -386,11 +385,11 @@ namespace Zalrevel.Ble
             if (DisconnectionTcs != null) DisconnectionTcs.TrySetResult(true);
             else if (IgnoreNextUnexpectedDisconnection)
             {
-                this.Info("Expected Unexpected disconnection", Trace.Connection);
+                this.Info("Expected Unexpected disconnection", LoggingFlags.Connection);
             }
             else
             {
-                this.Warn("Unexpected disconnection !", Trace.Connection);
+                this.Warn("Unexpected disconnection !", LoggingFlags.Connection);
                 OnBluetoothError(status);
                 UnexpectedDisconnection?.Invoke(this, EventArgs.Empty);
                 Scanner.Instance.OnUnexpectedDisconnection(this);
@@ -420,7 +419,7 @@ namespace Zalrevel.Ble
                     return result;
                 }
 
-                AddIsBusy(Trace.Disconnection);
+                AddIsBusy(LoggingFlags.Disconnection);
                 DisconnectionTcs = new TaskCompletionSource<bool>();
 
                 // Disconnecting is set before the native call, so the state is not Connected while
@@ -435,7 +434,7 @@ namespace Zalrevel.Ble
             }
             catch (Exception exc)
             {
-                this.Error(exc, Trace.Connection);
+                this.Error(exc, LoggingFlags.Connection);
                 ConnectionState = ConnectionState.Disconnected;
                 return false;
             }
@@ -444,7 +443,7 @@ namespace Zalrevel.Ble
                 // Cleared in every outcome, so a later disconnection with no request pending is
                 // classified as unexpected.
                 DisconnectionTcs = null;
-                RemoveIsBusy(Trace.Disconnection);
+                RemoveIsBusy(LoggingFlags.Disconnection);
             }
         }
 
@@ -508,11 +507,11 @@ namespace Zalrevel.Ble
             switch (status)
             {
                 case BluetoothStatus.Success: return;
-                case BluetoothStatus.ConnectionTimeout: this.Warn($"Connection timed out {status} (Code: {(int)status})", Trace.Connection); return;
+                case BluetoothStatus.ConnectionTimeout: this.Warn($"Connection timed out {status} (Code: {(int)status})", LoggingFlags.Connection); return;
                 // Falls through to share the PeripheralDisconnected log message.
                 case BluetoothStatus.InsufficientAuthentication:
-                case BluetoothStatus.PeripheralDisconnected: this.Warn($"Disconnected itself {status} (Code: {(int)status})", Trace.Connection); break;
-                case BluetoothStatus.NotConnected: this.Warn($"Bluetooth Adapter Disconnected {status} (Code: {(int)status})", Trace.Connection); break;
+                case BluetoothStatus.PeripheralDisconnected: this.Warn($"Disconnected itself {status} (Code: {(int)status})", LoggingFlags.Connection); break;
+                case BluetoothStatus.NotConnected: this.Warn($"Bluetooth Adapter Disconnected {status} (Code: {(int)status})", LoggingFlags.Connection); break;
                 default: break;
             }
 
@@ -562,7 +561,7 @@ namespace Zalrevel.Ble
         public FirmwareUpdateState FirmwareUpdateState
         {
             get => GetValue(FirmwareUpdateState.NoUpdateNeeded);
-            protected set { if (SetValue(value)) this.Info($"FirmwareUpdateState : {value}", Trace.FirmwareInformationReading); }
+            protected set { if (SetValue(value)) this.Info($"FirmwareUpdateState : {value}", LoggingFlags.FirmwareInformationReading); }
         }
 
         public Version FirmwareVersion
@@ -572,7 +571,7 @@ namespace Zalrevel.Ble
             {
                 if (!SetValue(value)) return;
 
-                this.Info($"FirmwareVersion : {value}", Trace.FirmwareInformationReading);
+                this.Info($"FirmwareVersion : {value}", LoggingFlags.FirmwareInformationReading);
                 // FirmwareModules is rebuilt from the version and CanModuleDefinitions, whichever
                 // of the two changes.
                 UpdateFirmwareModules();
@@ -595,7 +594,7 @@ namespace Zalrevel.Ble
             {
                 if (!SetValue(value)) return;
 
-                this.Info($"CanModuleDefinitions found : {value.Count}", Trace.FirmwareInformationReading);
+                this.Info($"CanModuleDefinitions found : {value.Count}", LoggingFlags.FirmwareInformationReading);
                 UpdateFirmwareModules();
             }
         }
@@ -611,7 +610,7 @@ namespace Zalrevel.Ble
             foreach (var service in services)
             {
                 var characteristic = await service.GetCharacteristicOrDefaultAsync(ModuleInformationServiceDefinition.ModuleDescription.CharacteristicId);
-                if (characteristic == null) this.Warn($"{service} has been found but {ModuleInformationServiceDefinition.ModuleDescription} wasn't found", Trace.FirmwareInformationReading);
+                if (characteristic == null) this.Warn($"{service} has been found but {ModuleInformationServiceDefinition.ModuleDescription} wasn't found", LoggingFlags.FirmwareInformationReading);
                 else
                 {
                     var bytes = await characteristic.ReadValueAsync(useLastValueIfPreviouslyRead: true);
@@ -683,7 +682,7 @@ namespace Zalrevel.Ble
 
             foreach (var fm in FirmwareModules)
             {
-                this.Info(fm.ToString(), Trace.FirmwareInformationReading);
+                this.Info(fm.ToString(), LoggingFlags.FirmwareInformationReading);
             }
 
             return FirmwareModules;
@@ -956,7 +955,7 @@ namespace Zalrevel.Ble
             protected set
             {
                 if (!SetValue(value)) return;
-                if (!string.IsNullOrEmpty(value)) this.Info($"AdvertisedName : {value}", Trace.Name);
+                if (!string.IsNullOrEmpty(value)) this.Info($"AdvertisedName : {value}", LoggingFlags.Name);
                 RaisePropertyChanged(nameof(Name));
             }
         }
@@ -975,7 +974,7 @@ namespace Zalrevel.Ble
             protected set
             {
                 if (!SetValue(value)) return;
-                if (!string.IsNullOrEmpty(value)) this.Info($"CachedName : {value}", Trace.Name);
+                if (!string.IsNullOrEmpty(value)) this.Info($"CachedName : {value}", LoggingFlags.Name);
                 RaisePropertyChanged(nameof(Name));
             }
         }
@@ -984,7 +983,7 @@ namespace Zalrevel.Ble
 
         #region Serial Number
 
-        public string SerialNumber { get => GetValue(""); internal set { if (SetValue(value)) this.Info($"SerialNumber : {value}", Trace.SerialNumber); } }
+        public string SerialNumber { get => GetValue(""); internal set { if (SetValue(value)) this.Info($"SerialNumber : {value}", LoggingFlags.SerialNumber); } }
 
         public async Task<string> ReadSerialNumberAsync()
         {
@@ -1026,7 +1025,7 @@ namespace Zalrevel.Ble
                 if (SetValue(value)) 
                 { 
                     RaisePropertyChanged(nameof(IsMaintenanceRequired));
-                    this.Info($"IsMaintenanceNeeded : {value}", Trace.Maintenance);
+                    this.Info($"IsMaintenanceNeeded : {value}", LoggingFlags.Maintenance);
                 } 
             }
         }
@@ -1046,7 +1045,7 @@ namespace Zalrevel.Ble
             set
             {
                 if (SetValue(value)) 
-                    this.Info($"IsInDfuMode : {value}", Trace.Maintenance);
+                    this.Info($"IsInDfuMode : {value}", LoggingFlags.Maintenance);
             }
         }
 
@@ -1070,7 +1069,7 @@ namespace Zalrevel.Ble
                 }
                 else
                 {
-                    this.Warn($"Potentially in DFU mode : {LegacyDfuServiceDefinition.LegacyDfuVersion}={result.ToDebugString()}", Trace.Maintenance);
+                    this.Warn($"Potentially in DFU mode : {LegacyDfuServiceDefinition.LegacyDfuVersion}={result.ToDebugString()}", LoggingFlags.Maintenance);
                 }
             }
 
@@ -1078,7 +1077,7 @@ namespace Zalrevel.Ble
             // depends on the device type.
             if (await LegacyDfuServiceDefinition.LegacyDfuPacket.HasCharacteristicAsync(this))
             {
-                this.Warn($"In DFU mode : {LegacyDfuServiceDefinition.LegacyDfuPacket} is present, device will disconnect itself soon", Trace.Maintenance);
+                this.Warn($"In DFU mode : {LegacyDfuServiceDefinition.LegacyDfuPacket} is present, device will disconnect itself soon", LoggingFlags.Maintenance);
                 switch (DeviceType)
                 {
                     case ZalrevelDeviceType.ResusciBabyMk1:
@@ -1086,11 +1085,11 @@ namespace Zalrevel.Ble
                     case ZalrevelDeviceType.ResusciJunior:
                     case ZalrevelDeviceType.ResusciJuniorQcprPlugin:
                     case ZalrevelDeviceType.SimulatorJunior:
-                        this.Warn("In DFU mode : REQUIRES LITTLE FIRMWARE RE-INSTALLATION", Trace.Maintenance);
+                        this.Warn("In DFU mode : REQUIRES LITTLE FIRMWARE RE-INSTALLATION", LoggingFlags.Maintenance);
                         MaintenanceOperationFeeder = () => new FirmwareInstallationOnLittle(Id);
                         break;
                     case ZalrevelDeviceType.ResusciAnneMk2:
-                        this.Warn("In DFU mode : REQUIRES TO SEND EXIT DFU BYTES", Trace.Maintenance);
+                        this.Warn("In DFU mode : REQUIRES TO SEND EXIT DFU BYTES", LoggingFlags.Maintenance);
                         MaintenanceOperationFeeder = () => new Maintenance.ExitDfuMaintenanceOperation(Id);
                         break;
                     default:
@@ -1106,7 +1105,7 @@ namespace Zalrevel.Ble
             var serviceCounts = (await GetServicesAsync(null)).Count();
             if (serviceCounts <= 3)
             {
-                this.Trace($"In DFU mode : {serviceCounts} services are present", Trace.Maintenance);
+                this.Trace($"In DFU mode : {serviceCounts} services are present", LoggingFlags.Maintenance);
                 IsInDfuMode = true;
                 MaintenanceOperationFeeder = () => new Maintenance.EmptyMaintenanceOperation(Id);
                 return true;
@@ -1124,7 +1123,7 @@ namespace Zalrevel.Ble
                                                   FirmwareLevel firmwareLevel,
                                                   bool shouldExitDfuModeAfterUpdate = true)
         {
-            this.Info($"Entering DFU mode for {canModuleNodeId} ({(byte)canModuleNodeId}), {firmwareLevel} ({(byte)firmwareLevel}), shouldExitDfuModeAfterUpdate={shouldExitDfuModeAfterUpdate} ", Trace.Maintenance);
+            this.Info($"Entering DFU mode for {canModuleNodeId} ({(byte)canModuleNodeId}), {firmwareLevel} ({(byte)firmwareLevel}), shouldExitDfuModeAfterUpdate={shouldExitDfuModeAfterUpdate} ", LoggingFlags.Maintenance);
             var response = await WriteDfuControlObjectWithResultAsync(new DfuControl.DfuControlObject(true, canModuleNodeId, firmwareLevel, shouldExitDfuModeAfterUpdate));
             Scanner.Instance.Clean(Id);
             return response == DfuControlResult.Success;
@@ -1132,7 +1131,7 @@ namespace Zalrevel.Ble
 
         public async Task<bool> ExitDfuModeAsync()
         {
-            this.Info("Exiting DFU mode", Trace.Maintenance);
+            this.Info("Exiting DFU mode", LoggingFlags.Maintenance);
             var response = await WriteDfuControlObjectWithResultAsync(new DfuControl.DfuControlObject(false));
             Scanner.Instance.Clean(Id);
             return response == DfuControlResult.Success;
@@ -1145,11 +1144,11 @@ namespace Zalrevel.Ble
             var canWrite = await DfuSupplementalServiceDefinition.DfuControl.CanWriteAsync(this);
             if (!canWrite) return false;
 
-            this.Info($"Writing {dfuObject}", Trace.Maintenance);
+            this.Info($"Writing {dfuObject}", LoggingFlags.Maintenance);
             var wasWritten = await DfuSupplementalServiceDefinition.DfuControl.WriteAsync(this, dfuObject);
             if (!wasWritten)
             {
-                this.Warn("Failed to write bytes", Trace.FirmwareInstallation);
+                this.Warn("Failed to write bytes", LoggingFlags.FirmwareInstallation);
                 return false;
             }
             return true;
@@ -1185,7 +1184,7 @@ namespace Zalrevel.Ble
                     // Also after a timeout, so the next request starts afresh and a concurrent
                     // caller is not left waiting.
                     Disconnected -= OnDisconnected;
-                    this.Info($"Response = {output}", Trace.Maintenance);
+                    this.Info($"Response = {output}", LoggingFlags.Maintenance);
                     await DfuSupplementalServiceDefinition.ControlResponse.UnsubscribeAsync(this, OnControlResponse);
                     DfuControlWriteTcs.TrySetResult(output);
                     DfuControlWriteTcs = null;
@@ -1233,17 +1232,17 @@ namespace Zalrevel.Ble
             var service = await GetServiceOrDefaultAsync(characteristicAccessService.ServiceId);
             if (service == null)
             {
-                this.Trace($"No {characteristicAccessService.ServiceName} ({characteristicAccessService.ServiceId}) found", Trace.ServiceAndCharacteristicsExploration);
+                this.Trace($"No {characteristicAccessService.ServiceName} ({characteristicAccessService.ServiceId}) found", LoggingFlags.ServiceAndCharacteristicsExploration);
                 return (null, null);
             }
 
             var characteristic = await service.GetCharacteristicOrDefaultAsync(characteristicAccessService.CharacteristicId);
             if (characteristic == null)
             {
-                this.Warn($"A {characteristicAccessService.ServiceName} service has been found but {characteristicAccessService} wasn't found", Trace.ServiceAndCharacteristicsExploration);
+                this.Warn($"A {characteristicAccessService.ServiceName} service has been found but {characteristicAccessService} wasn't found", LoggingFlags.ServiceAndCharacteristicsExploration);
 
                 var characteristics = await service.GetCharacteristicsAsync();
-                this.Info($"Characteristics found : {string.Join("; ", characteristics.Select(c => c.ToString()))}", Trace.Audio);
+                this.Info($"Characteristics found : {string.Join("; ", characteristics.Select(c => c.ToString()))}", LoggingFlags.Audio);
 
                 return (null, null);
             }
@@ -1260,7 +1259,7 @@ namespace Zalrevel.Ble
         /// </summary>
         public virtual async Task ClearServicesAsync()
         {
-            this.Trace($"Clearing services", Trace.ServiceAndCharacteristicsExploration);
+            this.Trace($"Clearing services", LoggingFlags.ServiceAndCharacteristicsExploration);
 
             foreach (var service in Services)
             {
@@ -1290,9 +1289,9 @@ namespace Zalrevel.Ble
                 // does not explore again.
                 if (!Services.Any())
                 {
-                    this.Info($"Exploring services", Trace.ServiceAndCharacteristicsExploration);
+                    this.Info($"Exploring services", LoggingFlags.ServiceAndCharacteristicsExploration);
                     await NativeExploreServicesAsync();
-                    this.Trace($"Explored services, found {Services.Count}", Trace.ServiceAndCharacteristicsExploration);
+                    this.Trace($"Explored services, found {Services.Count}", LoggingFlags.ServiceAndCharacteristicsExploration);
                 }
             }
             finally
@@ -1323,7 +1322,7 @@ namespace Zalrevel.Ble
             }
             catch (Exception exc)
             {
-                this.Error(exc, Trace.ServiceAndCharacteristicsExploration);
+                this.Error(exc, LoggingFlags.ServiceAndCharacteristicsExploration);
                 return false;
             }
         }
@@ -1339,7 +1338,7 @@ namespace Zalrevel.Ble
             }
             catch (Exception exc)
             {
-                this.Error(exc, Trace.ServiceAndCharacteristicsExploration);
+                this.Error(exc, LoggingFlags.ServiceAndCharacteristicsExploration);
                 return null;
             }
         }
@@ -1357,7 +1356,7 @@ namespace Zalrevel.Ble
             }
             catch (Exception exc)
             {
-                this.Error(exc, Trace.ServiceAndCharacteristicsExploration);
+                this.Error(exc, LoggingFlags.ServiceAndCharacteristicsExploration);
                 throw;
             }
         }
@@ -1378,7 +1377,7 @@ namespace Zalrevel.Ble
         /// The configured thresholds are checked from Perfect down. Anything below the Good
         /// threshold is Bad.
         /// </summary>
-        public double SignalStrengthPercent { get => GetValue(0.0); private set { if (SetValue(value)) { this.Trace($"SignalStrengthPercent : {value:P}", Trace.SignalStrength); if (value >= Configuration.Instance.SignalStrengthPerfectGoodThreshold) SignalStrengthEnum = SignalStrength.Perfect; else if (value >= Configuration.Instance.SignalStrengthGoodBadThreshold) SignalStrengthEnum = SignalStrength.Good; else SignalStrengthEnum = SignalStrength.Bad; } } }
+        public double SignalStrengthPercent { get => GetValue(0.0); private set { if (SetValue(value)) { this.Trace($"SignalStrengthPercent : {value:P}", LoggingFlags.SignalStrength); if (value >= Configuration.Instance.SignalStrengthPerfectGoodThreshold) SignalStrengthEnum = SignalStrength.Perfect; else if (value >= Configuration.Instance.SignalStrengthGoodBadThreshold) SignalStrengthEnum = SignalStrength.Good; else SignalStrengthEnum = SignalStrength.Bad; } } }
 
         /// <summary>
         /// Reads Perfect until a percentage has been computed.

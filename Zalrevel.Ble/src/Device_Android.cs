@@ -9,7 +9,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Application = Android.App.Application;
-using Trace = Zalrevel.Ble.LoggingFlags;
 
 namespace Zalrevel.Ble
 {
@@ -17,7 +16,7 @@ namespace Zalrevel.Ble
     {
         public BluetoothDevice BluetoothDevice { get; private set; }
         public BluetoothGatt BluetoothGatt { get; private set; }
-        public ProfileState ProfileState { get => GetValue(ProfileState.Disconnected); set { var c = ProfileState; if (SetValue(value)) this.Info($"ProfileState {c} => {value}", Trace.Connection); } }
+        public ProfileState ProfileState { get => GetValue(ProfileState.Disconnected); set { var c = ProfileState; if (SetValue(value)) this.Info($"ProfileState {c} => {value}", LoggingFlags.Connection); } }
 
         public Device(AdvertisementInfo advertisementInfo) : this(advertisementInfo, isNative: true)
         {
@@ -117,7 +116,7 @@ namespace Zalrevel.Ble
             Services.UpdateFrom(services, AreRepresentingTheSameObject, nativeService =>
             {
                 var service = new Service(this, nativeService);
-                service.Trace("Discovered", Trace.ServiceAndCharacteristicsExploration);
+                service.Trace("Discovered", LoggingFlags.ServiceAndCharacteristicsExploration);
                 return service;
             });
             // Identity is UUID plus InstanceId, so several instances of one service UUID stay
