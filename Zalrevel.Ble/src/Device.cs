@@ -247,10 +247,10 @@ namespace Zalrevel.Ble
 
         public async Task<double> ReadBatteryLevelAsync()
         {
-            var canWrite = await BatteryServiceDefinition.BatteryLevel.CanReadAsync(this);
+            var canRead = await BatteryServiceDefinition.BatteryLevel.CanReadAsync(this);
             // The device reports percent, so 80 becomes 0.8. An unreadable level stores -1, which
             // maps to Unknown.
-            if (canWrite) BatteryLevelPercent = (await BatteryServiceDefinition.BatteryLevel.ReadAsync(this)) / 100.0;
+            if (canRead) BatteryLevelPercent = (await BatteryServiceDefinition.BatteryLevel.ReadAsync(this)) / 100.0;
             else BatteryLevelPercent = -1;
             return BatteryLevelPercent;
         }
@@ -281,16 +281,16 @@ namespace Zalrevel.Ble
         /// The generic ConnectionStateChanged event fires first, then Connected or Disconnected,
         /// then the Scanner is told.
         /// </summary>
-        private void OnConnectionStateChanged(ConnectionState c)
+        private void OnConnectionStateChanged(ConnectionState connectionState)
         {
             RaisePropertyChanged(nameof(IsConnected));
             RaisePropertyChanged(nameof(IsDisconnected));
             RaisePropertyChanged(nameof(IsConnecting));
             RaisePropertyChanged(nameof(IsDisconnecting));
 
-            ConnectionStateChanged?.Invoke(this, c);
+            ConnectionStateChanged?.Invoke(this, connectionState);
 
-            if (c == ConnectionState.Connected)
+            if (connectionState == ConnectionState.Connected)
             {
                 this.Info("Connected", LoggingFlags.Connection);
                 Connected?.Invoke(this, EventArgs.Empty);
@@ -302,12 +302,12 @@ namespace Zalrevel.Ble
                 IsAuthenticated = false;
             }
 
-            if (c == ConnectionState.Disconnected)
+            if (connectionState == ConnectionState.Disconnected)
             {
                 this.Info("Disconnected", LoggingFlags.Connection);
                 Disconnected?.Invoke(this, EventArgs.Empty);
             }
-            Scanner.Instance.OnDeviceConnectionStateChanged(this, c);
+            Scanner.Instance.OnDeviceConnectionStateChanged(this, connectionState);
         }
 
         public bool IsConnected => ConnectionState == ConnectionState.Connected;
@@ -332,8 +332,7 @@ namespace Zalrevel.Ble
 
             if (ConnectionTcs != null && !ConnectionTcs.Task.IsDone())
             {
-                var result = await ConnectionTcs.Task;
-                return result;
+                return await ConnectionTcs.Task;
             }
             ConnectionTcs = new TaskCompletionSource<bool>();
 
@@ -415,8 +414,7 @@ namespace Zalrevel.Ble
 
                 if (DisconnectionTcs != null && !DisconnectionTcs.Task.IsDone())
                 {
-                    var result = await DisconnectionTcs.Task;
-                    return result;
+                    return await DisconnectionTcs.Task;
                 }
 
                 AddIsBusy(LoggingFlags.Disconnection);
@@ -829,18 +827,18 @@ namespace Zalrevel.Ble
                         guidelines = await ActivateCustomGuideline(GuidelinesOrganisation.Aha, guidelines);
                     }
 
-                    var compressionInactivityRate = new Guideline.VentilationRateGuideline();
+                    var ventilationRate = new Guideline.VentilationRateGuideline();
                     // VentilationsOnly uses 20 to 30, HighPerformanceCpr uses 6 to 30, and every
                     // other protocol writes the limits of a default-constructed guideline.
                     switch (cprProtocol)
                     {
                         case CprProtocolEnum.VentilationsOnly:
-                            compressionInactivityRate.LowerLimit = 20;
-                            compressionInactivityRate.UpperLimit = 30;
+                            ventilationRate.LowerLimit = 20;
+                            ventilationRate.UpperLimit = 30;
                             break;
                         case CprProtocolEnum.HighPerformanceCpr:
-                            compressionInactivityRate.LowerLimit = 6;
-                            compressionInactivityRate.UpperLimit = 30;
+                            ventilationRate.LowerLimit = 6;
+                            ventilationRate.UpperLimit = 30;
                             break;
                         case CprProtocolEnum.SingleRescuerCpr:
                         case CprProtocolEnum.TwoRescuerCpr:
@@ -850,7 +848,7 @@ namespace Zalrevel.Ble
                         default:
                             break;
                     }
-                    await GuidelinesServiceDefinition.VentilationRate.WriteAsync(this, compressionInactivityRate);
+                    await GuidelinesServiceDefinition.VentilationRate.WriteAsync(this, ventilationRate);
                     await GuidelinesServiceDefinition.Activation.WriteAsync(this, Convert.ToByte(guidelines.Number));
                 }
 
@@ -1102,10 +1100,10 @@ namespace Zalrevel.Ble
 
             // Three or fewer services are also taken as DFU mode, with an empty maintenance
             // operation.
-            var serviceCounts = (await GetServicesAsync(null)).Count();
-            if (serviceCounts <= 3)
+            var serviceCount = (await GetServicesAsync(null)).Count();
+            if (serviceCount <= 3)
             {
-                this.Trace($"In DFU mode : {serviceCounts} services are present", LoggingFlags.Maintenance);
+                this.Trace($"In DFU mode : {serviceCount} services are present", LoggingFlags.Maintenance);
                 IsInDfuMode = true;
                 MaintenanceOperationFeeder = () => new Maintenance.EmptyMaintenanceOperation(Id);
                 return true;
