@@ -16,7 +16,7 @@ namespace Zalrevel.Ble
     {
         public BluetoothDevice BluetoothDevice { get; private set; }
         public BluetoothGatt BluetoothGatt { get; private set; }
-        public ProfileState ProfileState { get => GetValue(ProfileState.Disconnected); set { var c = ProfileState; if (SetValue(value)) this.Info($"ProfileState {c} => {value}", LoggingFlags.Connection); } }
+        public ProfileState ProfileState { get => GetValue(ProfileState.Disconnected); set { var oldValue = ProfileState; if (SetValue(value)) this.Info($"ProfileState {oldValue} => {value}", LoggingFlags.Connection); } }
 
         public Device(AdvertisementInfo advertisementInfo) : this(advertisementInfo, isNative: true)
         {
@@ -66,8 +66,7 @@ namespace Zalrevel.Ble
             }
 
             // Completed by OnConnectionStateChange. Waits up to 60 s.
-            var success = await NativeConnectionTcs.Task.WithTimeoutInMs(60000);
-            return success;
+            return await NativeConnectionTcs.Task.WithTimeoutInMs(60000);
         }
 
         private TaskCompletionSource<bool> NativeDisconnectionTcs { get; set; }
