@@ -158,19 +158,19 @@ namespace Zalrevel.Ble
                 return Array.Empty<ScanRecordPart>();
             }
             
-            var part = 0;
+            var offset = 0;
             var scanRecordParts = new List<ScanRecordPart>();
             // Each AD structure is a length byte followed by that many bytes covering the type and
             // payload; a zero length marks padding, so parsing stops.
-            while (part <= scanRecordBytes.Length - 1)
+            while (offset <= scanRecordBytes.Length - 1)
             {
-                var length = scanRecordBytes[part];
+                var length = scanRecordBytes[offset];
                 if (length == 0)
                     break;
                 // Take clips a structure whose length runs past the end of the record, so a
                 // truncated last part is kept short instead of throwing.
-                scanRecordParts.Add(new ScanRecordPart(scanRecordBytes.Skip(part).Take(length + 1).ToArray()));
-                part += length + 1;
+                scanRecordParts.Add(new ScanRecordPart(scanRecordBytes.Skip(offset).Take(length + 1).ToArray()));
+                offset += length + 1;
             }
 
             return scanRecordParts.ToArray();
@@ -187,23 +187,23 @@ namespace Zalrevel.Ble
         public byte[] GetManufacturerData()
         {
 
-            var manufacturerDataPart = GetManufacturerDataParts(ScanRecordParts);
+            var manufacturerDataParts = GetManufacturerDataParts(ScanRecordParts);
             // With no manufacturer data, or with several different manufacturers, an empty array
             // is returned, which leaves ManufacturerId at -1.
-            if (!manufacturerDataPart.Any())
+            if (!manufacturerDataParts.Any())
             {
                 Logger.Trace("No manufacturer data found in advertisement from device '" + BluetoothAddress + "', skipping", LoggingFlags.Advertisement);
                 return Array.Empty<byte>();
             }
-            else if (manufacturerDataPart.Count > 1)
+            else if (manufacturerDataParts.Count > 1)
             {
-                var ids = manufacturerDataPart.Keys.Select(id => $"{id} ({(short) id})");
+                var ids = manufacturerDataParts.Keys.Select(id => $"{id} ({(short) id})");
                 Logger.Warn("Multiple manufacturer data found in that advertisement : " + string.Join(", ", ids), LoggingFlags.Advertisement);
                 return Array.Empty<byte>();
             }
             else
             {
-                var (id, data) = manufacturerDataPart.First();
+                var (id, data) = manufacturerDataParts.First();
                 var result = new List<byte>();
                 // The id is put back in front of the data so ManufacturerData has the same layout
                 // as the raw field, id bytes first.
@@ -238,13 +238,13 @@ namespace Zalrevel.Ble
                     data.Add(manufacturerId, part.GetManufacturerData().ToList());
             }
 
-            var r = new Dictionary<ManufacturerIdConstants, byte[]>();
-            foreach (var (id, d) in data)
+            var result = new Dictionary<ManufacturerIdConstants, byte[]>();
+            foreach (var (id, bytes) in data)
             {
-                r.Add(id, d.ToArray());
+                result.Add(id, bytes.ToArray());
             }
 
-            return r;
+            return result;
         }
     }
 }
