@@ -72,7 +72,7 @@ namespace Zalrevel.Ble
         /// </summary>
         public Scanner() : this(true)
         {
-            BluetoothManager = Application.Context.GetSystemService(global::Android.Content.Context.BluetoothService) as BluetoothManager;
+            BluetoothManager = Application.Context.GetSystemService(Android.Content.Context.BluetoothService) as BluetoothManager;
             // Falls back to the default adapter when the system service gives no manager.
             BluetoothAdapter = BluetoothManager?.Adapter ?? BluetoothAdapter.DefaultAdapter;
 
@@ -502,10 +502,10 @@ namespace Zalrevel.Ble
         }
 
 
-        public global::Android.Bluetooth.ScanMode BluetoothAdapterScanMode
+        public Android.Bluetooth.ScanMode BluetoothAdapterScanMode
         {
             // None is reported until the first read of the adapter.
-            get => GetValue(global::Android.Bluetooth.ScanMode.None);
+            get => GetValue(Android.Bluetooth.ScanMode.None);
 
             internal set
             {
