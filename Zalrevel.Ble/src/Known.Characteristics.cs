@@ -49,8 +49,7 @@ namespace Zalrevel.Ble
         {
             // Only public fields are scanned, and GetValue(null) reads them as static, so
             // definitions must be public static fields of the service type.
-            var definitions = serviceType.GetFields();
-            foreach (var fieldInfo in definitions)
+            foreach (var fieldInfo in serviceType.GetFields())
             {
                 if (fieldInfo.GetValue(null) is CharacteristicAccessService definition)
                 {
