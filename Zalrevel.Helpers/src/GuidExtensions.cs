@@ -6,16 +6,16 @@ namespace Zalrevel.Helpers
     {
         public static Guid GetPlusOne(this Guid input)
         {
-            var v1 = input.ToByteArray();
-            v1[v1.Length - 1] = (byte) (v1[v1.Length - 1] + 1);
-            return new Guid(v1);
+            var bytes = input.ToByteArray();
+            bytes[bytes.Length - 1] = (byte) (bytes[bytes.Length - 1] + 1);
+            return new Guid(bytes);
         }
 
         public static Guid GetMinusOne(this Guid input)
         {
-            var v1 = input.ToByteArray();
-            v1[v1.Length - 1] = (byte) (v1[v1.Length - 1] - 1);
-            return new Guid(v1);
+            var bytes = input.ToByteArray();
+            bytes[bytes.Length - 1] = (byte) (bytes[bytes.Length - 1] - 1);
+            return new Guid(bytes);
         }
     }
 }
