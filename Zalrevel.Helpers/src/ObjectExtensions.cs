@@ -13,8 +13,7 @@ namespace Zalrevel.Helpers
         {
             try
             {
-                var yup = toBeAsserted.Invoke();
-                if (!yup)
+                if (!toBeAsserted.Invoke())
                     throw new Exception("Operation failed");
             }
             catch (Exception ex)
@@ -29,8 +28,7 @@ namespace Zalrevel.Helpers
             {
                 // Faults of the returned task are caught here too, so onFail runs only after it
                 // completes.
-                var yup = await toBeAsserted.Invoke();
-                if (!yup)
+                if (!await toBeAsserted.Invoke())
                     throw new Exception("Operation failed");
             }
             catch (Exception ex)
