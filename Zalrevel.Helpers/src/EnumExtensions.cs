@@ -26,11 +26,10 @@ namespace Zalrevel.Helpers
             var ret = new List<T>();
             foreach (var e in Enum.GetValues(typeof(T)))
             {
-                var m = Enum.GetName(typeof(T), e);
-                if (string.IsNullOrEmpty(m)==false)
+                var name = Enum.GetName(typeof(T), e);
+                if (string.IsNullOrEmpty(name)==false)
                 {
-                    var t = (T) Enum.Parse(typeof(T), m);
-                    ret.Add(t);
+                    ret.Add((T) Enum.Parse(typeof(T), name));
                 }
             }
 
