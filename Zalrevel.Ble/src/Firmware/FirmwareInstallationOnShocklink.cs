@@ -34,19 +34,13 @@ namespace Zalrevel.Ble.Firmware
 		/// </summary>
 		protected override FirmwarePackage GetDefaultFirmwarePackage()
 		{
-			return new System.Collections.Generic.List<ZalrevelFirmwarePackage>(FirmwarePackages.KnownFirmwarePackages
+			return FirmwarePackages.KnownFirmwarePackages
 				.OfType<ZalrevelFirmwarePackage>()
-				.Where(delegate(ZalrevelFirmwarePackage p)
-				{
-					// CompatibleDeviceTypes is a HashSet, so this HasFlag call is the
-					// set-membership check HashSet offers, not an enum flag test.
-					return p.CompatibleDeviceTypes.HasFlag(ZalrevelDeviceType.ShockLink) && p.FirmwarePackageType == FirmwarePackageType.Main;
-				})
-				.OrderByDescending(delegate(ZalrevelFirmwarePackage p)
-				{
-					return p.Version;
-				})
-				.ToList()).FirstOrDefault<ZalrevelFirmwarePackage>();
+				// CompatibleDeviceTypes is a HashSet, so this HasFlag call is the
+				// set-membership check HashSet offers, not an enum flag test.
+				.Where(p => p.CompatibleDeviceTypes.HasFlag(ZalrevelDeviceType.ShockLink) && p.FirmwarePackageType == FirmwarePackageType.Main)
+				.OrderByDescending(p => p.Version)
+				.FirstOrDefault();
 		}
 
 		public override async Task RunAsync()
