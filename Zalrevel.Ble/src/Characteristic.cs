@@ -1,4 +1,5 @@
 using Android.Bluetooth;
+using Zalrevel.Ble.Constants;
 using Zalrevel.Ble.Constants.Enums;
 using Zalrevel.Ble.Specific;
 using Zalrevel.Helpers;
@@ -332,7 +333,7 @@ namespace Zalrevel.Ble
         {
             // 0x2902 is the standard Client Characteristic Configuration descriptor; a
             // characteristic without it gets a null descriptor here.
-            var descriptor = BluetoothGattCharacteristic.GetDescriptor(Java.Util.UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+            var descriptor = BluetoothGattCharacteristic.GetDescriptor(Java.Util.UUID.FromString(BluetoothSigConstants.NotificationDescriptorId));
             this.Try(
                 () => descriptor?.SetValue(value) ?? false,
                 exception =>
@@ -358,7 +359,7 @@ namespace Zalrevel.Ble
         }
         private void UpdateIsListening()
         {
-            var descriptor = BluetoothGattCharacteristic.GetDescriptor(Java.Util.UUID.FromString("00002902-0000-1000-8000-00805f9b34fb"));
+            var descriptor = BluetoothGattCharacteristic.GetDescriptor(Java.Util.UUID.FromString(BluetoothSigConstants.NotificationDescriptorId));
             // Only the first byte is checked: non-zero means notify or indicate is on. A null or
             // empty descriptor value means off.
             IsListening = descriptor != null && descriptor.GetValue()?.FirstOrDefault() > 0;
