@@ -34,12 +34,12 @@ namespace Zalrevel.Ble
             // known ones.
             if (!Known.Characteristics.ContainsKey(Id))
             {
-                this.Trace($"{this} was found in {service}", "ServiceAndCharacteristicsExploration");
+                this.Trace($"{this} was found in {service}", LoggingFlags.ServiceAndCharacteristicsExploration);
                 return;
             }
 
             if (AccessService.ServiceId != this.Service.Id)
-                this.Warn($"API Definition Error : {this} was found in {service} instead of {AccessService.ServiceName} ({AccessService.ServiceId})", "ServiceAndCharacteristicsExploration");
+                this.Warn($"API Definition Error : {this} was found in {service} instead of {AccessService.ServiceName} ({AccessService.ServiceId})", LoggingFlags.ServiceAndCharacteristicsExploration);
         }
 
         public Service Service { get; }
@@ -50,7 +50,7 @@ namespace Zalrevel.Ble
         /// Getter defaults to an empty array, never null, so Value.Any() and ToDebugString are safe
         /// before the first read.
         /// </summary>
-        public byte[] Value { get => GetValue(new byte[] { }); internal set { this.Trace($"{Value.ToDebugString()} => {value.ToDebugString()}", "CharacteristicAccess"); SetValue(value); } }
+        public byte[] Value { get => GetValue(new byte[] { }); internal set { this.Trace($"{Value.ToDebugString()} => {value.ToDebugString()}", LoggingFlags.CharacteristicAccess); SetValue(value); } }
 
         public CharacteristicAccessService AccessService { get; }
 
@@ -66,22 +66,22 @@ namespace Zalrevel.Ble
             // a fresh device read.
             if (Value.Any() && useLastValueIfPreviouslyRead)
             {
-                this.Trace("Using last value", "CharacteristicAccess");
+                this.Trace("Using last value", LoggingFlags.CharacteristicAccess);
                 return Value;
             }
 
-            this.Info("Reading", "CharacteristicAccess");
+            this.Info("Reading", LoggingFlags.CharacteristicAccess);
             this.Service.Device.AddIsBusy($"Reading characteristic {Id}");
             try
             {
                 // A failed read is logged and rethrown, so the caller never takes the Value held
                 // before for a fresh one.
                 Value = await NativeReadValueAsync();
-                this.Info("Reading done " + Value.ToDebugString(), "CharacteristicAccess");
+                this.Info("Reading done " + Value.ToDebugString(), LoggingFlags.CharacteristicAccess);
             }
             catch (Exception exception)
             {
-                this.Error(exception, "CharacteristicAccess");
+                this.Error(exception, LoggingFlags.CharacteristicAccess);
                 throw;
             }
             finally
@@ -102,18 +102,18 @@ namespace Zalrevel.Ble
             // counts as different and is written.
             if (Value != value || rewriteEvenIfOldValueMatchesNewValue)
             {
-                this.Info("Writing " + value.ToDebugString(), "CharacteristicAccess");
+                this.Info("Writing " + value.ToDebugString(), LoggingFlags.CharacteristicAccess);
                 try
                 {
                     this.Service.Device.AddIsBusy($"Writing characteristic {Id}");
                     // A write that throws or times out returns false.
                     success = await NativeWriteValueAsync(value);
-                    this.Info($"Writing done, success = {success}", "CharacteristicAccess");
+                    this.Info($"Writing done, success = {success}", LoggingFlags.CharacteristicAccess);
                 }
                 catch (Exception exception)
                 {
                     success = false;
-                    this.Error(exception, "CharacteristicAccess");
+                    this.Error(exception, LoggingFlags.CharacteristicAccess);
                 }
                 finally
                 {
@@ -121,7 +121,7 @@ namespace Zalrevel.Ble
                 }
             }
             else
-                this.Trace($"No need to write : {nameof(rewriteEvenIfOldValueMatchesNewValue)}={rewriteEvenIfOldValueMatchesNewValue}", "CharacteristicAccess");
+                this.Trace($"No need to write : {nameof(rewriteEvenIfOldValueMatchesNewValue)}={rewriteEvenIfOldValueMatchesNewValue}", LoggingFlags.CharacteristicAccess);
             return success;
         }
 
@@ -130,7 +130,7 @@ namespace Zalrevel.Ble
         private async Task WaitForNotificationState(bool state, int timeout = -1)
         {
             if (IsListening != state)
-                await WaitForPropertyToBeOfValue(nameof(IsListening), state, timeout, "Scanning");
+                await WaitForPropertyToBeOfValue(nameof(IsListening), state, timeout, LoggingFlags.Scanning);
         }
         public async Task StartListeningAsync()
         {
@@ -139,11 +139,11 @@ namespace Zalrevel.Ble
 
             if (IsListening)
             {
-                this.Trace("Already listening", "CharacteristicAccess");
+                this.Trace("Already listening", LoggingFlags.CharacteristicAccess);
                 return;
             }
 
-            this.Info("Start listening", "CharacteristicAccess");
+            this.Info("Start listening", LoggingFlags.CharacteristicAccess);
             try
             {
                 this.Service.Device.AddIsBusy($"Start listening characteristic {Id}");
@@ -154,7 +154,7 @@ namespace Zalrevel.Ble
             }
             catch (Exception exception)
             {
-                this.Error(exception, "CharacteristicAccess");
+                this.Error(exception, LoggingFlags.CharacteristicAccess);
                 throw;
             }
             finally
@@ -169,11 +169,11 @@ namespace Zalrevel.Ble
 
             if (!IsListening)
             {
-                this.Trace("Already not listening", "CharacteristicAccess");
+                this.Trace("Already not listening", LoggingFlags.CharacteristicAccess);
                 return;
             }
 
-            this.Info("Stop listening", "CharacteristicAccess");
+            this.Info("Stop listening", LoggingFlags.CharacteristicAccess);
             try
             {
                 this.Service.Device.AddIsBusy($"Stop listening characteristic {Id}");
@@ -182,7 +182,7 @@ namespace Zalrevel.Ble
             }
             catch (Exception exception)
             {
-                this.Error(exception, "CharacteristicAccess");
+                this.Error(exception, LoggingFlags.CharacteristicAccess);
             }
             finally
             {
@@ -225,7 +225,7 @@ namespace Zalrevel.Ble
                         else
                             Scanner.Instance.OnBluetoothError(BluetoothStatus.InternalError);
 
-                        this.Error(exception, "BluetoothNative");
+                        this.Error(exception, LoggingFlags.BluetoothNative);
                         // Completing the source with the exception makes the await below rethrow
                         // it instead of waiting for the timeout.
                         ReadValueTcs.SetException(exception);
@@ -264,7 +264,7 @@ namespace Zalrevel.Ble
                     BluetoothGattCharacteristic.WriteType = GattWriteType.NoResponse;
 
                 bool writingWithoutResponse = (BluetoothGattCharacteristic.WriteType == GattWriteType.NoResponse);
-                this.Trace(writingWithoutResponse ? $"writingWithoutResponse : {value.ToDebugString()}" : $"writingWithResponse : {value.ToDebugString()}", "CharacteristicAccess");
+                this.Trace(writingWithoutResponse ? $"writingWithoutResponse : {value.ToDebugString()}" : $"writingWithResponse : {value.ToDebugString()}", LoggingFlags.CharacteristicAccess);
                 this.Try(
                     () => BluetoothGattCharacteristic.SetValue(value),
                     exception =>
@@ -274,7 +274,7 @@ namespace Zalrevel.Ble
                         else
                             Scanner.Instance.OnBluetoothError(BluetoothStatus.InternalError);
 
-                        this.Error(exception, "BluetoothNative");
+                        this.Error(exception, LoggingFlags.BluetoothNative);
                         WriteValueTcs.SetException(exception);
                     });
                 this.Try(
@@ -286,7 +286,7 @@ namespace Zalrevel.Ble
                         else 
                             Scanner.Instance.OnBluetoothError(BluetoothStatus.InternalError);
 
-                        this.Error(exception, "BluetoothNative");
+                        this.Error(exception, LoggingFlags.BluetoothNative);
                         WriteValueTcs.SetException(exception);
                     });
 
@@ -343,7 +343,7 @@ namespace Zalrevel.Ble
                     else
                         Scanner.Instance.OnBluetoothError(BluetoothStatus.InternalError);
 
-                    this.Error(exception, "BluetoothNative");
+                    this.Error(exception, LoggingFlags.BluetoothNative);
                 });
             this.Try(
                 () => this.Service.Device.BluetoothGatt.WriteDescriptor(descriptor),
@@ -354,7 +354,7 @@ namespace Zalrevel.Ble
                     else 
                         Scanner.Instance.OnBluetoothError(BluetoothStatus.InternalError);
 
-                    this.Error(exception, "BluetoothNative");
+                    this.Error(exception, LoggingFlags.BluetoothNative);
                 });
         }
         private void UpdateIsListening()

@@ -72,7 +72,7 @@ namespace Zalrevel.Ble.Firmware
             DfuInstallation.StateChanged += DfuInstallationOnStateChanged;
             
             State = MaintenanceOperationState.Running;
-            this.Info(DfuInstallation.ToDebugString(), "FirmwareInstallation");
+            this.Info(DfuInstallation.ToDebugString(), LoggingFlags.FirmwareInstallation);
             try
             {
                 DfuInstallation.Start();

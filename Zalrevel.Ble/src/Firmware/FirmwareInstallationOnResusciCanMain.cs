@@ -67,7 +67,7 @@ namespace Zalrevel.Ble.Firmware
             DfuInstallation.StateChanged += DfuInstallationOnStateChanged;
             
             State = MaintenanceOperationState.Running;
-            this.Info(DfuInstallation.ToDebugString(), "FirmwareInstallation");
+            this.Info(DfuInstallation.ToDebugString(), LoggingFlags.FirmwareInstallation);
             try
             {
                 // Set again because entering DFU mode above may have consumed the earlier flag.

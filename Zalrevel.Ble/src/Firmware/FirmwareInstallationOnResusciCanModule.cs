@@ -36,7 +36,7 @@ namespace Zalrevel.Ble.Firmware
                 var hasChanged = SetValue(value);
                 if (hasChanged)
                 {
-                    this.Info($"FirmwarePackageFileInfoForCanLib = {value}", "FirmwarePackages");   
+                    this.Info($"FirmwarePackageFileInfoForCanLib = {value}", LoggingFlags.FirmwarePackages);   
                 }
             }
         }
@@ -55,7 +55,7 @@ namespace Zalrevel.Ble.Firmware
                 var hasChanged = SetValue(value);
                 if (hasChanged)
                 {
-                    this.Info($"{nameof(CanModuleNodeId)} = {value}", "FirmwareInstallation");   
+                    this.Info($"{nameof(CanModuleNodeId)} = {value}", LoggingFlags.FirmwareInstallation);   
                 }
             }
         }
@@ -68,7 +68,7 @@ namespace Zalrevel.Ble.Firmware
                 var hasChanged = SetValue(value);
                 if (hasChanged)
                 {
-                    this.Info($"{nameof(CanModuleApplicationId)} = {value}", "FirmwareInstallation");   
+                    this.Info($"{nameof(CanModuleApplicationId)} = {value}", LoggingFlags.FirmwareInstallation);   
                 }
             }
         }
@@ -81,7 +81,7 @@ namespace Zalrevel.Ble.Firmware
                 var hasChanged = SetValue(value);
                 if (hasChanged)
                 {
-                    this.Info($"{nameof(CanModuleCanLibId)} = {value}", "FirmwareInstallation");   
+                    this.Info($"{nameof(CanModuleCanLibId)} = {value}", LoggingFlags.FirmwareInstallation);   
                 }
             }
         }
@@ -175,7 +175,7 @@ namespace Zalrevel.Ble.Firmware
             // its own.
             await Task.Delay(2000); //needed to avoid the 'ConnectionIsAlreadyInProgress' error
             
-            this.Info(DfuInstallationForCanLib.ToDebugString(), "FirmwareInstallation");
+            this.Info(DfuInstallationForCanLib.ToDebugString(), LoggingFlags.FirmwareInstallation);
             try
             {
                 DfuInstallationForCanLib.Start();
@@ -206,7 +206,7 @@ namespace Zalrevel.Ble.Firmware
             await device.EnterDfuModeAsync(CanModuleNodeId, FirmwareLevel.CanModuleApplication);
             await Task.Delay(2000); //needed to avoid the 'ConnectionIsAlreadyInProgress' error
             
-            this.Info(DfuInstallation.ToDebugString(), "FirmwareInstallation");
+            this.Info(DfuInstallation.ToDebugString(), LoggingFlags.FirmwareInstallation);
             try
             {
                 DfuInstallation.Start();
@@ -244,7 +244,7 @@ namespace Zalrevel.Ble.Firmware
         /// </summary>
         public async void DfuInstallationOnStateChanged(object sender, DfuState e)
         {
-            this.Info($"{e} ({(int)e})", "FirmwareInstallation");
+            this.Info($"{e} ({(int)e})", LoggingFlags.FirmwareInstallation);
 
             if (e == DfuState.Aborted) //unfortunately this is not propagated down the stack
             {

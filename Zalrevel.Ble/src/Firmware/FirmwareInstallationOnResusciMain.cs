@@ -57,7 +57,7 @@ namespace Zalrevel.Ble.Firmware
             DfuInstallation.StateChanged += DfuInstallationOnStateChanged;
 
             State = MaintenanceOperationState.Running;
-            this.Info(DfuInstallation.ToDebugString(), "FirmwareInstallation");
+            this.Info(DfuInstallation.ToDebugString(), LoggingFlags.FirmwareInstallation);
             try
             {
                 // Set just before starting so the disconnect caused by the DFU reboot is ignored.

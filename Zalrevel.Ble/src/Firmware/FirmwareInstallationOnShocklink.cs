@@ -117,7 +117,7 @@ namespace Zalrevel.Ble.Firmware
 
 			State = MaintenanceOperationState.Running;
 
-			this.Info(DfuInstallation.ToDebugString(), "FirmwareInstallation");
+			this.Info(DfuInstallation.ToDebugString(), LoggingFlags.FirmwareInstallation);
 
 			try
 			{

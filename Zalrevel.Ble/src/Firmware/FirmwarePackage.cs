@@ -34,7 +34,7 @@ namespace Zalrevel.Ble.Firmware
 		/// </summary>
 		public async Task<FileInfo> StageAsync(string filename = "package.zip")
 		{
-			this.Info("Staging", "FirmwarePackages");
+			this.Info("Staging", LoggingFlags.FirmwarePackages);
 
 			// The match is on a substring, since embedded resource names carry a namespace prefix;
 			// it must match exactly one resource.
@@ -43,14 +43,14 @@ namespace Zalrevel.Ble.Firmware
 				.ToList();
 			if (!resourceNames.Any())
 			{
-				Logger.Error($"Couldn't find resource named '{ManifestResourceName}' in assembly '{SourceAssembly.GetName().Name}'.", "FirmwarePackages");
-				Logger.Info($"Resources found : {string.Join(", ", SourceAssembly.GetManifestResourceNames())}", "FirmwarePackages");
+				Logger.Error($"Couldn't find resource named '{ManifestResourceName}' in assembly '{SourceAssembly.GetName().Name}'.", LoggingFlags.FirmwarePackages);
+				Logger.Info($"Resources found : {string.Join(", ", SourceAssembly.GetManifestResourceNames())}", LoggingFlags.FirmwarePackages);
 				return null;
 			}
 
 			if (resourceNames.Count() > 1)
 			{
-				Logger.Error($"Found multiple resources named '{ManifestResourceName}' in assembly '{SourceAssembly.GetName().Name}' : {string.Join(", ", resourceNames)}", "FirmwarePackages");
+				Logger.Error($"Found multiple resources named '{ManifestResourceName}' in assembly '{SourceAssembly.GetName().Name}' : {string.Join(", ", resourceNames)}", LoggingFlags.FirmwarePackages);
 				return null;
 			}
 
@@ -68,7 +68,7 @@ namespace Zalrevel.Ble.Firmware
 
 			if (!writePermissionGranted)
 			{
-				Logger.Error("StorageWritePermission was not given", "FirmwarePackages");
+				Logger.Error("StorageWritePermission was not given", LoggingFlags.FirmwarePackages);
 
 				return null;
 			}
@@ -99,7 +99,7 @@ namespace Zalrevel.Ble.Firmware
 				fs.Close();
 			}
 
-			this.Info($"Staged into {tempZipFile}", "FirmwarePackages");
+			this.Info($"Staged into {tempZipFile}", LoggingFlags.FirmwarePackages);
 			return new FileInfo(tempZipFile);
 		}
 	}
