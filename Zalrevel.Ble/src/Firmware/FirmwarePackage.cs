@@ -73,12 +73,12 @@ namespace Zalrevel.Ble.Firmware
 				return null;
 			}
 
-			var tempZip = Path.Combine(FileSystem.AppDataDirectory, "Firmware");
-			var tempZipFile = Path.Combine(tempZip, filename);
+			var firmwareDirectory = Path.Combine(FileSystem.AppDataDirectory, "Firmware");
+			var tempZipFile = Path.Combine(firmwareDirectory, filename);
 
-			if (!Directory.Exists(tempZip))
+			if (!Directory.Exists(firmwareDirectory))
 			{
-				Directory.CreateDirectory(tempZip);
+				Directory.CreateDirectory(firmwareDirectory);
 			}
 			if (File.Exists(tempZipFile))
 			{
