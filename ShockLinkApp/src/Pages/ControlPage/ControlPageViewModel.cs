@@ -260,21 +260,21 @@ namespace ShockLinkApp.Pages.ControlPage
         /// millivolts, for example 3700 becomes 3.7 V. An enum value not listed here throws inside
         /// the notification callback.
         /// </summary>
-        private void OnConfigChange(ShockLinkConfig slc)
+        private void OnConfigChange(ShockLinkConfig config)
         {
-            switch (slc.ConfigEnum)
+            switch (config.ConfigEnum)
             {
                 case ConfigEnum.BatVoltage:
                 case ConfigEnum.BatteryVoltage:
                     // Converted to volts before the battery level lookup, which takes volts.
-                    BatteryVoltageLevel = slc.Value / 1000.0;
+                    BatteryVoltageLevel = config.Value / 1000.0;
                     BatteryLevel = (BatteryLevel)BatteryVoltageToBatteryEnumConverter.Convert(BatteryVoltageLevel);
                     break;
                 case ConfigEnum.LinkStatusSignal:
-                    LinkStatusSignal = slc.Value;
+                    LinkStatusSignal = config.Value;
                     break;
                 case ConfigEnum.VoltageLevel:
-                    InternalVoltageLevel = slc.Value / 1000.0;
+                    InternalVoltageLevel = config.Value / 1000.0;
                     break;
                 case ConfigEnum.Version:
                 case ConfigEnum.Unknown:
@@ -395,7 +395,7 @@ namespace ShockLinkApp.Pages.ControlPage
                 _isWritingOverridePads = false;
             }
         }
-        private async void EnabledConnectedPads(PadStatus padsStatus)
+        private async void EnableConnectedPads(PadStatus padsStatus)
         {
             _isWritingOverridePads = true;
             try
@@ -497,7 +497,7 @@ namespace ShockLinkApp.Pages.ControlPage
                         if (CurrentPadsButton.Selected)
                         {
                             CurrentPadsButton.Selected = false;
-                            EnabledConnectedPads(PadsStatus);
+                            EnableConnectedPads(PadsStatus);
                         }
                         else if (!CurrentPadsButton.Selected)
                         {
@@ -540,7 +540,7 @@ namespace ShockLinkApp.Pages.ControlPage
                         CurrentPadsButton.Selected = false;
                         break;
                     case OverridePadsEnum.EnableConnectedPads:
-                        EnabledConnectedPads(PadsStatus);
+                        EnableConnectedPads(PadsStatus);
                         CurrentPadsButton.Selected = true;
                         break;
                     case OverridePadsEnum.DisableConnectedPads:
@@ -908,7 +908,7 @@ namespace ShockLinkApp.Pages.ControlPage
         /// dismissed. The handler is removed here, since the page is left with the device cleared
         /// and OnNavigatedFrom then has no device to remove it from.
         /// </summary>
-        private void OnDeviceDisconnected(object sender, EventArgs device)
+        private void OnDeviceDisconnected(object sender, EventArgs args)
         {
             if (_onDisconnectTriggered)
                 return;
@@ -1020,9 +1020,9 @@ namespace ShockLinkApp.Pages.ControlPage
         /// Only minutes and seconds are shown, so the display wraps after an hour. For example,
         /// 3725 s shows as 02:05.
         /// </summary>
-        private void FormatTimer(int t)
+        private void FormatTimer(int seconds)
         {
-            TimeSpan timespan = TimeSpan.FromSeconds(t);
+            TimeSpan timespan = TimeSpan.FromSeconds(seconds);
             ElapsedTime = string.Format(
                 "{0:D2}:{1:D2}",
                 timespan.Minutes,
