@@ -651,7 +651,7 @@ namespace ShockLinkApp.Pages.ControlPage
             {
                 _isBatteryIconClicked = false;
                 OnErrorAlertUserGoBack("There was a problem reading battery Status. Please Try Again", false);
-                Crashes.TrackError((e));
+                Crashes.TrackError(e);
                 Logger.Error(e);
             }
         }
@@ -930,10 +930,9 @@ namespace ShockLinkApp.Pages.ControlPage
 
             if (App.SelectedShockLinkDevice != null) App.SelectedShockLinkDevice.UnexpectedDisconnection -= OnDeviceDisconnected;
             base.OnNavigatedFrom(parameters);
-            var navModes = parameters.GetNavigationMode();
             // Only a back navigation ends the BLE session. Forward navigation, such as to the
             // menu, keeps the device connected.
-            if (navModes != NavigationMode.Back) return;
+            if (parameters.GetNavigationMode() != NavigationMode.Back) return;
             try
             {
                 await App.SelectedShockLinkDevice.DisconnectAsync();
@@ -1012,8 +1011,7 @@ namespace ShockLinkApp.Pages.ControlPage
         {
             Device.BeginInvokeOnMainThread(() =>
             {
-                int time = _timeElapsed++;
-                FormatTimer(time);
+                FormatTimer(_timeElapsed++);
             });
         }
         /// <summary>
