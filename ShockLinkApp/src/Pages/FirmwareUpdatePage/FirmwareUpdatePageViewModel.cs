@@ -163,7 +163,7 @@ namespace ShockLinkApp.Pages.FirmwareUpdatePage
             }
         }
         
-        private void OnDeviceDisconnected(object? sender, EventArgs device)
+        private void OnDeviceDisconnected(object? sender, EventArgs args)
         {
             try
             {
