@@ -72,7 +72,7 @@ namespace ShockLinkApp.Pages.ConnectionPage
             DeviceList = new GroupedListOfItems<bool, Device>(  
                 ((group) => group.Key ? "Connected" : "Available"),
                 ((device) => device.IsConnected),
-                ((s1, s2) => Equals(s1, s2)),
+                ((key1, key2) => Equals(key1, key2)),
                 ((device1, device2) => device1.Id == device2.Id),
                 ((group1, _) => group1.Key ? 0 : 1)
                 );
