@@ -14,14 +14,14 @@ namespace ShockLinkApp.Converters
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (!(value is BatteryLevel isEnum))
+            if (!(value is BatteryLevel level))
             {
                 return Binding.DoNothing;
             }
 
             var iconSourceImageResource = new ImageResourceExtension();
 
-            switch (isEnum)
+            switch (level)
             {
                 // NONE, meaning no voltage reading, shows the full icon, as does any unlisted
                 // value.

@@ -17,11 +17,11 @@ namespace ShockLinkApp.Converters
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (!(value is ConnectionState isEnum))
+            if (!(value is ConnectionState state))
             {
                 return Binding.DoNothing;
             }
-            switch (isEnum)
+            switch (state)
             {
                 case ConnectionState.DISCONNECTED:
                     return Binding.DoNothing;

@@ -14,12 +14,12 @@ namespace ShockLinkApp.Converters
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (!(value is ConnectionState isType))
+            if (!(value is ConnectionState state))
             {
                 return Binding.DoNothing;
             }
 
-            switch (isType)
+            switch (state)
             {
                 case ConnectionState.DISCONNECTED:
                     return Binding.DoNothing;

@@ -12,12 +12,12 @@ namespace ShockLinkApp.Converters
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (!(value is PermissionStatus isEnum))
+            if (!(value is PermissionStatus status))
             {
                 return false;
             }
 
-            switch (isEnum)
+            switch (status)
             {
                 case PermissionStatus.Unknown:
                 case PermissionStatus.Denied:

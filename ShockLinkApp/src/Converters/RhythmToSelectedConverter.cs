@@ -17,7 +17,7 @@ namespace ShockLinkApp.Converters
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (!(value is ShockLinkEcgRhythms isEnum))
+            if (!(value is ShockLinkEcgRhythms rhythm))
             {
                 return Binding.DoNothing;
             }
@@ -27,7 +27,7 @@ namespace ShockLinkApp.Converters
                 return Binding.DoNothing;
             }
 
-            button.Selected = button.Rhythm == isEnum;
+            button.Selected = button.Rhythm == rhythm;
             return button.Selected;
         }
 

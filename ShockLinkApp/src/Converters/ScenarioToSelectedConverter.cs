@@ -14,7 +14,7 @@ namespace ShockLinkApp.Converters
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (!(value is ScenarioEnum isEnum))
+            if (!(value is ScenarioEnum scenario))
             {
                 return Binding.DoNothing;
             }
@@ -24,7 +24,7 @@ namespace ShockLinkApp.Converters
                 return Binding.DoNothing;
             }
 
-            button.Selected = button.ScenarioId == isEnum;
+            button.Selected = button.ScenarioId == scenario;
             return button.Selected;
         }
 
