@@ -134,7 +134,7 @@ namespace ShockLinkApp.Pages.AboutPage
         /// Raised by the device, possibly off the UI thread, so the alert is moved to the main
         /// thread.
         /// </summary>
-        private void OnDeviceDisconnected(object sender, EventArgs device)
+        private void OnDeviceDisconnected(object sender, EventArgs e)
         {
             if (_onDisconnectTriggered)
             {
@@ -258,11 +258,11 @@ namespace ShockLinkApp.Pages.AboutPage
         /// The command parameter is the new name and must be a string. Failures keep the user on
         /// this page and ask for a retry.
         /// </summary>
-        private async void OnEditNameClick(object obj)
+        private async void OnEditNameClick(object newName)
         {
             try
             {
-                await App.SelectedShockLinkDevice.RenameAsync((string) obj);
+                await App.SelectedShockLinkDevice.RenameAsync((string) newName);
             }
             catch (Exception e)
             {

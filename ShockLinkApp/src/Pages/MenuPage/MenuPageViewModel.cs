@@ -102,7 +102,7 @@ namespace ShockLinkApp.Pages.MenuPage
             SettingsButtonCommand ??= new Command(OnSettingsButtonClick);
         }
 
-        private void OnDeviceDisconnected(object sender, EventArgs device)
+        private void OnDeviceDisconnected(object sender, EventArgs e)
         {
             //Occasionally this fires twice, so we want to put the code in so it doesn't call twice.
             if (_onDisconnectTriggered)

@@ -98,8 +98,8 @@ namespace ShockLinkApp.Pages.SettingsPage
         /// Invoked when the currently connected shocklink device doesn't disconnect on purpose
         /// </summary>
         /// <param name="sender">The invocator of the event</param>
-        /// <param name="device">The event's payload diagnostics data</param>
-        private void OnDeviceDisconnected(object sender, EventArgs device)
+        /// <param name="e">The event's payload diagnostics data</param>
+        private void OnDeviceDisconnected(object sender, EventArgs e)
         {
             // A single drop can raise this event more than once; the flag keeps the alert and
             // navigation back from being shown twice. It is never cleared in this class.
