@@ -27,7 +27,7 @@ namespace ShockLinkApp.Views.CustomControls
             InitializeComponent();
 
             var tapGestureRecognizer = new TapGestureRecognizer();
-            tapGestureRecognizer.Tapped += PlayIconControl_OnTapped;
+            tapGestureRecognizer.Tapped += TimerFrameButton_OnTapped;
             TimerFrameButton.GestureRecognizers.Add(tapGestureRecognizer);
 
             // Property changes raised before construction are not applied to the label, so the
@@ -35,7 +35,7 @@ namespace ShockLinkApp.Views.CustomControls
             Timer.Text = TimeText;
         }
 
-        private static void OnTimeChanged(BindableObject bindable, object value, object newValue)
+        private static void OnTimeChanged(BindableObject bindable, object oldValue, object newValue)
         {
             // A null value leaves the label showing its previous text instead of clearing it.
             if (newValue == null) return;
@@ -58,7 +58,7 @@ namespace ShockLinkApp.Views.CustomControls
         /// command more than once. The command runs only after the shrink, 50 ms pause and restore
         /// finish, about 150 ms after the tap.
         /// </summary>
-        private async void PlayIconControl_OnTapped(object sender, EventArgs e)
+        private async void TimerFrameButton_OnTapped(object sender, EventArgs e)
         {
             await this.ScaleTo(0.9, 50, Easing.Linear);
             await Task.Delay(50);
