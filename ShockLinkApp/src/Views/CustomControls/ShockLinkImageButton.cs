@@ -15,57 +15,55 @@ namespace ShockLinkApp.Views.CustomControls
         #region Bindable  Properties 
         public static readonly BindableProperty ClickCommandProperty =
 			BindableProperty.Create("MenuClickCommand", typeof(ICommand), typeof(ShockLinkImageButton), null,
-				BindingMode.OneWay, null, null, null, null, null);
+				BindingMode.OneWay);
 
 		public static readonly BindableProperty LongPressCommandProperty =
 			BindableProperty.Create("LongPressCommand", typeof(ICommand), typeof(ShockLinkImageButton), null,
-				BindingMode.OneWay, null, null, null, null, null);
+				BindingMode.OneWay);
 
 		public static readonly BindableProperty CommandParameterProperty =
 			BindableProperty.Create("CommandParameter", typeof(object), typeof(ShockLinkImageButton), null, BindingMode.OneWay, propertyChanged: OnCommandParameterChanged);
 
 		public static readonly BindableProperty SelectedProperty = BindableProperty.Create("Selected", typeof(bool),
-			typeof(ShockLinkImageButton), null, BindingMode.OneWay, null, null, null, null, null);
+			typeof(ShockLinkImageButton), null, BindingMode.OneWay);
 
 		public static readonly BindableProperty AwaitedProperty = BindableProperty.Create("Awaited", typeof(bool),
-			typeof(ShockLinkImageButton), null, BindingMode.OneWay, null, null, null, null, null);
+			typeof(ShockLinkImageButton), null, BindingMode.OneWay);
 
 		public static readonly BindableProperty SelectedImageProperty =
 			BindableProperty.Create("SelectedStateImage", typeof(ImageSource), typeof(ShockLinkImageButton), null,
-				BindingMode.OneWay, null, null, null, null, null);
+				BindingMode.OneWay);
 
 		public static readonly BindableProperty AwaitedImageProperty =
 			BindableProperty.Create("AwaitedStateImage", typeof(ImageSource), typeof(ShockLinkImageButton), null,
-				BindingMode.OneWay, null, null, null, null, null);
+				BindingMode.OneWay);
 
 		public static readonly BindableProperty UnCheckedImageProperty =
 			BindableProperty.Create("NonSelectedStateImage", typeof(ImageSource), typeof(ShockLinkImageButton), null,
-				BindingMode.OneWay, null, null, null, null, null);
+				BindingMode.OneWay);
 
 		public static readonly BindableProperty EnabledClickOnSelectedProperty =
 			BindableProperty.Create("EnabledClickOnSelected", typeof(bool), typeof(ShockLinkImageButton), false,
-				BindingMode.OneWay, null, null, null, null, null);
+				BindingMode.OneWay);
 
 		public static readonly BindableProperty EnableLongPressProperty =
 			BindableProperty.Create("EnableLongPress", typeof(bool), typeof(ShockLinkImageButton), true,
-				BindingMode.OneWay, null, null, null, null, null);
+				BindingMode.OneWay);
 
 		public static readonly BindableProperty RhythmProperty = BindableProperty.Create("Rhythm",
-			typeof(ShockLinkEcgRhythms), typeof(ShockLinkImageButton), null, BindingMode.OneWay, null, null, null, null, null);
+			typeof(ShockLinkEcgRhythms), typeof(ShockLinkImageButton), null, BindingMode.OneWay);
 
 		public static readonly BindableProperty EnabledPadsProperty = BindableProperty.Create("EnabledPads",
-			typeof(bool), typeof(ShockLinkImageButton), false, BindingMode.OneWay, null, null, null, null, null);
+			typeof(bool), typeof(ShockLinkImageButton), false, BindingMode.OneWay);
 
 		public static readonly BindableProperty PadsStateProperty = BindableProperty.Create("PadsState",
-			typeof(OverridePadsEnum), typeof(ShockLinkImageButton), null, BindingMode.OneWay, null, null, null, null, null);
+			typeof(OverridePadsEnum), typeof(ShockLinkImageButton), null, BindingMode.OneWay);
 
 		public static readonly BindableProperty ScenarioIdProperty = BindableProperty.Create("ScenarioId",
-			typeof(ScenarioEnum), typeof(ShockLinkImageButton), default(ScenarioEnum), BindingMode.OneWay, null, null, null,
-			null, null);
+			typeof(ScenarioEnum), typeof(ShockLinkImageButton), default(ScenarioEnum), BindingMode.OneWay);
 
 		public static readonly BindableProperty CurrentButtonProperty = BindableProperty.Create("CurrentButton",
-			typeof(ShockLinkImageButton), typeof(ShockLinkImageButton), null, BindingMode.TwoWay, null, null, null,
-			null, null);
+			typeof(ShockLinkImageButton), typeof(ShockLinkImageButton), null, BindingMode.TwoWay);
 
 		public static readonly BindableProperty ShouldEnableScenarioProperty =
 			BindableProperty.Create("ShouldEnableScenario", typeof(bool), typeof(ShockLinkImageButton), false, BindingMode.OneWay);
