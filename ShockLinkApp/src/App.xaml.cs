@@ -171,8 +171,8 @@ namespace ShockLinkApp
 
             InitializeComponent();
 
-            foreach (var l in typeof (App).GetTypeInfo().Assembly.GetManifestResourceNames())
-                Debug.WriteLine("found resource: " + l);
+            foreach (var resourceName in typeof (App).GetTypeInfo().Assembly.GetManifestResourceNames())
+                Debug.WriteLine("found resource: " + resourceName);
 
             #endregion
             
