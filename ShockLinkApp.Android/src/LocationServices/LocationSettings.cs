@@ -74,12 +74,9 @@ namespace ShockLinkApp.Android.LocationServices
             // OpenLocationSettings.
             isLocationRequested = true;
             // Needs MainPage to be set; the result is true only when the user taps Enable.
-            var isConfirmed =
-                await PrismApplicationBase.Current.MainPage.DisplayAlert(" Enable Locations?",
+            return await PrismApplicationBase.Current.MainPage.DisplayAlert(" Enable Locations?",
                     "Application needs location to be able to find your ShockLink.",
                     "Enable", "Skip");
-
-            return isConfirmed;
         }
     }
 }
