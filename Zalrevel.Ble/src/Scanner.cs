@@ -138,12 +138,12 @@ namespace Zalrevel.Ble
         {
             if (IsRunning)
             {
-                this.Warn("Already Running", "Scanning");
+                this.Warn("Already Running", LoggingFlags.Scanning);
                 // A repeated start or stop is not an error. It completes at once after a warning.
                 return Task.FromResult(true);
             }
 
-            this.Trace("Starting", "Scanning");
+            this.Trace("Starting", LoggingFlags.Scanning);
             return NativeStartScanningForDevicesAsync();
         }
 
@@ -151,7 +151,7 @@ namespace Zalrevel.Ble
 
         private void OnScannerStarted()
         {
-            this.Info("Started", "Scanning");
+            this.Info("Started", LoggingFlags.Scanning);
             Started?.Invoke(this, EventArgs.Empty);
         }
 
@@ -159,11 +159,11 @@ namespace Zalrevel.Ble
         {
             if (!IsRunning)
             {
-                this.Warn("Already Stopped", "Scanning");
+                this.Warn("Already Stopped", LoggingFlags.Scanning);
                 return Task.FromResult(true);
             }
 
-            this.Trace("Stopping", "Scanning");
+            this.Trace("Stopping", LoggingFlags.Scanning);
             return NativeStopScanningForDevicesAsync();
         }
 
@@ -171,7 +171,7 @@ namespace Zalrevel.Ble
 
         private void OnScannerStopped()
         {
-            this.Info("Stopped", "Scanning");
+            this.Info("Stopped", LoggingFlags.Scanning);
             Stopped?.Invoke(this, EventArgs.Empty);
         }
 
@@ -183,11 +183,11 @@ namespace Zalrevel.Ble
         {
             if (device == null)
             {
-                this.Info("Nothing to clean : device == null", "Scanning");
+                this.Info("Nothing to clean : device == null", LoggingFlags.Scanning);
                 return;
             }
 
-            device.Info("Cleaning", "Scanning");
+            device.Info("Cleaning", LoggingFlags.Scanning);
             if (device.IsConnected)
             {
                 // Disconnects before removal, so the device is not dropped while a link is still
@@ -272,11 +272,11 @@ namespace Zalrevel.Ble
 
             if (device != null)
             {
-                device.Error($"A Bluetooth error occured : {status} (Code: {(int)status})", "Connection");
+                device.Error($"A Bluetooth error occured : {status} (Code: {(int)status})", LoggingFlags.Connection);
             }
             else
             {
-                Logger.Error($"A Bluetooth error occured : {status} (Code: {(int)status})", "Connection");
+                Logger.Error($"A Bluetooth error occured : {status} (Code: {(int)status})", LoggingFlags.Connection);
             }
 
             BluetoothError?.Invoke(device, status);
@@ -291,13 +291,13 @@ namespace Zalrevel.Ble
 
         private void OnDeviceAppeared(Device device)
         {
-            device.Info(device.ConnectionState != ConnectionState.Disconnected ? $"Appeared ({device.ConnectionState})" : "Appeared", "Scanning");
+            device.Info(device.ConnectionState != ConnectionState.Disconnected ? $"Appeared ({device.ConnectionState})" : "Appeared", LoggingFlags.Scanning);
             DeviceAppeared?.Invoke(device, device);
         }
 
         private void OnDeviceDisappeared(Device device)
         {
-            device.Info("Disappeared", "Scanning");
+            device.Info("Disappeared", LoggingFlags.Scanning);
             DeviceDisappeared?.Invoke(device, device);
         }
 
@@ -310,7 +310,7 @@ namespace Zalrevel.Ble
                 return Task.FromResult(existing);
             }
 
-            this.Trace($"Waiting for {deviceId} to appear, timeout = {timeout}", "Scanning");
+            this.Trace($"Waiting for {deviceId} to appear, timeout = {timeout}", LoggingFlags.Scanning);
             var tcs = new TaskCompletionSource<Device>();
 
             // The handler removes itself on the first match, so a later matching device does not
@@ -340,7 +340,7 @@ namespace Zalrevel.Ble
                 return Task.FromResult(existing);
             }
 
-            this.Trace($"Waiting for Device to appear, timeout = {timeout} (Custom filter)", "Scanning");
+            this.Trace($"Waiting for Device to appear, timeout = {timeout} (Custom filter)", LoggingFlags.Scanning);
             var tcs = new TaskCompletionSource<Device>();
 
             void OnAppeared(object sender, Device device)
@@ -464,7 +464,7 @@ namespace Zalrevel.Ble
                 return;
             }
 
-            this.Trace($"{advertisementInfo}", "Advertisement");
+            this.Trace($"{advertisementInfo}", LoggingFlags.Advertisement);
 
             // The Bluetooth address is used as the device Id. That keeps one Device per address,
             // with only its advertisement data updated.
@@ -511,7 +511,7 @@ namespace Zalrevel.Ble
             {
                 if (SetValue(value))
                 {
-                    this.Info($"Android.Bluetooth.ScanMode = {value}", "Scanning");
+                    this.Info($"Android.Bluetooth.ScanMode = {value}", LoggingFlags.Scanning);
                 }
             }
         }
@@ -525,7 +525,7 @@ namespace Zalrevel.Ble
                 {
                     if (!value)
                     {
-                        this.Warn($"Android.Bluetooth.IsEnabled = {false}, removing devices if any", "Scanning");
+                        this.Warn($"Android.Bluetooth.IsEnabled = {false}, removing devices if any", LoggingFlags.Scanning);
 
                         // Scanning is stopped and every device is removed, which raises
                         // DeviceDisappeared for each. IsRunning is left unchanged, so the scan can
@@ -543,7 +543,7 @@ namespace Zalrevel.Ble
                     }
                     else if (IsRunning)
                     {
-                        this.Warn($"Android.Bluetooth.IsEnabled = {true}, restarting scan", "Scanning");
+                        this.Warn($"Android.Bluetooth.IsEnabled = {true}, restarting scan", LoggingFlags.Scanning);
                         // Restarts only if a scan was running when the adapter went off. Not
                         // awaited, so the setter returns at once.
                         NativeStartScanningForDevicesAsync().FireAndForgetSafeAsync();
@@ -557,7 +557,7 @@ namespace Zalrevel.Ble
             // Returns at once when the value already matches, so no wait is registered.
             if (BluetoothAdapterIsEnabled != isEnabled)
             {
-                await WaitForPropertyToBeOfValue(nameof(BluetoothAdapterIsEnabled), isEnabled, timeout, "Scanning");
+                await WaitForPropertyToBeOfValue(nameof(BluetoothAdapterIsEnabled), isEnabled, timeout, LoggingFlags.Scanning);
             }
         }
 
@@ -568,7 +568,7 @@ namespace Zalrevel.Ble
             {
                 if (SetValue(value))
                 {
-                    this.Info($"Android.Bluetooth.IsDiscovering = {value}", "Scanning");
+                    this.Info($"Android.Bluetooth.IsDiscovering = {value}", LoggingFlags.Scanning);
                 }
             }
         }
@@ -580,7 +580,7 @@ namespace Zalrevel.Ble
             {
                 if (SetValue(value))
                 {
-                    this.Warn($"Android.Bluetooth.State = {value}", "Scanning");
+                    this.Warn($"Android.Bluetooth.State = {value}", LoggingFlags.Scanning);
                 }
             }
         }
@@ -589,7 +589,7 @@ namespace Zalrevel.Ble
         {
             if (BluetoothAdapterState != state)
             {
-                await WaitForPropertyToBeOfValue(nameof(BluetoothAdapterState), state, timeout, "Scanning");
+                await WaitForPropertyToBeOfValue(nameof(BluetoothAdapterState), state, timeout, LoggingFlags.Scanning);
             }
         }
 
@@ -606,7 +606,7 @@ namespace Zalrevel.Ble
             {
                 if (SetValue(value))
                 {
-                    this.Info($"{nameof(IsLocationPermissionGiven)} = {value}", "Scanning");
+                    this.Info($"{nameof(IsLocationPermissionGiven)} = {value}", LoggingFlags.Scanning);
                 }
             }
         }
@@ -621,7 +621,7 @@ namespace Zalrevel.Ble
 
             if (!IsLocationPermissionGiven)
             {
-                this.Warn($"LocationPermission was not given", "Scanning");
+                this.Warn($"LocationPermission was not given", LoggingFlags.Scanning);
             }
         }
 
@@ -632,7 +632,7 @@ namespace Zalrevel.Ble
             BluetoothAdapterIsEnabled = BluetoothAdapter.IsEnabled;
             if (!BluetoothAdapterIsEnabled)
             {
-                this.Warn("Enabling bluetooth adapter", "Scanning");
+                this.Warn("Enabling bluetooth adapter", LoggingFlags.Scanning);
                 BluetoothAdapter.Enable();
                 // Enable only starts the change. This waits up to 30 s for the ticker to observe
                 // the adapter turned on.
@@ -695,23 +695,23 @@ namespace Zalrevel.Ble
                 // running and not as a failure.
                 case ScanFailure.AlreadyStarted:
                     IsRunning = true;
-                    this.Info($"Scan already started : {errorCode}", "Scanning");
+                    this.Info($"Scan already started : {errorCode}", LoggingFlags.Scanning);
                     break;
 
                 case ScanFailure.ApplicationRegistrationFailed:
                     IsRunning = false;
-                    this.Error($"Application registration failed : {errorCode}", "Scanning");
+                    this.Error($"Application registration failed : {errorCode}", LoggingFlags.Scanning);
                     break;
 
                 case ScanFailure.FeatureUnsupported:
                     IsRunning = false;
-                    this.Error($"Feature is not supported : {errorCode}", "Scanning");
+                    this.Error($"Feature is not supported : {errorCode}", LoggingFlags.Scanning);
                     break;
                 default:
                     // Any other failure code marks the scanner as stopped, which also drops
                     // disconnected devices.
                     IsRunning = false;
-                    this.Error($"An error occured : {errorCode}", "Scanning");
+                    this.Error($"An error occured : {errorCode}", LoggingFlags.Scanning);
                     break;
             }
         }
