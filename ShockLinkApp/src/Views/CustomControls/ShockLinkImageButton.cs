@@ -14,7 +14,7 @@ namespace ShockLinkApp.Views.CustomControls
 
         #region Bindable  Properties 
         public static readonly BindableProperty ClickCommandProperty =
-			BindableProperty.Create("MenuClickCommand", typeof(ICommand), typeof(ShockLinkImageButton), null,
+			BindableProperty.Create("ClickCommand", typeof(ICommand), typeof(ShockLinkImageButton), null,
 				BindingMode.OneWay);
 
 		public static readonly BindableProperty LongPressCommandProperty =
@@ -30,15 +30,15 @@ namespace ShockLinkApp.Views.CustomControls
 		public static readonly BindableProperty AwaitedProperty = BindableProperty.Create("Awaited", typeof(bool),
 			typeof(ShockLinkImageButton), null, BindingMode.OneWay);
 
-		public static readonly BindableProperty SelectedImageProperty =
+		public static readonly BindableProperty SelectedStateImageProperty =
 			BindableProperty.Create("SelectedStateImage", typeof(ImageSource), typeof(ShockLinkImageButton), null,
 				BindingMode.OneWay);
 
-		public static readonly BindableProperty AwaitedImageProperty =
+		public static readonly BindableProperty AwaitedStateImageProperty =
 			BindableProperty.Create("AwaitedStateImage", typeof(ImageSource), typeof(ShockLinkImageButton), null,
 				BindingMode.OneWay);
 
-		public static readonly BindableProperty UnCheckedImageProperty =
+		public static readonly BindableProperty NonSelectedStateImageProperty =
 			BindableProperty.Create("NonSelectedStateImage", typeof(ImageSource), typeof(ShockLinkImageButton), null,
 				BindingMode.OneWay);
 
@@ -231,20 +231,20 @@ namespace ShockLinkApp.Views.CustomControls
 
 		public ImageSource SelectedStateImage
 		{
-			get { return (ImageSource)GetValue(SelectedImageProperty); }
-			set { SetValue(SelectedImageProperty, value); }
+			get { return (ImageSource)GetValue(SelectedStateImageProperty); }
+			set { SetValue(SelectedStateImageProperty, value); }
 		}
 
 		public ImageSource AwaitedStateImage
 		{
-			get { return (ImageSource)GetValue(AwaitedImageProperty); }
-			set { SetValue(AwaitedImageProperty, value); }
+			get { return (ImageSource)GetValue(AwaitedStateImageProperty); }
+			set { SetValue(AwaitedStateImageProperty, value); }
 		}
 
 		public ImageSource NonSelectedStateImage
 		{
-			get { return (ImageSource)GetValue(UnCheckedImageProperty); }
-			set { SetValue(UnCheckedImageProperty, value); }
+			get { return (ImageSource)GetValue(NonSelectedStateImageProperty); }
+			set { SetValue(NonSelectedStateImageProperty, value); }
 		}
 
 		public object Text
