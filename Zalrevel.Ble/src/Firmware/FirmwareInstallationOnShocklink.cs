@@ -36,8 +36,8 @@ namespace Zalrevel.Ble.Firmware
 		{
 			return FirmwarePackages.KnownFirmwarePackages
 				.OfType<ZalrevelFirmwarePackage>()
-				// CompatibleDeviceTypes is a HashSet, so this HasFlag call is the
-				// set-membership check HashSet offers, not an enum flag test.
+				// CompatibleDeviceTypes is a HashSet: this HasFlag is Zalrevel.Helpers' membership
+				// check on a collection, not an enum flag test.
 				.Where(p => p.CompatibleDeviceTypes.HasFlag(ZalrevelDeviceType.ShockLink) && p.FirmwarePackageType == FirmwarePackageType.Main)
 				.OrderByDescending(p => p.Version)
 				.FirstOrDefault();
